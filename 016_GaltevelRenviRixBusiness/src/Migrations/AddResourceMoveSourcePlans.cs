@@ -1,0 +1,13 @@
+using Galtevel.RenviRix.Business.Components.Configuration.Models.Db;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Galtevel.RenviRix.Business.Migrations
+{
+    public partial class AddResourceMoveSourcePlans : Migration
+    {
+    }
+}
