@@ -8,4 +8,19 @@ namespace Galtevel.RenviRix.Business.Migrations;
 [Migration("20261020023917_AddAcquisitionLeadSourceRefs")]
 public partial class AddAcquisitionLeadSourceRefs : Migration
 {
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.AddColumn<string>(
+            name: "SourceRefsJson",
+            table: "AcquisitionLeads",
+            type: "TEXT",
+            nullable: true);
+    }
+
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.DropColumn(
+            name: "SourceRefsJson",
+            table: "AcquisitionLeads");
+    }
 }

@@ -11,5 +11,21 @@ namespace Galtevel.RenviRix.Business.Migrations
     [Migration("20261025150233_AddAcquisitionTaskTombstone")]
     public partial class AddAcquisitionTaskTombstone : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // A deleted task keeps its row with the time it was deleted.
+            migrationBuilder.AddColumn<DateTime>(
+                name: "DeletedAt",
+                table: "AcquisitionTasks",
+                type: "TEXT",
+                nullable: true);
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "DeletedAt",
+                table: "AcquisitionTasks");
+        }
     }
 }

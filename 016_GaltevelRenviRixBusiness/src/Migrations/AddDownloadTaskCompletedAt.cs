@@ -11,5 +11,21 @@ namespace Galtevel.RenviRix.Business.Migrations
     [Migration("20261001070000_AddDownloadTaskCompletedAt")]
     public partial class AddDownloadTaskCompletedAt : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Nullable: a task that finished before this change has no completion time.
+            migrationBuilder.AddColumn<DateTime>(
+                name: "CompletedAt",
+                table: "DownloadTasks",
+                type: "TEXT",
+                nullable: true);
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "CompletedAt",
+                table: "DownloadTasks");
+        }
     }
 }

@@ -1,0 +1,128 @@
+using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Galtevel.RenviRix.Business.Migrations
+{
+    /// <summary>
+    /// The tables as they stood before the first dated migration of this assembly; the later
+    /// migrations change them from here. A table whose model has not come into the program yet is
+    /// created with its key, and its feature adds its columns here.
+    /// </summary>
+    [DbContext(typeof(GaltevelDbContext))]
+    [Migration("20260930000000_InitialSchema")]
+    public partial class InitialSchema : Migration
+    {
+        private static readonly string[] KeyedTables =
+        [
+            "AcquisitionLeads", "WorkflowRuns", "WorkflowDefinitions", "WorkflowActivities",
+            "WorkflowNodeExecutions", "ComparisonPlans", "ComparisonResultGroupMembers",
+            "ResourceProcessingJobs", "ResourceProfiles", "DownloadTasks", "DownloadResults",
+            "DownloadResultProcessing"
+        ];
+
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            foreach (var table in KeyedTables)
+            {
+                migrationBuilder.CreateTable(
+                    name: table,
+                    columns: t => new
+                    {
+                        Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true)
+                    },
+                    constraints: t => t.PrimaryKey($"PK_{table}", x => x.Id));
+            }
+
+            migrationBuilder.CreateTable(
+                name: "AcquisitionTasks",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    ResourceId = t.Column<int>(type: "INTEGER", nullable: false),
+                    CollectionId = t.Column<int>(type: "INTEGER", nullable: true),
+                    LeadKind = t.Column<int>(type: "INTEGER", nullable: false),
+                    LeadValue = t.Column<string>(type: "TEXT", maxLength: 2048, nullable: true),
+                    AcquisitionLeadId = t.Column<int>(type: "INTEGER", nullable: true),
+                    RecipeDefinitionId = t.Column<int>(type: "INTEGER", nullable: false),
+                    WorkflowRunId = t.Column<int>(type: "INTEGER", nullable: true),
+                    PreparedContextJson = t.Column<string>(type: "TEXT", nullable: true),
+                    Status = t.Column<int>(type: "INTEGER", nullable: false),
+                    WaitReason = t.Column<int>(type: "INTEGER", nullable: true),
+                    TargetDirectory = t.Column<string>(type: "TEXT", maxLength: 1024, nullable: true),
+                    PurchaseRecordJson = t.Column<string>(type: "TEXT", nullable: true),
+                    Error = t.Column<string>(type: "TEXT", nullable: true),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    CompletedAt = t.Column<DateTime>(type: "TEXT", nullable: true)
+                },
+                constraints: t => t.PrimaryKey("PK_AcquisitionTasks", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "AcquisitionHandoffs",
+                columns: t => new
+                {
+                    Id = t.Column<string>(type: "TEXT", nullable: false),
+                    SourceModule = t.Column<string>(type: "TEXT", nullable: false),
+                    SourceKind = t.Column<string>(type: "TEXT", nullable: false),
+                    SourceId = t.Column<string>(type: "TEXT", nullable: false),
+                    SourceRevision = t.Column<string>(type: "TEXT", nullable: false),
+                    ProducerRunId = t.Column<int>(type: "INTEGER", nullable: false),
+                    Status = t.Column<string>(type: "TEXT", nullable: false),
+                    Code = t.Column<string>(type: "TEXT", nullable: false),
+                    AcquisitionTaskId = t.Column<int>(type: "INTEGER", nullable: true),
+                    OutputDirectory = t.Column<string>(type: "TEXT", nullable: false),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_AcquisitionHandoffs", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ArtifactOperationBindings",
+                columns: t => new
+                {
+                    Id = t.Column<string>(type: "TEXT", nullable: false),
+                    OwnerKind = t.Column<string>(type: "TEXT", nullable: false),
+                    OwnerId = t.Column<string>(type: "TEXT", nullable: false),
+                    Slot = t.Column<string>(type: "TEXT", nullable: false),
+                    OperationId = t.Column<string>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ArtifactOperationBindings", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ArtifactLineage",
+                columns: t => new
+                {
+                    Id = t.Column<string>(type: "TEXT", nullable: false),
+                    ParentArtifactId = t.Column<string>(type: "TEXT", nullable: false),
+                    ChildArtifactId = t.Column<string>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ArtifactLineage", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ArtifactConsumers",
+                columns: t => new
+                {
+                    Id = t.Column<string>(type: "TEXT", nullable: false),
+                    OperationId = t.Column<string>(type: "TEXT", nullable: false),
+                    ConsumerKey = t.Column<string>(type: "TEXT", nullable: false),
+                    OwnerKind = t.Column<string>(type: "TEXT", nullable: true),
+                    OwnerId = t.Column<string>(type: "TEXT", nullable: true),
+                    LeaseUntil = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    ReleasedAt = t.Column<DateTime>(type: "TEXT", nullable: true)
+                },
+                constraints: t => t.PrimaryKey("PK_ArtifactConsumers", x => x.Id));
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            foreach (var table in KeyedTables.Concat(["AcquisitionTasks", "AcquisitionHandoffs",
+                         "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers"]))
+            {
+                migrationBuilder.DropTable(name: table);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Galtevel.Infrastructures.Components.Configurations.App;
+
+public sealed class AppOptions
+{
+    public bool EnableAnonymousDataTracking { get; set; }
+}

@@ -1,0 +1,35 @@
+using Galtevel.Infrastructures.Components.App;
+using Galtevel.Infrastructures.Components.App.Profiles;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Galtevel.Tests;
+
+/// <summary>
+/// The program from its own entry point, with its own data directory and workspace registry in a
+/// temporary folder that is deleted afterwards.
+/// </summary>
+public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Program>
+{
+    public GaltevelAppFactory()
+    {
+        Root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
+        DataDirectory = Path.Combine(Root, "data");
+        RegistryDirectory = Path.Combine(Root, "registry");
+        Environment.SetEnvironmentVariable(AppDataLocator.EnvironmentVariable, DataDirectory);
+        Environment.SetEnvironmentVariable(DesktopProfileRegistry.EnvironmentVariable, RegistryDirectory);
+    }
+
+    public string Root { get; }
+    public string DataDirectory { get; }
+    public string RegistryDirectory { get; }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (disposing)
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
