@@ -1,8 +1,13 @@
 using Bootstrap.Components.Configuration.Abstractions;
+using Bootstrap.Models.ResponseModels;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.RenviRix.Business;
+using Galtevel.Service.Components.Changelog;
 using Galtevel.Service.Components.ModelBinding;
+using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galtevel.Service;
@@ -23,8 +28,14 @@ public sealed class GaltevelStartup
         services.AddSingleton(typeof(IBOptions<>), typeof(DataDirectoryOptionsManager<>));
         services.AddDbContext<GaltevelDbContext>(o =>
             o.UseSqlite($"Data Source={Path.Combine(dataDirectory, DatabaseFileName)}"));
+        services.AddSingleton<ChangelogService>();
+        services.AddSingleton<ResourceUsageService>();
 
-        services.AddControllers(o => FlagsEnumModelBinderProvider.Register(o.ModelBinderProviders))
+        services.AddControllers(o =>
+            {
+                FlagsEnumModelBinderProvider.Register(o.ModelBinderProviders);
+                o.Filters.Add(new ErrorResponseFilter());
+            })
             .AddApplicationPart(typeof(GaltevelStartup).Assembly)
             .AddApplicationPart(typeof(GaltevelDbContext).Assembly)
             .AddNewtonsoftJson();
@@ -39,6 +50,26 @@ public sealed class GaltevelStartup
 
         app.UseRouting();
         app.MapControllers();
+    }
+
+    /// <summary>
+    /// Answers the errors the services raise for a bad request (400) or a missing item (404) with a
+    /// BaseResponse carrying that code and the message, instead of a 500.
+    /// </summary>
+    private sealed class ErrorResponseFilter : IExceptionFilter
+    {
+        public void OnException(ExceptionContext context)
+        {
+            var code = context.Exception switch
+            {
+                KeyNotFoundException or DirectoryNotFoundException or FileNotFoundException => 404,
+                ArgumentException or InvalidOperationException => 400,
+                _ => 0
+            };
+            if (code == 0) return;
+            context.Result = new ObjectResult(new BaseResponse(code, context.Exception.Message)) { StatusCode = code };
+            context.ExceptionHandled = true;
+        }
     }
 
     /// <summary>Options of type T kept as T's name in JSON under the data directory's options folder.</summary>

@@ -2,6 +2,10 @@ using Galtevel.Infrastructures.Components.App;
 using Galtevel.Infrastructures.Components.App.Profiles;
 using Microsoft.AspNetCore.Mvc.Testing;
 
+// The factory points the program at its folders through process-wide environment variables, so
+// the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Galtevel.Tests;
 
 /// <summary>
