@@ -1,5 +1,7 @@
 using Bootstrap.Components.Configuration.Abstractions;
 using Bootstrap.Models.ResponseModels;
+using Galtevel.Abstractions.Services;
+using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.RenviRix.Business;
 using Galtevel.Service.Components.Changelog;
@@ -28,6 +30,8 @@ public sealed class GaltevelStartup
         services.AddSingleton(typeof(IBOptions<>), typeof(DataDirectoryOptionsManager<>));
         services.AddDbContext<GaltevelDbContext>(o =>
             o.UseSqlite($"Data Source={Path.Combine(dataDirectory, DatabaseFileName)}"));
+        services.AddScoped<IResourceService, ResourceService>();
+        services.AddScoped<IResourceProfileService, ResourceProfileService>();
         services.AddSingleton<ChangelogService>();
         services.AddSingleton<ResourceUsageService>();
 

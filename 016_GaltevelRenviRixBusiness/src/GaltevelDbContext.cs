@@ -1,3 +1,4 @@
+using Galtevel.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
 using Microsoft.EntityFrameworkCore;
@@ -10,6 +11,9 @@ namespace Galtevel.RenviRix.Business;
 /// </summary>
 public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : DbContext(options)
 {
+    public DbSet<ResourceDbModel> Resources { get; set; } = null!;
+    public DbSet<ResourceProfileDbModel> ResourceProfiles { get; set; } = null!;
+    public DbSet<AcquisitionTaskDbModel> AcquisitionTasks { get; set; } = null!;
     public DbSet<AcquisitionHandoffDbModel> AcquisitionHandoffs { get; set; } = null!;
     public DbSet<ProcessingPlanRevisionDbModel> ProcessingPlanRevisions { get; set; } = null!;
     public DbSet<ArtifactOperationBindingDbModel> ArtifactOperationBindings { get; set; } = null!;
@@ -20,5 +24,10 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     {
         base.OnModelCreating(modelBuilder);
         modelBuilder.Entity<ArtifactOperationBindingDbModel>().HasIndex(x => x.OperationId);
+        modelBuilder.Entity<AcquisitionTaskDbModel>(b =>
+        {
+            b.HasIndex(x => x.WorkflowRunId);
+            b.HasIndex(x => new { x.DeletedAt, x.Id });
+        });
     }
 }

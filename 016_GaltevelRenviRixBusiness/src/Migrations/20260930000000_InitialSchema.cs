@@ -19,7 +19,7 @@ namespace Galtevel.RenviRix.Business.Migrations
         [
             "AcquisitionLeads", "WorkflowRuns", "WorkflowDefinitions", "WorkflowActivities",
             "WorkflowNodeExecutions", "ComparisonPlans", "ComparisonResultGroupMembers",
-            "ResourceProcessingJobs", "ResourceProfiles", "DownloadTasks", "DownloadResults",
+            "ResourceProcessingJobs", "DownloadTasks", "DownloadResults",
             "DownloadResultProcessing"
         ];
 
@@ -35,6 +35,37 @@ namespace Galtevel.RenviRix.Business.Migrations
                     },
                     constraints: t => t.PrimaryKey($"PK_{table}", x => x.Id));
             }
+
+            migrationBuilder.CreateTable(
+                name: "Resources",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    Path = t.Column<string>(type: "TEXT", nullable: false),
+                    ParentId = t.Column<int>(type: "INTEGER", nullable: true),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    PlayedAt = t.Column<DateTime>(type: "TEXT", nullable: true),
+                    LastPlayedItem = t.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: t => t.PrimaryKey("PK_Resources", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ResourceProfiles",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    Name = t.Column<string>(type: "TEXT", nullable: false),
+                    Description = t.Column<string>(type: "TEXT", nullable: true),
+                    SearchJson = t.Column<string>(type: "TEXT", nullable: true),
+                    ScopeId = t.Column<int>(type: "INTEGER", nullable: true),
+                    EnhancerSettingsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    PlayableFileSettingsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    PropertySettingsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ResourceProfiles", x => x.Id));
 
             migrationBuilder.CreateTable(
                 name: "AcquisitionTasks",
@@ -118,7 +149,7 @@ namespace Galtevel.RenviRix.Business.Migrations
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            foreach (var table in KeyedTables.Concat(["AcquisitionTasks", "AcquisitionHandoffs",
+            foreach (var table in KeyedTables.Concat(["Resources", "ResourceProfiles", "AcquisitionTasks", "AcquisitionHandoffs",
                          "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers"]))
             {
                 migrationBuilder.DropTable(name: table);

@@ -16,6 +16,84 @@ namespace Galtevel.RenviRix.Business.Migrations
         {
             modelBuilder.HasAnnotation("ProductVersion", "10.0.15");
 
+            modelBuilder.Entity("Galtevel.Abstractions.Models.Db.ResourceDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("LastPlayedItem")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("ParentId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Path")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("PlayedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Resources");
+                });
+
+            modelBuilder.Entity("Galtevel.Abstractions.Models.Db.ResourceProfileDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("EnhancerSettingsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OpeningMode")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PlayableFileSettingsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PropertySettingsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("ScopeId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("SearchJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SourceDeviceId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SourceLibraryEpoch")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ResourceProfiles");
+                });
+
             modelBuilder.Entity("Galtevel.Modules.Acquisition.Abstractions.Models.Db.AcquisitionHandoffDbModel", b =>
                 {
                     b.Property<string>("Id")
@@ -65,6 +143,107 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.HasKey("Id");
 
                     b.ToTable("AcquisitionHandoffs");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Acquisition.Abstractions.Models.Db.AcquisitionTaskDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("AcquisitionLeadId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("BuilderId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("BuilderStateJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("CollectionId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DeletedCleanupReasons")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DeletedDeliveryCleanup")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DeletedIntermediateCleanup")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Error")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("LeadKind")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("LeadValue")
+                        .HasMaxLength(2048)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Phase")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PlanHistoryJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PlanJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("PlanRevision")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("PreparedContextJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PurchaseRecordJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("RecipeDefinitionId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("ResourceId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("SourceRefsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("TargetDirectory")
+                        .HasMaxLength(1024)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Title")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("WaitReason")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("WorkflowRunId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("WorkflowRunId");
+
+                    b.HasIndex("DeletedAt", "Id");
+
+                    b.ToTable("AcquisitionTasks");
                 });
 
             modelBuilder.Entity("Galtevel.Modules.Acquisition.Abstractions.Models.Db.ProcessingPlanRevisionDbModel", b =>

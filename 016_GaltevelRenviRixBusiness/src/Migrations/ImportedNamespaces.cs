@@ -3,7 +3,6 @@
 namespace Galtevel.Abstractions.Components.Data { }
 namespace Galtevel.Abstractions.Components.Database { }
 namespace Galtevel.Abstractions.Components.Db { }
-namespace Galtevel.Abstractions.Models.Db { }
 namespace Galtevel.RenviRix.Business.Data.EntityFramework { }
 namespace Galtevel.RenviRix.Business.Components.Db { }
 namespace Galtevel.RenviRix.Business.Components.Configuration.Models.Db { }

@@ -11,6 +11,35 @@ public static class ManagedLibraryBrowserFiles
 {
     public const int MaximumPageSize = 100;
     public const int MaximumOffset = 1_000_000;
+    /// <summary>The most files an item-scope listing collects.</summary>
+    public const int TotalMatchCap = 10_000;
+    public const string ScopeConfigured = "configured";
+    public const string ScopeAll = "all";
+    public const string ScopeItem = "item";
+
+    /// <summary>
+    /// One listing by scope: configured (the effective options), all (every browser file) or item
+    /// (the configured files, up to TotalMatchCap at once, read page by page).
+    /// </summary>
+    public static ManagedBrowserFilesPage List(Resource resource, int offset, int pageSize, string scope,
+        string? initialPath, bool downloadFiles, ResourceProfilePlayableFileOptions? options, bool userOverrideActive)
+    {
+        if (scope != ScopeItem)
+            return scope is ScopeConfigured or ScopeAll
+                ? Read(resource, options, offset, pageSize, CancellationToken.None, scope == ScopeAll, initialPath)
+                : throw new ArgumentException("Choose a valid scope.", nameof(scope));
+        if (pageSize is < 1 or > TotalMatchCap) throw new ArgumentOutOfRangeException(nameof(pageSize));
+        var items = new List<PlayableItem>();
+        ManagedBrowserFilesPage page;
+        do
+        {
+            page = Read(resource, options, offset + items.Count, Math.Min(MaximumPageSize, pageSize - items.Count),
+                CancellationToken.None);
+            items.AddRange(page.Items);
+        } while (page.HasMore && items.Count < pageSize);
+
+        return page with { Items = items, Offset = offset, NextOffset = page.HasMore ? offset + items.Count : null };
+    }
 
     public static ManagedBrowserFilesPage Read(Resource resource, ResourceProfilePlayableFileOptions? options, int offset,
         int pageSize, CancellationToken ct, bool allFiles = false, string? initialPath = null)
