@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.StandardValue.Models.Domain;
+
+public record TagValue(string Group, string Name);
