@@ -1,0 +1,6 @@
+namespace Galtevel.Modules.DataSync.Abstractions;
+
+public interface IDataSyncKindCodec
+{
+    IReadOnlyDictionary<string, string> MapChildrenByClass(object? before, object? after);
+}

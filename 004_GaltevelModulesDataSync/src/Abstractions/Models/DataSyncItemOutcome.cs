@@ -1,0 +1,5 @@
+namespace Galtevel.Modules.DataSync.Abstractions.Models;
+
+public enum DataSyncItemOutcome
+{
+}

@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.DataSync.Models;
+
+public sealed record DataSyncKindCount;

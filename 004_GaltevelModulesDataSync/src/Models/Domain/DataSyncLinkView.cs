@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.DataSync.Models.Domain;
+
+public sealed record DataSyncLinkView;

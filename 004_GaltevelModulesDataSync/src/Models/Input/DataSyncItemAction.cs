@@ -1,0 +1,5 @@
+namespace Galtevel.Modules.DataSync.Models.Input;
+
+public enum DataSyncItemAction
+{
+}

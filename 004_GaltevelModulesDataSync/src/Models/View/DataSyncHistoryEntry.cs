@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.DataSync.Models.View;
+
+public sealed record DataSyncHistoryEntry;

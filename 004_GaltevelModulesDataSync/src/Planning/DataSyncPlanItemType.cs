@@ -1,0 +1,9 @@
+namespace Galtevel.Modules.DataSync.Planning;
+
+public enum DataSyncPlanItemType
+{
+}
+
+public enum DataSyncHeldReason
+{
+}

@@ -1,0 +1,9 @@
+namespace Galtevel.Modules.DataSync.Runtime;
+
+public enum DataSyncPeerErrorCode
+{
+}
+
+public enum DataSyncRequestIntent
+{
+}

@@ -1,0 +1,5 @@
+namespace Galtevel.Modules.DataSync.Services;
+
+public enum DataSyncProblemCode
+{
+}

@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.DataSync.Wire;
+
+public sealed record DataSyncWireRecord;
