@@ -1,0 +1,5 @@
+namespace Galtevel.Modules.DataSync;
+
+public enum DataSyncRestoreChoice
+{
+}

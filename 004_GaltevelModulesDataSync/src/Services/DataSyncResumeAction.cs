@@ -1,0 +1,7 @@
+namespace Galtevel.Modules.DataSync.Services;
+
+/// <summary>How a paused data-sync link resumes.</summary>
+public enum DataSyncResumeAction
+{
+    Compensate
+}
