@@ -42,7 +42,7 @@ public sealed class WorkflowOutputQueryService<TDbContext>(
         // inputs of this run; otherwise an artifact id from another run would be served through
         // this run's page.
         var bound = tracked.SelectMany(n => new[] { n.OutputsJson, n.InputsJson })
-            .Any(json => WorkflowOutputMetadataCapture.Read(json, includeFiles: false).Any(b =>
+            .Any(json => WorkflowOutputMetadataCapture.Read(json, includeDetails: false).Any(b =>
                 b.Kind == "artifact" && b.ArtifactId == artifactId));
         if (!bound) return null;
 

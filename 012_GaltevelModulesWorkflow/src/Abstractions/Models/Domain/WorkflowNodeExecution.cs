@@ -1,5 +1,3 @@
-using Galtevel.Modules.Workflow.Abstractions.Helpers;
-
 namespace Galtevel.Modules.Workflow.Abstractions.Models.Domain;
 
 public sealed record WorkflowNodeExecution

@@ -49,7 +49,7 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services
                     // A completed projection is not allowed to mint a completed Workflow
                     // run. Cancelled preserves its own meaning.
                     fact.WorkflowStatus = handlerStatus == BTaskStatus.Cancelled
-                        ? WorkflowRunStatus.Cancelled
+                        ? WorkflowRunStatus.Canceled
                         : WorkflowRunStatus.Failed;
                     fact.ReconciledTerminalHandler = true;
                 }
@@ -60,7 +60,7 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services
                 fact.HasError = fact.WorkflowStatus switch
                 {
                     WorkflowRunStatus.Failed or
-                    WorkflowRunStatus.Cancelled or
+                    WorkflowRunStatus.Canceled or
                     WorkflowRunStatus.Completed => true,
                     WorkflowRunStatus.Paused => fact.IsPending,
                     WorkflowRunStatus.Queued or

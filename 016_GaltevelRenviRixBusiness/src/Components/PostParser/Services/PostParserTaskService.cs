@@ -155,7 +155,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
         // A purchase is offered only when the run has stopped and its current activity is the
         // unlock step.
         if (run is null || run.Status is not (WorkflowRunStatus.Completed or WorkflowRunStatus.Failed or
-                WorkflowRunStatus.Cancelled) || PostParserPurchaseRules.CurrentActivityKind(run) !=
+                WorkflowRunStatus.Canceled) || PostParserPurchaseRules.CurrentActivityKind(run) !=
                 "postParser.unlockContent")
         {
             problem = "notWaitingForPurchase";

@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.Workflow.Abstractions.Models.Domain;
+
+public sealed record WorkflowRun;
