@@ -50,7 +50,7 @@ public class AcquisitionRecipeSeeder<TDbContext> where TDbContext : DbContext
                 continue;
 
             // Materialized once because the steps are counted, checked and mapped again below.
-            var steps = recipe.GetSteps().ToList();
+            var steps = recipe.Steps.ToList();
             // A recipe with no steps would become an empty workflow, so it is skipped without a
             // log entry.
             if (steps.Count == 0)

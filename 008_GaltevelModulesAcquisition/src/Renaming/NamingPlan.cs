@@ -1,5 +1,5 @@
-using NamingItem = Galtevel.RenviRix.Models.RequestModels.ResourceNamingItem;
-using NamingSuggestion = Galtevel.Abstractions.Models.Domain.ResourceNamingSuggestion;
+using NamingItem = Galtevel.Modules.Acquisition.Renaming.ResourceNamingItem;
+using NamingSuggestion = Galtevel.Modules.Acquisition.Renaming.ResourceNamingSuggestion;
 
 namespace Galtevel.Modules.Acquisition.Renaming;
 

@@ -1,6 +1,5 @@
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Domain.Constants;
-using Galtevel.Modules.Acquisition.Abstractions.Models.Input;
 using Galtevel.Modules.Workflow.Abstractions.Models.View;
 namespace Galtevel.Modules.Acquisition.Abstractions.Services;
 

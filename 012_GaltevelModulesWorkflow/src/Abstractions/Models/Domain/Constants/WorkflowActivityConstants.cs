@@ -19,3 +19,8 @@ public enum WorkflowActivityErrorBehavior
     Fail,
     SkipItem
 }
+
+public enum WorkflowActivationMode
+{
+    ReActive
+}

@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.Acquisition.Abstractions.Components;
+
+public sealed record AcquisitionStepOutcome;

@@ -1,0 +1,5 @@
+namespace Galtevel.RenviRix.Models.Constants;
+
+public enum CoverSaveMode
+{
+}

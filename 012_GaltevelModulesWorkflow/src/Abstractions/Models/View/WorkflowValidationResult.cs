@@ -1,0 +1,3 @@
+namespace Galtevel.Modules.Workflow.Abstractions.Models.View;
+
+public sealed record WorkflowValidationResult;
