@@ -1,0 +1,6 @@
+namespace Galtevel.Modules.Acquisition.Abstractions.Models.Domain.Constants;
+
+public enum AcquisitionDriveKind
+{
+    Unknown
+}
