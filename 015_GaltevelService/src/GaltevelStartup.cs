@@ -4,7 +4,10 @@ using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.RenviRix.Business;
+using Galtevel.Modules.RemoteAccess.Abstractions.Components;
+using Galtevel.Service.Components.Acquisition.Planning;
 using Galtevel.Service.Components.Changelog;
+using Galtevel.Service.Components.RemoteAccess;
 using Galtevel.Service.Components.ModelBinding;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
@@ -32,6 +35,9 @@ public sealed class GaltevelStartup
             o.UseSqlite($"Data Source={Path.Combine(dataDirectory, DatabaseFileName)}"));
         services.AddScoped<IResourceService, ResourceService>();
         services.AddScoped<IResourceProfileService, ResourceProfileService>();
+        services.AddScoped<IMediaPathGuard, MediaPathGuard>();
+        services.AddSingleton<AcquisitionLocalRecoveryBatchService>();
+        services.AddHostedService(sp => sp.GetRequiredService<AcquisitionLocalRecoveryBatchService>());
         services.AddSingleton<ChangelogService>();
         services.AddSingleton<ResourceUsageService>();
 
@@ -52,6 +58,7 @@ public sealed class GaltevelStartup
             scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().Database.Migrate();
         }
 
+        app.UseMiddleware<RemoteAccessMiddleware>();
         app.UseRouting();
         app.MapControllers();
     }

@@ -14,9 +14,10 @@ namespace Galtevel.Tests;
 /// </summary>
 public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Program>
 {
-    public GaltevelAppFactory()
+    /// <param name="root">An earlier factory's Root, to start the program again on its folders.</param>
+    public GaltevelAppFactory(string? root = null)
     {
-        Root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
+        Root = root ?? Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
         DataDirectory = Path.Combine(Root, "data");
         RegistryDirectory = Path.Combine(Root, "registry");
         Environment.SetEnvironmentVariable(AppDataLocator.EnvironmentVariable, DataDirectory);
@@ -27,10 +28,13 @@ public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Prog
     public string DataDirectory { get; }
     public string RegistryDirectory { get; }
 
+    /// <summary>Leaves the folders in place on dispose, for a restart on them.</summary>
+    public bool KeepFiles { get; set; }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        if (disposing)
+        if (disposing && !KeepFiles)
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             try { Directory.Delete(Root, true); } catch (IOException) { }

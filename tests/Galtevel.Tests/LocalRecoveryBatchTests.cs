@@ -1,0 +1,68 @@
+using System.Net.Http.Json;
+using Galtevel.RenviRix.Business;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Galtevel.Tests;
+
+public sealed class LocalRecoveryBatchTests
+{
+    private const string Route = "/acquisition/tasks/local-recovery-batches";
+
+    private static async Task<JObject> Post(HttpClient client, string path, object body) =>
+        JObject.Parse(await (await client.PostAsJsonAsync(Route + path, body)).Content.ReadAsStringAsync());
+
+    private static async Task<JObject> Poll(HttpClient client, string id, string status)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            var batch = JObject.Parse(await client.GetStringAsync($"{Route}/{id}"));
+            if (batch["data"]!["status"]!.Value<string>() == status) return batch;
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException(status);
+    }
+
+    [Fact]
+    public async Task Previews_sizes_applies_and_controls_batches_that_survive_a_restart()
+    {
+        var factory = new GaltevelAppFactory { KeepFiles = true };
+        var client = factory.CreateClient();
+        var folders = Enumerable.Range(0, 300).Select(i => Path.Combine(factory.Root, "downloads", $"work {i:000}")).ToList();
+        foreach (var folder in folders)
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(folder).FullName, "part.bin"), "0123456789");
+
+        var preview = await Post(client, "/preview", new { directories = new[] { folders[0], folders[1], folders[0] + "-gone" } });
+        Assert.Equal(["ready", "ready", "missing"], preview["data"]!["items"]!.Select(i => i["status"]!.Value<string>()));
+        Assert.Equal(400, (await Post(client, "/preview", new { directories = Array.Empty<string>() }))["code"]!.Value<int>());
+        var capacity = await Post(client, "/capacity", new { directories = folders.Take(2) });
+        Assert.Equal(20, capacity["data"]!["requiredBytes"]!.Value<long>());
+        Assert.True(capacity["data"]!["fits"]!.Value<bool>());
+
+        var applied = await Post(client, "/apply", new { directories = folders.Take(150) });
+        var id = applied["data"]!["id"]!.Value<string>()!;
+        var paused = await Post(client, $"/{id}/pause", new { });
+        Assert.Equal("paused", paused["data"]!["status"]!.Value<string>());
+        Assert.True(paused["data"]!["processed"]!.Value<int>() < 150);
+        Assert.Equal(0, (await Post(client, $"/{id}/resume", new { }))["code"]!.Value<int>());
+        var done = await Poll(client, id, "completed");
+        Assert.All(done["data"]!["items"]!, i => Assert.Equal("adopted", i["status"]!.Value<string>()));
+        Assert.Equal(400, (await Post(client, $"/{id}/pause", new { }))["code"]!.Value<int>());
+
+        var second = (await Post(client, "/apply", new { directories = folders.Skip(150) }))["data"]!["id"]!.Value<string>()!;
+        Assert.Equal("cancelled", (await Post(client, $"/{second}/cancel", new { }))["data"]!["status"]!.Value<string>());
+        var list = JObject.Parse(await client.GetStringAsync(Route));
+        Assert.Equal(2, list["data"]!.Count());
+
+        client.Dispose();
+        factory.Dispose();
+        using var restarted = new GaltevelAppFactory(factory.Root);
+        using var again = restarted.CreateClient();
+        Assert.Equal("completed", (await Poll(again, id, "completed"))["data"]!["status"]!.Value<string>());
+        Assert.Equal("cancelled", JObject.Parse(await again.GetStringAsync($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
+        using var scope = restarted.Services.CreateScope();
+        Assert.True(scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().AcquisitionTasks.Count() >= 150);
+    }
+}
