@@ -3,8 +3,11 @@ using Bootstrap.Models.ResponseModels;
 using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
+using Galtevel.Modules.Federation.Identity;
 using Galtevel.RenviRix.Business;
 using Galtevel.Service.Components.Changelog;
+using Galtevel.Service.Components.Federation;
+using Galtevel.Service.Components.Federation.MetadataReplicas;
 using Galtevel.Service.Components.ModelBinding;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
@@ -34,11 +37,19 @@ public sealed class GaltevelStartup
         services.AddScoped<IResourceProfileService, ResourceProfileService>();
         services.AddSingleton<ChangelogService>();
         services.AddSingleton<ResourceUsageService>();
+        services.AddSingleton<FederationStateStore>();
+        services.AddSingleton<INodeIdentityProvider>(sp => sp.GetRequiredService<FederationStateStore>());
+        services.AddSingleton<ManagedLibraryMappingTreeTokens>();
+        services.AddSingleton<MetadataSourceJournalGate>();
+        services.AddScoped<ManagedLibraryService>();
+        services.AddScoped<ManagedLibraryMappingTreeService>();
+        services.AddScoped<MetadataSourceFeed>();
 
         services.AddControllers(o =>
             {
                 FlagsEnumModelBinderProvider.Register(o.ModelBinderProviders);
                 o.Filters.Add(new ErrorResponseFilter());
+                o.Filters.Add(new ManagedLibraryEpochFilter());
             })
             .AddApplicationPart(typeof(GaltevelStartup).Assembly)
             .AddApplicationPart(typeof(GaltevelDbContext).Assembly)

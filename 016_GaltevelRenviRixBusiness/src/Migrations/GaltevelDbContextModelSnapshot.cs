@@ -290,6 +290,36 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.ToTable("ProcessingPlanRevisions");
                 });
 
+            modelBuilder.Entity("Galtevel.Modules.Federation.Models.Db.MetadataSourceChangeDbModel", b =>
+                {
+                    b.Property<int>("ResourceId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("Revision")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("ResourceId");
+
+                    b.HasIndex("Revision");
+
+                    b.ToTable("MetadataSourceChanges");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Federation.Models.Db.MetadataSourceHeadDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Generation")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("MetadataSourceHeads");
+                });
+
             modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactConsumerDbModel", b =>
                 {
                     b.Property<string>("Id")

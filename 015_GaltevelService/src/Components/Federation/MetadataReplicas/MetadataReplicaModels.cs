@@ -5,5 +5,5 @@ namespace Galtevel.Service.Components.Federation.MetadataReplicas;
 /// </summary>
 public sealed record ReplicaIdentity(string ServerId, string LibraryEpoch);
 
-public sealed record ReplicaCheckpoint(string? Generation, long Sequence, string Cursor, bool Complete,
+public sealed record ReplicaCheckpoint(string? Generation, long Sequence, string? Cursor, bool Complete,
     long CatalogRevision = 0);
