@@ -63,6 +63,8 @@ public sealed class FederationOwnerTests : IDisposable
         Assert.Equal(device["name"], info["name"]);
         Assert.Equal(3, info["resourceCount"]!.Value<long>());
         Assert.Equal(JTokenType.Null, info["summaryEditorVersion"]!.Type);
+        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/management/library/info?managedLibraryEpoch={info["libraryEpoch"]}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await _client.GetAsync($"/management/library/info?managedLibraryEpoch={new string('0', 32)}")).StatusCode);
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public sealed class FederationStateStore(AppService app) : INodeIdentityProvider
     {
         if (IsDisplayNameEnvironmentControlled)
             throw new FederationAccessException("DeviceNameEnvironmentControlled", 409, "This device's name is set by its environment.");
-        var trimmed = name?.Trim();
+        var trimmed = name.Trim();
         if (string.IsNullOrEmpty(trimmed) || trimmed.Length > MaximumNameLength)
             throw new FederationAccessException("InvalidDeviceName", 400, $"A device name needs 1 to {MaximumNameLength} characters.");
         await _lock.WaitAsync(ct);
