@@ -5,42 +5,6 @@ using System.Text;
 
 namespace Galtevel.Modules.Acquisition.Renaming;
 
-public sealed record ResourceNamingPreviewInput(
-    string RootPath,
-    string ProviderId,
-    bool UseAi,
-    bool Movie,
-    bool Series,
-    string? Template);
-
-public sealed record ResourceNamingPreview(
-    string PlanId,
-    string RootPath,
-    IReadOnlyList<ResourceNamingItem> Items);
-
-public sealed record ResourceNamingRegroupInput(
-    string PlanId,
-    string RootPath,
-    IReadOnlyList<string> GroupIds,
-    IReadOnlyList<ResourceNamingAssignment>? Assignments);
-
-public sealed record ResourceNamingApplyInput(
-    string PlanId,
-    string RootPath,
-    IReadOnlyList<ResourceNamingSelection> Items);
-
-public sealed record ResourceNamingOutcome(
-    string Id,
-    bool Success,
-    string? Error,
-    string? BatchId);
-
-public sealed record ResourceNamingResult(IReadOnlyList<ResourceNamingOutcome> Items);
-
-public sealed record ResourceNamingRegroupResult(
-    IReadOnlyList<ResourceNamingMember> Members,
-    ResourceNamingPreview? Preview);
-
 public sealed class ResourceNamingService
 {
     private readonly Dictionary<string, IResourceNamingProvider> _providers;
