@@ -3,8 +3,17 @@ using Bootstrap.Models.ResponseModels;
 using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
+using Galtevel.Modules.Bittorrent.Abstractions;
+using Galtevel.Modules.Bittorrent.Components;
+using Galtevel.Modules.Downloader.Abstractions;
+using Galtevel.Modules.Downloader.Components;
+using Galtevel.Modules.HttpDownloads.Abstractions;
+using Galtevel.Modules.HttpDownloads.Components;
 using Galtevel.RenviRix.Business;
 using Galtevel.Service.Components.Changelog;
+using Galtevel.Service.Components.CloudDownloads;
+using Galtevel.Service.Components.DownloadIntents;
+using Galtevel.Service.Components.Downloader;
 using Galtevel.Service.Components.ModelBinding;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
@@ -34,6 +43,19 @@ public sealed class GaltevelStartup
         services.AddScoped<IResourceProfileService, ResourceProfileService>();
         services.AddSingleton<ChangelogService>();
         services.AddSingleton<ResourceUsageService>();
+        services.AddHttpClient();
+        services.AddSingleton<IHttpDownloader, HttpDownloader>();
+        services.AddSingleton<ITorrentDownloader, TorrentEngine.StandInTorrentDownloader>();
+        services.AddSingleton<IHttpDownloadManager>(sp => new HttpDownloadManager(
+            sp.GetRequiredService<IHttpDownloader>(), () => Path.Combine(dataDirectory, "downloads", "http"),
+            appDataDirectory: () => dataDirectory));
+        services.AddSingleton<IBtDownloadManager>(sp => new BtDownloadManager(
+            sp.GetRequiredService<ITorrentDownloader>(), () => Path.Combine(dataDirectory, "downloads", "bt"),
+            appDataDirectory: () => dataDirectory));
+        services.AddHostedService<DownloadManagersHost>();
+        services.AddScoped<IDownloadTaskRegistry, DownloadTaskRegistry>();
+        services.AddScoped<DownloadIntentService>();
+        services.AddScoped<CloudDownloadOwnedCopyService>();
 
         services.AddControllers(o =>
             {

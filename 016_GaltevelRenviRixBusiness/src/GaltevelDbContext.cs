@@ -1,5 +1,6 @@
 using Galtevel.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
+using Galtevel.RenviRix.Business.Components.Downloader.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
 using Microsoft.EntityFrameworkCore;
 
@@ -19,6 +20,8 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<ArtifactOperationBindingDbModel> ArtifactOperationBindings { get; set; } = null!;
     public DbSet<ArtifactLineageDbModel> ArtifactLineage { get; set; } = null!;
     public DbSet<ArtifactConsumerDbModel> ArtifactConsumers { get; set; } = null!;
+    public DbSet<DownloadTaskDbModel> DownloadTasks { get; set; } = null!;
+    public DbSet<CloudDownloadOperationDbModel> CloudDownloadOperations { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -29,5 +32,7 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
             b.HasIndex(x => x.WorkflowRunId);
             b.HasIndex(x => new { x.DeletedAt, x.Id });
         });
+        modelBuilder.Entity<DownloadTaskDbModel>().HasIndex(x => x.ManagedDownloadId).IsUnique();
+        modelBuilder.Entity<CloudDownloadOperationDbModel>().HasIndex(x => x.DownloadTaskId).IsUnique();
     }
 }

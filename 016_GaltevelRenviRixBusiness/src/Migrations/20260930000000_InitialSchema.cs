@@ -19,7 +19,7 @@ namespace Galtevel.RenviRix.Business.Migrations
         [
             "AcquisitionLeads", "WorkflowRuns", "WorkflowDefinitions", "WorkflowActivities",
             "WorkflowNodeExecutions", "ComparisonPlans", "ComparisonResultGroupMembers",
-            "ResourceProcessingJobs", "DownloadTasks", "DownloadResults",
+            "ResourceProcessingJobs", "DownloadResults",
             "DownloadResultProcessing"
         ];
 
@@ -111,6 +111,21 @@ namespace Galtevel.RenviRix.Business.Migrations
                 constraints: t => t.PrimaryKey("PK_AcquisitionHandoffs", x => x.Id));
 
             migrationBuilder.CreateTable(
+                name: "DownloadTasks",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    Name = t.Column<string>(type: "TEXT", nullable: false),
+                    Key = t.Column<string>(type: "TEXT", nullable: false),
+                    Status = t.Column<int>(type: "INTEGER", nullable: false),
+                    DownloadPath = t.Column<string>(type: "TEXT", nullable: true),
+                    Message = t.Column<string>(type: "TEXT", nullable: true),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_DownloadTasks", x => x.Id));
+
+            migrationBuilder.CreateTable(
                 name: "ArtifactOperationBindings",
                 columns: t => new
                 {
@@ -150,7 +165,7 @@ namespace Galtevel.RenviRix.Business.Migrations
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             foreach (var table in KeyedTables.Concat(["Resources", "ResourceProfiles", "AcquisitionTasks", "AcquisitionHandoffs",
-                         "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers"]))
+                         "DownloadTasks", "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers"]))
             {
                 migrationBuilder.DropTable(name: table);
             }

@@ -368,6 +368,102 @@ namespace Galtevel.RenviRix.Business.Migrations
 
                     b.ToTable("ArtifactOperationBindings");
                 });
+
+            modelBuilder.Entity("Galtevel.RenviRix.Business.Components.Downloader.Models.Db.CloudDownloadOperationDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DownloadId")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("DownloadTaskId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Link")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OutputDirectory")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OwnedCopyError")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("OwnedCopyLength")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("OwnedCopyPath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OwnedCopySha256")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("OwnedCopyStatus")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("OwnedCopyUpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("DownloadTaskId")
+                        .IsUnique();
+
+                    b.ToTable("CloudDownloadOperations");
+                });
+
+            modelBuilder.Entity("Galtevel.RenviRix.Business.Components.Downloader.Models.Db.DownloadTaskDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DownloadPath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Key")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ManagedDownloadId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Message")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("UserStopped")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ManagedDownloadId")
+                        .IsUnique();
+
+                    b.ToTable("DownloadTasks");
+                });
         }
     }
 }
