@@ -14,9 +14,13 @@ namespace Galtevel.Tests;
 /// </summary>
 public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Program>
 {
-    public GaltevelAppFactory()
+    private readonly bool _ownsRoot;
+
+    /// <summary>With a root the factory starts on that folder and leaves it in place when disposed.</summary>
+    public GaltevelAppFactory(string? root = null)
     {
-        Root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
+        _ownsRoot = root == null;
+        Root = root ?? Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
         DataDirectory = Path.Combine(Root, "data");
         RegistryDirectory = Path.Combine(Root, "registry");
         Environment.SetEnvironmentVariable(AppDataLocator.EnvironmentVariable, DataDirectory);
@@ -33,7 +37,8 @@ public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Prog
         if (disposing)
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            try { Directory.Delete(Root, true); } catch (IOException) { }
+            if (_ownsRoot)
+                try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 }

@@ -1,0 +1,189 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Galtevel.Tests;
+
+public sealed class DownloadCenterTests : IDisposable
+{
+    private readonly FileServer _server = new();
+
+    public void Dispose() => _server.Dispose();
+
+    [Fact]
+    public async Task Preflights_submits_copies_and_retries_cloud_downloads()
+    {
+        using var factory = new GaltevelAppFactory();
+        using var client = factory.CreateClient();
+        string[] links = [_server.Url("a.bin"), _server.Url("b.bin"), "not a link"];
+        var items = (await Post(client, "/download-center/cloud/preflight", links))["items"]!;
+        Assert.Equal([true, true, false], items.Select(i => i["canTake"]!.Value<bool>()));
+        Assert.Equal(_server.Files["a.bin"].Length, items[0]!["length"]!.Value<long>());
+        Assert.True(items[1]!["resumable"]!.Value<bool>());
+
+        _server.Missing = "b.bin";
+        var output = Path.Combine(factory.Root, "out");
+        var submission = await Post(client, $"/download-center/cloud/tasks?outputDirectory={Uri.EscapeDataString(output)}", links);
+        Assert.Single(submission["refused"]!);
+        var tasks = submission["tasks"]!.Select(t => t["taskId"]!.Value<int>()).ToArray();
+
+        var a = await SettledCopy(client, tasks[0]);
+        Assert.Equal("Ready", a["status"]!.Value<string>());
+        Assert.Equal(_server.Files["a.bin"], File.ReadAllBytes(a["path"]!.Value<string>()!));
+        Assert.Equal(_server.Files["a.bin"], File.ReadAllBytes(Path.Combine(output, "a.bin")));
+        var b = await SettledCopy(client, tasks[1]);
+        Assert.Equal("Failed", b["status"]!.Value<string>());
+        var refusal = await client.PostAsync($"/download-center/cloud/{tasks[0]}/owned-copy/retry", null);
+        Assert.Equal(400, JObject.Parse(await refusal.Content.ReadAsStringAsync())["code"]!.Value<int>());
+
+        _server.Missing = null;
+        Assert.Equal("Pending", (await Post(client, $"/download-center/cloud/{tasks[1]}/owned-copy/retry", null))["status"]!.Value<string>());
+        b = await SettledCopy(client, tasks[1]);
+        Assert.Equal("Ready", b["status"]!.Value<string>());
+        Assert.Equal(_server.Files["b.bin"], File.ReadAllBytes(b["path"]!.Value<string>()!));
+    }
+
+    [Fact]
+    public async Task Resumes_a_persisted_http_download_after_a_restart()
+    {
+        var root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
+        try
+        {
+            _server.Stall = true;
+            int taskId;
+            using (var first = new GaltevelAppFactory(root))
+            using (var client = first.CreateClient())
+            {
+                var submission = await Post(client, "/download-center/cloud/tasks", new[] { _server.Url("a.bin") });
+                taskId = submission["tasks"]![0]!["taskId"]!.Value<int>();
+                await _server.Stalled.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            }
+
+            _server.Stall = false;
+            using var second = new GaltevelAppFactory(root);
+            using var again = second.CreateClient();
+            var copy = await SettledCopy(again, taskId);
+            Assert.Equal("Ready", copy["status"]!.Value<string>());
+            Assert.Equal(_server.Files["a.bin"], File.ReadAllBytes(copy["path"]!.Value<string>()!));
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(root, true);
+        }
+    }
+
+    private static async Task<JToken> Post(HttpClient client, string url, string[]? links)
+    {
+        var response = links == null ? await client.PostAsync(url, null) : await client.PostAsJsonAsync(url, new { links });
+        var body = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.True(body["code"]!.Value<int>() == 0, body.ToString());
+        return body["data"]!;
+    }
+
+    private static async Task<JToken> SettledCopy(HttpClient client, int taskId)
+    {
+        for (var i = 0; i < 150; i++)
+        {
+            var copy = JObject.Parse(await client.GetStringAsync($"/download-center/cloud/{taskId}/owned-copy"))["data"]!;
+            if (copy["status"]!.Value<string>() != "Pending")
+                return copy;
+            await Task.Delay(200);
+        }
+
+        throw new TimeoutException("The owned copy did not settle.");
+    }
+
+    /// <summary>
+    /// Serves a.bin and b.bin on 127.0.0.1 with ranges. Missing answers 404 to GETs of that file;
+    /// Stall sends half of a file and then holds the connection until the client goes away.
+    /// </summary>
+    private sealed class FileServer : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly int _port;
+
+        public FileServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _port = ((IPEndPoint) probe.LocalEndpoint).Port;
+            probe.Stop();
+            _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        public Dictionary<string, byte[]> Files { get; } = new()
+        {
+            ["a.bin"] = Enumerable.Range(0, 300_000).Select(i => (byte) (i * 7)).ToArray(),
+            ["b.bin"] = Enumerable.Range(0, 200_000).Select(i => (byte) (i * 13)).ToArray()
+        };
+
+        public volatile string? Missing;
+        public volatile bool Stall;
+        public TaskCompletionSource Stalled { get; } = new();
+
+        public string Url(string name) => $"http://127.0.0.1:{_port}/{name}";
+
+        public void Dispose() => _listener.Close();
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                _ = Task.Run(() => HandleAsync(context));
+            }
+        }
+
+        private async Task HandleAsync(HttpListenerContext context)
+        {
+            var response = context.Response;
+            try
+            {
+                var name = context.Request.Url!.AbsolutePath.TrimStart('/');
+                if (!Files.TryGetValue(name, out var bytes) || (context.Request.HttpMethod == "GET" && Missing == name))
+                {
+                    response.StatusCode = 404;
+                    response.Close();
+                    return;
+                }
+
+                response.Headers["Accept-Ranges"] = "bytes";
+                var from = context.Request.Headers["Range"] is { } range ? int.Parse(range[6..].TrimEnd('-')) : 0;
+                if (from > 0)
+                {
+                    response.StatusCode = 206;
+                    response.Headers["Content-Range"] = $"bytes {from}-{bytes.Length - 1}/{bytes.Length}";
+                }
+
+                response.ContentLength64 = bytes.Length - from;
+                if (context.Request.HttpMethod == "GET")
+                {
+                    if (Stall)
+                    {
+                        await response.OutputStream.WriteAsync(bytes.AsMemory(from, (bytes.Length - from) / 2));
+                        await response.OutputStream.FlushAsync();
+                        Stalled.TrySetResult();
+                        while (Stall) await Task.Delay(50);
+                        response.Abort();
+                        return;
+                    }
+
+                    await response.OutputStream.WriteAsync(bytes.AsMemory(from));
+                }
+
+                response.Close();
+            }
+            catch (Exception)
+            {
+                response.Abort();
+            }
+        }
+    }
+}
