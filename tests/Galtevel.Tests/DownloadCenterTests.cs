@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using Galtevel.Modules.Bittorrent.Abstractions;
+using Galtevel.Modules.Bittorrent.Models;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -73,6 +76,23 @@ public sealed class DownloadCenterTests : IDisposable
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public async Task Bt_stand_in_completes_a_torrent_already_present_and_fails_one_to_fetch()
+    {
+        using var factory = new GaltevelAppFactory();
+        var bt = factory.Services.GetRequiredService<IBtDownloadManager>();
+        var output = Directory.CreateDirectory(Path.Combine(factory.Root, "bt")).FullName;
+        File.WriteAllText(Path.Combine(output, "a.bin"), "hello");
+        var present = await bt.EnsureQueuedAsync(new BtDownloadRequest
+            { Metadata = "d4:infod6:lengthi5e4:name5:a.binee"u8.ToArray(), OutputDirectory = output });
+        Assert.Equal([Path.Combine(output, "a.bin")], (await bt.WaitForCompletionAsync(present.Id)).Files);
+
+        var absent = await bt.EnsureQueuedAsync(new BtDownloadRequest
+            { Metadata = "d4:infod6:lengthi5e4:name5:b.binee"u8.ToArray(), OutputDirectory = output });
+        var failed = await Assert.ThrowsAsync<BtDownloadJobException>(() => bt.WaitForCompletionAsync(absent.Id));
+        Assert.Contains("no BitTorrent engine", failed.Job.Error);
     }
 
     private static async Task<JToken> Post(HttpClient client, string url, string[]? links)
