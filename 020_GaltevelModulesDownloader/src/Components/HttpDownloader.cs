@@ -45,6 +45,7 @@ public sealed class HttpDownloader(IHttpClientFactory clients) : IHttpDownloader
         string? target = null;
         long done = 0;
         long? total = null;
+        var exists = false;
         for (var attempt = 0;; attempt++)
         {
             try
@@ -59,7 +60,8 @@ public sealed class HttpDownloader(IHttpClientFactory clients) : IHttpDownloader
                 if (target == null)
                 {
                     target = Path.Combine(request.OutputDirectory, FileName(request, response));
-                    if (!request.AllowOverwrite && File.Exists(target))
+                    exists = !request.AllowOverwrite && File.Exists(target);
+                    if (exists)
                         throw new IOException("The output file already exists.");
                 }
 
@@ -96,7 +98,7 @@ public sealed class HttpDownloader(IHttpClientFactory clients) : IHttpDownloader
                     throw new IOException("The HTTP transfer ended before the whole file arrived.");
                 break;
             }
-            catch (Exception ex) when (attempt < request.MaxRetries && !ct.IsCancellationRequested &&
+            catch (Exception ex) when (attempt < request.MaxRetries && !ct.IsCancellationRequested && !exists &&
                                        ex is IOException or HttpRequestException {StatusCode: null or >= HttpStatusCode.InternalServerError})
             {
                 await Task.Delay(TimeSpan.FromSeconds(Math.Min(attempt + 1, 5)), ct);
