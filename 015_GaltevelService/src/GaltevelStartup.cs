@@ -4,6 +4,12 @@ using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.Modules.Federation.Identity;
+using Galtevel.Modules.Bittorrent.Abstractions;
+using Galtevel.Modules.Bittorrent.Components;
+using Galtevel.Modules.Downloader.Abstractions;
+using Galtevel.Modules.Downloader.Components;
+using Galtevel.Modules.HttpDownloads.Abstractions;
+using Galtevel.Modules.HttpDownloads.Components;
 using Galtevel.RenviRix.Business;
 using Galtevel.Modules.RemoteAccess.Abstractions.Components;
 using Galtevel.Service.Components.Acquisition.Planning;
@@ -11,6 +17,9 @@ using Galtevel.Service.Components.Changelog;
 using Galtevel.Service.Components.RemoteAccess;
 using Galtevel.Service.Components.Federation;
 using Galtevel.Service.Components.Federation.MetadataReplicas;
+using Galtevel.Service.Components.CloudDownloads;
+using Galtevel.Service.Components.DownloadIntents;
+using Galtevel.Service.Components.Downloader;
 using Galtevel.Service.Components.ModelBinding;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
@@ -50,6 +59,19 @@ public sealed class GaltevelStartup
         services.AddScoped<ManagedLibraryService>();
         services.AddScoped<ManagedLibraryMappingTreeService>();
         services.AddScoped<MetadataSourceFeed>();
+        services.AddHttpClient();
+        services.AddSingleton<IHttpDownloader, HttpDownloader>();
+        services.AddSingleton<ITorrentDownloader, TorrentEngine.StandInTorrentDownloader>();
+        services.AddSingleton<IHttpDownloadManager>(sp => new HttpDownloadManager(
+            sp.GetRequiredService<IHttpDownloader>(), () => Path.Combine(dataDirectory, "downloads", "http"),
+            appDataDirectory: () => dataDirectory));
+        services.AddSingleton<IBtDownloadManager>(sp => new BtDownloadManager(
+            sp.GetRequiredService<ITorrentDownloader>(), () => Path.Combine(dataDirectory, "downloads", "bt"),
+            appDataDirectory: () => dataDirectory));
+        services.AddHostedService<DownloadManagersHost>();
+        services.AddScoped<IDownloadTaskRegistry, DownloadTaskRegistry>();
+        services.AddScoped<DownloadIntentService>();
+        services.AddScoped<CloudDownloadOwnedCopyService>();
 
         services.AddControllers(o =>
             {

@@ -1,6 +1,7 @@
 using Galtevel.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Federation.Models.Db;
+using Galtevel.RenviRix.Business.Components.Downloader.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
 using Microsoft.EntityFrameworkCore;
 
@@ -22,6 +23,8 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<ArtifactConsumerDbModel> ArtifactConsumers { get; set; } = null!;
     public DbSet<MetadataSourceHeadDbModel> MetadataSourceHeads { get; set; } = null!;
     public DbSet<MetadataSourceChangeDbModel> MetadataSourceChanges { get; set; } = null!;
+    public DbSet<DownloadTaskDbModel> DownloadTasks { get; set; } = null!;
+    public DbSet<CloudDownloadOperationDbModel> CloudDownloadOperations { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -33,5 +36,7 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
             b.HasIndex(x => new { x.DeletedAt, x.Id });
         });
         modelBuilder.Entity<MetadataSourceChangeDbModel>().HasIndex(x => x.Revision);
+        modelBuilder.Entity<DownloadTaskDbModel>().HasIndex(x => x.ManagedDownloadId).IsUnique();
+        modelBuilder.Entity<CloudDownloadOperationDbModel>().HasIndex(x => x.DownloadTaskId).IsUnique();
     }
 }

@@ -14,9 +14,12 @@ namespace Galtevel.Tests;
 /// </summary>
 public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Program>
 {
-    /// <param name="root">An earlier factory's Root, to start the program again on its folders.</param>
+    private readonly bool _ownsRoot;
+
+    /// <summary>With a root the factory starts on that folder and leaves it in place when disposed.</summary>
     public GaltevelAppFactory(string? root = null)
     {
+        _ownsRoot = root == null;
         Root = root ?? Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
         DataDirectory = Path.Combine(Root, "data");
         RegistryDirectory = Path.Combine(Root, "registry");
@@ -28,16 +31,14 @@ public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Prog
     public string DataDirectory { get; }
     public string RegistryDirectory { get; }
 
-    /// <summary>Leaves the folders in place on dispose, for a restart on them.</summary>
-    public bool KeepFiles { get; set; }
-
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        if (disposing && !KeepFiles)
+        if (disposing)
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            try { Directory.Delete(Root, true); } catch (IOException) { }
+            if (_ownsRoot)
+                try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 }

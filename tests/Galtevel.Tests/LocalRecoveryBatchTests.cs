@@ -28,9 +28,10 @@ public sealed class LocalRecoveryBatchTests
     [Fact]
     public async Task Previews_sizes_applies_and_controls_batches_that_survive_a_restart()
     {
-        var factory = new GaltevelAppFactory { KeepFiles = true };
+        var root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
+        var factory = new GaltevelAppFactory(root);
         var client = factory.CreateClient();
-        var folders = Enumerable.Range(0, 300).Select(i => Path.Combine(factory.Root, "downloads", $"work {i:000}")).ToList();
+        var folders = Enumerable.Range(0, 300).Select(i => Path.Combine(root, "downloads", $"work {i:000}")).ToList();
         foreach (var folder in folders)
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(folder).FullName, "part.bin"), "0123456789");
 
@@ -58,11 +59,16 @@ public sealed class LocalRecoveryBatchTests
 
         client.Dispose();
         factory.Dispose();
-        using var restarted = new GaltevelAppFactory(factory.Root);
-        using var again = restarted.CreateClient();
-        Assert.Equal("completed", (await Poll(again, id, "completed"))["data"]!["status"]!.Value<string>());
-        Assert.Equal("cancelled", JObject.Parse(await again.GetStringAsync($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
-        using var scope = restarted.Services.CreateScope();
-        Assert.True(scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().AcquisitionTasks.Count() >= 150);
+        using (var restarted = new GaltevelAppFactory(root))
+        using (var again = restarted.CreateClient())
+        {
+            Assert.Equal("completed", (await Poll(again, id, "completed"))["data"]!["status"]!.Value<string>());
+            Assert.Equal("cancelled", JObject.Parse(await again.GetStringAsync($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
+            using var scope = restarted.Services.CreateScope();
+            Assert.True(scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().AcquisitionTasks.Count() >= 150);
+        }
+
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(root, true);
     }
 }
