@@ -1,5 +1,6 @@
 using Galtevel.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
+using Galtevel.Modules.Comparison.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
 using Microsoft.EntityFrameworkCore;
 
@@ -9,7 +10,7 @@ namespace Galtevel.RenviRix.Business;
 /// The program's database (SQLite in the data directory), brought up to date at start by the
 /// migrations in this assembly.
 /// </summary>
-public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : DbContext(options)
+public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : DbContext(options), IComparisonDbContext
 {
     public DbSet<ResourceDbModel> Resources { get; set; } = null!;
     public DbSet<ResourceProfileDbModel> ResourceProfiles { get; set; } = null!;
@@ -19,6 +20,9 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<ArtifactOperationBindingDbModel> ArtifactOperationBindings { get; set; } = null!;
     public DbSet<ArtifactLineageDbModel> ArtifactLineage { get; set; } = null!;
     public DbSet<ArtifactConsumerDbModel> ArtifactConsumers { get; set; } = null!;
+    public DbSet<ComparisonResultGroupDbModel> ComparisonResultGroups { get; set; } = null!;
+    public DbSet<ComparisonResultGroupMemberDbModel> ComparisonResultGroupMembers { get; set; } = null!;
+    public DbSet<ComparisonResultPairDbModel> ComparisonResultPairs { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

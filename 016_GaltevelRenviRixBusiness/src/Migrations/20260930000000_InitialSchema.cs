@@ -18,7 +18,7 @@ namespace Galtevel.RenviRix.Business.Migrations
         private static readonly string[] KeyedTables =
         [
             "AcquisitionLeads", "WorkflowRuns", "WorkflowDefinitions", "WorkflowActivities",
-            "WorkflowNodeExecutions", "ComparisonPlans", "ComparisonResultGroupMembers",
+            "WorkflowNodeExecutions", "ComparisonPlans",
             "ResourceProcessingJobs", "DownloadTasks", "DownloadResults",
             "DownloadResultProcessing"
         ];
@@ -145,12 +145,45 @@ namespace Galtevel.RenviRix.Business.Migrations
                     ReleasedAt = t.Column<DateTime>(type: "TEXT", nullable: true)
                 },
                 constraints: t => t.PrimaryKey("PK_ArtifactConsumers", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ComparisonResultGroups",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    ResourceId = t.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ComparisonResultGroups", x => x.Id));
+
+            // PreferenceScore and SizeBytes come with AddComparisonPreferenceScoring.
+            migrationBuilder.CreateTable(
+                name: "ComparisonResultGroupMembers",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    GroupId = t.Column<int>(type: "INTEGER", nullable: false),
+                    ResourceId = t.Column<int>(type: "INTEGER", nullable: false),
+                    IsSuggestedPrimary = t.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ComparisonResultGroupMembers", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ComparisonResultPairs",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    GroupId = t.Column<int>(type: "INTEGER", nullable: false),
+                    Resource1Id = t.Column<int>(type: "INTEGER", nullable: false),
+                    Resource2Id = t.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ComparisonResultPairs", x => x.Id));
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             foreach (var table in KeyedTables.Concat(["Resources", "ResourceProfiles", "AcquisitionTasks", "AcquisitionHandoffs",
-                         "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers"]))
+                         "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers", "ComparisonResultGroups",
+                         "ComparisonResultGroupMembers", "ComparisonResultPairs"]))
             {
                 migrationBuilder.DropTable(name: table);
             }

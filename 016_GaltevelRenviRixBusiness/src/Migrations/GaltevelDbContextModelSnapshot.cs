@@ -290,6 +290,66 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.ToTable("ProcessingPlanRevisions");
                 });
 
+            modelBuilder.Entity("Galtevel.Modules.Comparison.Models.Db.ComparisonResultGroupDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("ResourceId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ComparisonResultGroups");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Comparison.Models.Db.ComparisonResultGroupMemberDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("GroupId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IsSuggestedPrimary")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<double?>("PreferenceScore")
+                        .HasColumnType("REAL");
+
+                    b.Property<int>("ResourceId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long?>("SizeBytes")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ComparisonResultGroupMembers");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Comparison.Models.Db.ComparisonResultPairDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("GroupId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Resource1Id")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Resource2Id")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ComparisonResultPairs");
+                });
+
             modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactConsumerDbModel", b =>
                 {
                     b.Property<string>("Id")

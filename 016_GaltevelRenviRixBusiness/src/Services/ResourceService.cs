@@ -57,12 +57,24 @@ public sealed class ResourceProfileService(GaltevelDbContext db) : IResourceProf
     /// </summary>
     public async Task<ResourceProfilePlayableFileOptions> GetEffectivePlayableFileOptions(Resource resource)
     {
+        var options = await FromPlayableFileSettings<ResourceProfilePlayableFileOptions>();
+        return options is null ? new ResourceProfilePlayableFileOptions() : options with { UserOverrideActive = true };
+    }
+
+    /// <summary>
+    /// Profiles keep no column of their own for players, so the players are read from the same
+    /// playable-file settings JSON (its "players" list) of the same applying profile.
+    /// </summary>
+    public Task<ResourceProfilePlayerOptions?> GetEffectivePlayerOptions(Resource resource) =>
+        FromPlayableFileSettings<ResourceProfilePlayerOptions>();
+
+    private async Task<T?> FromPlayableFileSettings<T>() where T : class
+    {
         var profiles = await db.ResourceProfiles.AsNoTracking()
             .Where(p => p.PlayableFileSettingsJson != null && p.SourceDeviceId == null)
             .OrderBy(p => p.Id).ToListAsync();
         var profile = profiles.FirstOrDefault(p => string.IsNullOrWhiteSpace(p.SearchJson) || p.SearchJson.Trim() == "{}");
-        var options = profile is null ? null : JsonConvert.DeserializeObject<ResourceProfilePlayableFileOptions>(profile.PlayableFileSettingsJson!);
-        return options is null ? new ResourceProfilePlayableFileOptions() : options with { UserOverrideActive = true };
+        return profile is null ? null : JsonConvert.DeserializeObject<T>(profile.PlayableFileSettingsJson!);
     }
 }
 

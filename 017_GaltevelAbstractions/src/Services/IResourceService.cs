@@ -20,4 +20,7 @@ public interface IResourceProfileService
     /// applies to it and sets them, else the defaults (every browser file).
     /// </summary>
     Task<ResourceProfilePlayableFileOptions> GetEffectivePlayableFileOptions(Resource resource);
+
+    /// <summary>The player options in effect for a resource, or null when no profile sets them.</summary>
+    Task<ResourceProfilePlayerOptions?> GetEffectivePlayerOptions(Resource resource);
 }
