@@ -408,7 +408,7 @@ namespace Galtevel.RenviRix.Business.Components.BiliBiliCollector
                                                 {
                                                     annieErrorSb.Append(str);
                                                 }
-                                            }), Encoding.UTF8)
+                                            }, Encoding.UTF8))
                                         .WithStandardErrorPipe(PipeTarget.ToStringBuilder(output))
                                         .ExecuteAsync(ct);
                                     if (res.ExitCode != 0)
