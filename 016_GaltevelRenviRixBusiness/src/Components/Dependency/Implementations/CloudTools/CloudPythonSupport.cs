@@ -198,7 +198,7 @@ public abstract class CloudPythonToolService : DependentComponentService
         // Discovery follows Galtevel's configured source and never scans for other Python installations.
         // Package verification and provisioning are installer-owned, so ambient PYTHONPATH cannot mark
         // the dependency installed or participate in its runtime.
-        public async Task<(string DefaultDirectory, string Version)?> Discover(string defaultDirectory, CancellationToken ct)
+        public async Task<(string Path, string Version)?> Discover(string defaultDirectory, CancellationToken ct)
         {
             try
             {

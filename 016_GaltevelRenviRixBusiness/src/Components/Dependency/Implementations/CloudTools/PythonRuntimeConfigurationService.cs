@@ -202,7 +202,7 @@ public class PythonRuntimeConfigurationService
             // The probe requires the executable to exist, so the bundled copy is installed first.
             if (configuration.Mode == PythonRuntimeMode.Managed)
                 await _services.GetRequiredService<CloudPythonRuntimeService>()
-                    .EnsureManagedInstalledAsync(ct, manualUpdate: false);
+                    .EnsureManagedInstalledAsync(ct, reportProgress: false);
             var candidate = await ProbeAsync(configuration, ct);
             await VerifyIsolatedEnvironmentAsync(candidate, ct);
             PythonRuntimeExecution? previous;

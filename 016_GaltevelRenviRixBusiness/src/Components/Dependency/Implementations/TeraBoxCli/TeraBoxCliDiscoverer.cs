@@ -19,7 +19,7 @@ namespace Galtevel.RenviRix.Business.Components.Dependency.Implementations.TeraB
 /// </summary>
 public sealed class TeraBoxCliDiscoverer(ILoggerFactory loggerFactory) : IDiscoverer
 {
-    public async Task<(string Directory, string Version)?> Discover(string defaultDirectory, CancellationToken ct)
+    public async Task<(string Path, string Version)?> Discover(string defaultDirectory, CancellationToken ct)
     {
         var environmentPath = Environment.GetEnvironmentVariable("PATH") ?? "";
         // The default directory is tried first and the first accepted copy wins.
