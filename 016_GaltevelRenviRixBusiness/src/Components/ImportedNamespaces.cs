@@ -3,3 +3,4 @@
 namespace Bootstrap.Components.Logging.LogService.Services { }
 namespace Galtevel.RenviRix.Business.Components.Artifacts { }
 namespace Galtevel.RenviRix.Business.Components.General { }
+namespace Galtevel.Modules.StandardValue.Extensions { }
