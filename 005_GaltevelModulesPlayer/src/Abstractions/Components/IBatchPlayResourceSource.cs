@@ -16,4 +16,4 @@ public record BatchPlayResourceFiles(int ResourceId, List<string> Files);
 public record BatchPlayResourceSnapshot(
     List<BatchPlayResourceFiles> Files,
     List<MediaLibraryPlayer> Players,
-    Dictionary<int, ResourceProfilePlayerOptions?> OptionsByResource);
+    Dictionary<int, ResourceProfilePlayerOptions> OptionsByResource);
