@@ -9,3 +9,9 @@ public enum PropertyPool
     Custom = 4,
     All = Internal | Reserved | Custom
 }
+
+/// <summary>The properties of the internal pool.</summary>
+public enum InternalProperty
+{
+    Cover = 1
+}
