@@ -84,7 +84,7 @@ internal static class ManagedHttpDownload
                     state.SpeedBytesPerSecond is { } speed
                         ? $"{state.Stage} · {state.CompletedBytes:N0} / {state.TotalBytes:N0} bytes · {speed:N0} B/s"
                         : state.Stage),
-                removeCompleted: true,
+                stopOnCancellation: false,
                 deadline.Token);
         }
         catch (OperationCanceledException) when (deadline.IsCancellationRequested)

@@ -99,7 +99,7 @@ internal static class ManagedTorrentDownload
                     state.SpeedBytesPerSecond is { } speed
                         ? $"{state.Stage} · {state.CompletedBytes:N0} / {state.TotalBytes:N0} bytes · {speed:N0} B/s"
                         : state.Stage),
-                removeCompleted: true,
+                stopOnCancellation: false,
                 deadline.Token);
             return new TorrentDownloadResult(terminal.OutputDirectory, terminal.Files);
         }
