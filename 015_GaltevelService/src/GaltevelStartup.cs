@@ -6,16 +6,22 @@ using Galtevel.Infrastructures.Components.App;
 using Galtevel.Modules.Federation.Identity;
 using Galtevel.RenviRix.Business;
 using Galtevel.Modules.RemoteAccess.Abstractions.Components;
+using Galtevel.Modules.RemoteAccess.Abstractions.Services;
+using Galtevel.Modules.RemoteAccess.Components.Pairing;
+using Galtevel.RenviRix.Business.Components.Gui;
+using Galtevel.Service.Components.Access;
 using Galtevel.Service.Components.Acquisition.Planning;
 using Galtevel.Service.Components.Changelog;
 using Galtevel.Service.Components.RemoteAccess;
 using Galtevel.Service.Components.Federation;
 using Galtevel.Service.Components.Federation.MetadataReplicas;
+using Galtevel.Service.Components.Mcp;
 using Galtevel.Service.Components.ModelBinding;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galtevel.Service;
@@ -50,6 +56,13 @@ public sealed class GaltevelStartup
         services.AddScoped<ManagedLibraryService>();
         services.AddScoped<ManagedLibraryMappingTreeService>();
         services.AddScoped<MetadataSourceFeed>();
+        services.AddSingleton(new InstanceAccessSessions(dataDirectory, TimeProvider.System));
+        services.AddSingleton<RemoteDeviceAuthenticator>();
+        services.AddSingleton<ServiceCorsOrigins>();
+        services.AddSingleton<IRemoteAccessService, RemoteAccessService>();
+        services.AddCors();
+        services.AddSignalR(o => o.AddFilter<InstanceAccessHubFilter>());
+        services.AddGaltevelMcp();
 
         services.AddControllers(o =>
             {
@@ -69,9 +82,18 @@ public sealed class GaltevelStartup
             scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().Database.Migrate();
         }
 
-        app.UseMiddleware<RemoteAccessMiddleware>();
+        // Before routing: a tool call runs through everything registered after it.
+        app.UseGaltevelMcp();
         app.UseRouting();
+        app.UseMiddleware<RemoteAccessMiddleware>();
+        app.UseMiddleware<InstanceAccessMiddleware>();
+        app.UseMiddleware<FederationAdministrationMiddleware>();
+        if (app.Services.GetRequiredService<ServiceCorsOrigins>().TrustsDevServer)
+            app.UseCors(p => p.WithOrigins(ServiceCorsOrigins.DevServerOrigins).AllowAnyHeader().AllowAnyMethod().AllowCredentials());
         app.MapControllers();
+        app.MapHub<WebGuiHub>("/hub/ui");
+        // A remote caller may reach /mcp; each tool call meets the rules of its own route.
+        app.MapMcp("/mcp").WithMetadata(new RemoteAccessibleAttribute());
     }
 
     /// <summary>

@@ -19,10 +19,10 @@ public sealed class InstanceAccessHubFilter : IHubFilter
         // Connections marked with a device key skip the admission check entirely.
         if (http?.Items.ContainsKey(InstanceAccessMiddleware.DeviceKey) != true)
         {
-            var admission = http?.Items[InstanceAccessMiddleware.AdmissionKey] as InstanceAccessSessions.Admission;
             // Refuses missing, locked or already revoked sessions by aborting before the hub sees
             // the connection.
-            if (admission is null || admission.State == "locked" || admission.Revoked.IsCancellationRequested)
+            if (http?.Items[InstanceAccessMiddleware.AdmissionKey] is not InstanceAccessSessions.Admission admission ||
+                admission.State == "locked" || admission.Revoked.IsCancellationRequested)
             {
                 context.Context.Abort();
                 return;
