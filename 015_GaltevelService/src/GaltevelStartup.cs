@@ -69,6 +69,7 @@ public sealed class GaltevelStartup
                 FlagsEnumModelBinderProvider.Register(o.ModelBinderProviders);
                 o.Filters.Add(new ErrorResponseFilter());
                 o.Filters.Add(new ManagedLibraryEpochFilter());
+                o.Conventions.Add(new McpApiCatalog.AllActionsVisible());
             })
             .AddApplicationPart(typeof(GaltevelStartup).Assembly)
             .AddApplicationPart(typeof(GaltevelDbContext).Assembly)

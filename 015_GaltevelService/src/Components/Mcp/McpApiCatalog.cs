@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
+using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Net.Http.Headers;
@@ -20,6 +21,16 @@ namespace Galtevel.Service.Components.Mcp;
 internal sealed class McpApiCatalog(IApiDescriptionGroupCollectionProvider explorer)
 {
     private const int PageSize = 100;
+
+    /// <summary>Shows every controller's actions to the API explorer, not only [ApiController] ones.</summary>
+    internal sealed class AllActionsVisible : IApplicationModelConvention
+    {
+        public void Apply(ApplicationModel application)
+        {
+            foreach (var controller in application.Controllers) controller.ApiExplorer.IsVisible ??= true;
+        }
+    }
+
     private List<McpApiOperation>? _operations;
 
     private List<McpApiOperation> Operations => _operations ??= explorer.ApiDescriptionGroups.Items

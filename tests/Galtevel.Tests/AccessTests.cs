@@ -1,0 +1,153 @@
+using System.Buffers.Text;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Galtevel.Tests;
+
+/// <summary>The access gate, the remote access rules and MCP, each over the program's own pipeline.</summary>
+public sealed class AccessTests
+{
+    private const string DeviceKey = "AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8";
+
+    /// <summary>
+    /// Gives a request carrying X-Test-Remote-Address that remote address, as a call from another
+    /// machine would have; other requests keep the test server's none (loopback).
+    /// </summary>
+    private sealed class RemoteCaller : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((context, nextMiddleware) =>
+            {
+                if (context.Request.Headers.TryGetValue("X-Test-Remote-Address", out var address))
+                    context.Connection.RemoteIpAddress = IPAddress.Parse(address!);
+                return nextMiddleware(context);
+            });
+            next(app);
+        };
+    }
+
+    private static WebApplicationFactory<Galtevel.App.Program> WithRemoteCallers(GaltevelAppFactory factory) =>
+        factory.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<IStartupFilter, RemoteCaller>()));
+
+    private static HttpClient Remote(WebApplicationFactory<Galtevel.App.Program> factory)
+    {
+        var client = factory.CreateClient();
+        // A documentation-range address: never called, only seen as the caller's.
+        client.DefaultRequestHeaders.Add("X-Test-Remote-Address", "192.0.2.10");
+        return client;
+    }
+
+    [Fact]
+    public async Task Loopback_answers_and_a_remote_caller_reaches_only_remote_accessible_routes()
+    {
+        using var factory = new GaltevelAppFactory();
+        var app = WithRemoteCallers(factory);
+        using var local = app.CreateClient();
+        Assert.Equal(HttpStatusCode.OK, (await local.GetAsync("/app/profiles")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await local.PostAsync("/hub/ui/negotiate?negotiateVersion=1", null)).StatusCode);
+
+        using var remote = Remote(app);
+        var refused = await remote.GetAsync("/app/profiles");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Equal("NotRemoteAccessible", refused.Headers.GetValues("X-Galtevel-Remote-Access").Single());
+        Assert.Equal(HttpStatusCode.OK, (await remote.GetAsync("/changelog/releases")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_password_refuses_calls_and_hub_connections_without_a_session()
+    {
+        using var factory = new GaltevelAppFactory();
+        // The hash as the README says to write it: ASP.NET Core Identity's v3 format, PBKDF2 with
+        // HMAC-SHA512, a 16-byte salt and a 32-byte key.
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var key = Rfc2898DeriveBytes.Pbkdf2("secret", salt, 210_000, HashAlgorithmName.SHA512, 32);
+        var header = new byte[] { 1, 0, 0, 0, 2, 0, 3, 0x34, 0x50, 0, 0, 0, 16 };
+        Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "access"));
+        File.WriteAllText(Path.Combine(factory.DataDirectory, "access", "password.hash"), Convert.ToBase64String([.. header, .. salt, .. key]));
+        using var client = factory.CreateClient();
+
+        var refused = await client.GetAsync("/changelog/releases");
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        Assert.Equal("PasswordRequired", refused.Headers.GetValues("X-Galtevel-Access").Single());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/hub/ui/negotiate?negotiateVersion=1", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_paired_devices_signed_request_passes_and_a_bad_signature_is_refused()
+    {
+        using var factory = new GaltevelAppFactory();
+        Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "remote-access"));
+        File.WriteAllText(Path.Combine(factory.DataDirectory, "remote-access", "devices.json"),
+            $$"""[{ "id": "phone", "name": "Phone", "key": "{{DeviceKey}}" }]""");
+        using var remote = Remote(WithRemoteCallers(factory));
+
+        HttpRequestMessage Signed(string target, string key)
+        {
+            var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var body = Convert.ToHexStringLower(SHA256.HashData([]));
+            var sig = Base64Url.EncodeToString(HMACSHA256.HashData(Base64Url.DecodeFromChars(key), Encoding.UTF8.GetBytes($"GET\n{target}\n{ts}\n{body}")));
+            var request = new HttpRequestMessage(HttpMethod.Get, target);
+            request.Headers.TryAddWithoutValidation("Authorization", $"GaltevelDevice id=phone,ts={ts},sig={sig}");
+            return request;
+        }
+
+        var passed = await remote.SendAsync(Signed("/changelog/range?from=1.8.0&to=1.9.1", DeviceKey));
+        Assert.Equal(HttpStatusCode.OK, passed.StatusCode);
+        var forged = await remote.SendAsync(Signed("/changelog/releases", Convert.ToBase64String(new byte[32]).TrimEnd('=')));
+        Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
+        Assert.Equal("InvalidSignature", forged.Headers.GetValues("X-Galtevel-Remote-Access").Single());
+    }
+
+    [Fact]
+    public async Task An_mcp_client_lists_the_tools_and_calls_one()
+    {
+        using var factory = new GaltevelAppFactory();
+        using var client = factory.CreateClient();
+        string? session = null;
+        var id = 0;
+
+        async Task<JObject?> Rpc(string method, object? parameters, bool notification = false)
+        {
+            var message = new JObject { ["jsonrpc"] = "2.0", ["method"] = method };
+            if (parameters is not null) message["params"] = JObject.FromObject(parameters);
+            if (!notification) message["id"] = ++id;
+            var request = new HttpRequestMessage(HttpMethod.Post, "/mcp?lang=zh")
+            {
+                Content = new StringContent(message.ToString(), Encoding.UTF8, "application/json")
+            };
+            request.Headers.Accept.ParseAdd("application/json");
+            request.Headers.Accept.ParseAdd("text/event-stream");
+            if (session is not null) request.Headers.Add("Mcp-Session-Id", session);
+            var response = await client.SendAsync(request);
+            Assert.True(response.IsSuccessStatusCode, $"{method}: {(int)response.StatusCode}");
+            if (response.Headers.TryGetValues("Mcp-Session-Id", out var values)) session = values.Single();
+            if (notification) return null;
+            // Answers come as server-sent events; the data line holds the JSON-RPC response.
+            var text = await response.Content.ReadAsStringAsync();
+            return JObject.Parse(text.Split('\n').Select(l => l.Trim()).Last(l => l.StartsWith("data:"))["data:".Length..]);
+        }
+
+        await Rpc("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } });
+        await Rpc("notifications/initialized", null, notification: true);
+
+        var tools = (JArray)(await Rpc("tools/list", new { }))!["result"]!["tools"]!;
+        var releases = tools.Single(t => t["name"]!.Value<string>() == "GetChangelogReleases");
+        Assert.Contains("调用", releases["description"]!.Value<string>());
+
+        var called = (await Rpc("tools/call", new { name = "GetChangelogReleases", arguments = new { } }))!["result"]!;
+        Assert.False(called["isError"]?.Value<bool>() ?? false);
+        var data = JObject.Parse(called["content"]![0]!["text"]!.Value<string>()!)["data"]!;
+        Assert.Equal("1.9.1", data["latestVersion"]!.Value<string>());
+
+        var unknown = await Rpc("tools/call", new { name = "NoSuchTool", arguments = new { } });
+        Assert.Contains("NoSuchTool", unknown!["error"]!["message"]!.Value<string>());
+    }
+}
