@@ -45,6 +45,26 @@ public sealed class AccessTests
         return client;
     }
 
+    private static HttpClient PairedRemote(GaltevelAppFactory factory)
+    {
+        Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "remote-access"));
+        File.WriteAllText(Path.Combine(factory.DataDirectory, "remote-access", "devices.json"),
+            $$"""[{ "id": "phone", "name": "Phone", "key": "{{DeviceKey}}" }]""");
+        return Remote(WithRemoteCallers(factory));
+    }
+
+    /// <summary>Signs a request as the README says a paired device does.</summary>
+    private static HttpRequestMessage Signed(HttpMethod method, string target, string key, string body = "")
+    {
+        var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(body)));
+        var sig = Base64Url.EncodeToString(HMACSHA256.HashData(Base64Url.DecodeFromChars(key), Encoding.UTF8.GetBytes($"{method}\n{target}\n{ts}\n{hash}")));
+        var request = new HttpRequestMessage(method, target);
+        if (body.Length > 0) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+        request.Headers.TryAddWithoutValidation("Authorization", $"GaltevelDevice id=phone,ts={ts},sig={sig}");
+        return request;
+    }
+
     [Fact]
     public async Task Loopback_answers_and_a_remote_caller_reaches_only_remote_accessible_routes()
     {
@@ -84,33 +104,20 @@ public sealed class AccessTests
     public async Task A_paired_devices_signed_request_passes_and_a_bad_signature_is_refused()
     {
         using var factory = new GaltevelAppFactory();
-        Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "remote-access"));
-        File.WriteAllText(Path.Combine(factory.DataDirectory, "remote-access", "devices.json"),
-            $$"""[{ "id": "phone", "name": "Phone", "key": "{{DeviceKey}}" }]""");
-        using var remote = Remote(WithRemoteCallers(factory));
+        using var remote = PairedRemote(factory);
 
-        HttpRequestMessage Signed(string target, string key)
-        {
-            var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var body = Convert.ToHexStringLower(SHA256.HashData([]));
-            var sig = Base64Url.EncodeToString(HMACSHA256.HashData(Base64Url.DecodeFromChars(key), Encoding.UTF8.GetBytes($"GET\n{target}\n{ts}\n{body}")));
-            var request = new HttpRequestMessage(HttpMethod.Get, target);
-            request.Headers.TryAddWithoutValidation("Authorization", $"GaltevelDevice id=phone,ts={ts},sig={sig}");
-            return request;
-        }
-
-        var passed = await remote.SendAsync(Signed("/changelog/range?from=1.8.0&to=1.9.1", DeviceKey));
+        var passed = await remote.SendAsync(Signed(HttpMethod.Get, "/changelog/range?from=1.8.0&to=1.9.1", DeviceKey));
         Assert.Equal(HttpStatusCode.OK, passed.StatusCode);
-        var forged = await remote.SendAsync(Signed("/changelog/releases", Convert.ToBase64String(new byte[32]).TrimEnd('=')));
+        var forged = await remote.SendAsync(Signed(HttpMethod.Get, "/changelog/releases", Convert.ToBase64String(new byte[32]).TrimEnd('=')));
         Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
         Assert.Equal("InvalidSignature", forged.Headers.GetValues("X-Galtevel-Remote-Access").Single());
     }
 
     [Fact]
-    public async Task An_mcp_client_lists_the_tools_and_calls_one()
+    public async Task A_paired_devices_mcp_client_lists_the_tools_and_calls_them_under_their_routes_rules()
     {
         using var factory = new GaltevelAppFactory();
-        using var client = factory.CreateClient();
+        using var client = PairedRemote(factory);
         string? session = null;
         var id = 0;
 
@@ -119,10 +126,7 @@ public sealed class AccessTests
             var message = new JObject { ["jsonrpc"] = "2.0", ["method"] = method };
             if (parameters is not null) message["params"] = JObject.FromObject(parameters);
             if (!notification) message["id"] = ++id;
-            var request = new HttpRequestMessage(HttpMethod.Post, "/mcp?lang=zh")
-            {
-                Content = new StringContent(message.ToString(), Encoding.UTF8, "application/json")
-            };
+            var request = Signed(HttpMethod.Post, "/mcp?lang=zh", DeviceKey, message.ToString());
             request.Headers.Accept.ParseAdd("application/json");
             request.Headers.Accept.ParseAdd("text/event-stream");
             if (session is not null) request.Headers.Add("Mcp-Session-Id", session);
@@ -146,6 +150,11 @@ public sealed class AccessTests
         Assert.False(called["isError"]?.Value<bool>() ?? false);
         var data = JObject.Parse(called["content"]![0]!["text"]!.Value<string>()!)["data"]!;
         Assert.Equal("1.9.1", data["latestVersion"]!.Value<string>());
+
+        // The call runs as the device, so a route not open to remote callers refuses it.
+        var local = (await Rpc("tools/call", new { name = "GetDesktopProfiles", arguments = new { } }))!["result"]!;
+        Assert.True(local["isError"]!.Value<bool>());
+        Assert.Contains("NotRemoteAccessible", local["content"]![0]!["text"]!.Value<string>());
 
         var unknown = await Rpc("tools/call", new { name = "NoSuchTool", arguments = new { } });
         Assert.Contains("NoSuchTool", unknown!["error"]!["message"]!.Value<string>());
