@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -90,8 +91,10 @@ public sealed class AccessTests
         var salt = RandomNumberGenerator.GetBytes(16);
         var key = Rfc2898DeriveBytes.Pbkdf2("secret", salt, 210_000, HashAlgorithmName.SHA512, 32);
         var header = new byte[] { 1, 0, 0, 0, 2, 0, 3, 0x34, 0x50, 0, 0, 0, 16 };
+        var hash = Convert.ToBase64String([.. header, .. salt, .. key]);
+        Assert.NotEqual(PasswordVerificationResult.Failed, new PasswordHasher<object>().VerifyHashedPassword(new(), hash, "secret"));
         Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "access"));
-        File.WriteAllText(Path.Combine(factory.DataDirectory, "access", "password.hash"), Convert.ToBase64String([.. header, .. salt, .. key]));
+        File.WriteAllText(Path.Combine(factory.DataDirectory, "access", "password.hash"), hash);
         using var client = factory.CreateClient();
 
         var refused = await client.GetAsync("/changelog/releases");
