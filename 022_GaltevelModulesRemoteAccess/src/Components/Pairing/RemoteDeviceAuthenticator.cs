@@ -32,7 +32,7 @@ public sealed class RemoteDeviceAuthenticator(AppService app)
 
     private string FilePath => AppDataStorage.RemoteAccess.GetPath(app.AppDataDirectory, "devices.json");
 
-    public IReadOnlyList<PairedDevice> ReadDevices() => File.Exists(FilePath)
+    private IReadOnlyList<PairedDevice> ReadDevices() => File.Exists(FilePath)
         ? JsonSerializer.Deserialize<List<PairedDevice>>(File.ReadAllText(FilePath), JsonSerializerOptions.Web) ?? []
         : [];
 
