@@ -1,5 +1,6 @@
 using Bootstrap.Components.Configuration.Abstractions;
 using Bootstrap.Models.ResponseModels;
+using Galtevel.Abstractions.Components.Network;
 using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
@@ -21,6 +22,8 @@ using Galtevel.Service.Components.CloudDownloads;
 using Galtevel.Service.Components.DownloadIntents;
 using Galtevel.Service.Components.Downloader;
 using Galtevel.Service.Components.ModelBinding;
+using Galtevel.Service.Components.SourceAvailability;
+using Galtevel.Service.Components.SourceAvailability.Probes;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
@@ -72,6 +75,9 @@ public sealed class GaltevelStartup
         services.AddScoped<IDownloadTaskRegistry, DownloadTaskRegistry>();
         services.AddScoped<DownloadIntentService>();
         services.AddScoped<CloudDownloadOwnedCopyService>();
+        services.AddSingleton<GaltevelWebProxy>();
+        services.AddSourceAvailabilityProbes();
+        services.AddScoped<SourceAvailabilityBatchService>();
 
         services.AddControllers(o =>
             {

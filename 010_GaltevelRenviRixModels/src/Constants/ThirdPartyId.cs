@@ -1,0 +1,10 @@
+namespace Galtevel.RenviRix.Models.Constants;
+
+/// <summary>The outside sites the program talks to.</summary>
+public enum ThirdPartyId
+{
+    GoFile,
+    Pixeldrain,
+    GoogleDrive,
+    Mega
+}
