@@ -14,7 +14,7 @@ public sealed class SourceAvailabilityTests : IDisposable
     private readonly HttpListener _server = new();
     private readonly string _origin;
 
-    /// <summary>A 127.0.0.1 server that refuses HEAD, serves /up and answers 404 to anything else.</summary>
+    /// <summary>A 127.0.0.1 server that refuses HEAD, serves /up, sends /old there and answers 404 to anything else.</summary>
     public SourceAvailabilityTests()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -28,8 +28,10 @@ public sealed class SourceAvailabilityTests : IDisposable
             while (_server.IsListening)
             {
                 var context = await _server.GetContextAsync();
+                var path = context.Request.Url!.AbsolutePath;
                 context.Response.StatusCode = context.Request.HttpMethod == "HEAD" ? 405
-                    : context.Request.Url!.AbsolutePath == "/up" ? 200 : 404;
+                    : path == "/up" ? 200 : path == "/old" ? 302 : 404;
+                if (path == "/old") context.Response.RedirectLocation = "/up";
                 context.Response.Close();
             }
         });
@@ -43,7 +45,7 @@ public sealed class SourceAvailabilityTests : IDisposable
         using var factory = new GaltevelAppFactory();
         using var client = factory.CreateClient();
         var sources = new JArray(
-            new JObject { ["id"] = "a", ["url"] = _origin + "up", ["kind"] = "http" },
+            new JObject { ["id"] = "a", ["url"] = _origin + "old", ["kind"] = "http" },
             new JObject { ["id"] = "b", ["url"] = _origin + "gone", ["manualAvailabilityOverride"] = new JObject
                 { ["taskId"] = 1, ["sourceFingerprint"] = "x", ["resolvedSourceFingerprint"] = "x", ["confirmedAt"] = "2026-01-01T00:00:00Z" } },
             new JObject { ["id"] = "c", ["url"] = "ftp://127.0.0.1/a.bin" });
@@ -60,6 +62,7 @@ public sealed class SourceAvailabilityTests : IDisposable
         string[] expected = ["available", "unavailable", "unsupported"];
         var rows = (await Send(client, $"source-availability/acquisitions/{id}"))["data"]!;
         Assert.Equal(expected, rows.Select(r => r["status"]!.Value<string>()));
+        Assert.Equal(_origin + "up", rows[0]!["resolvedUrl"]!.Value<string>());
         Assert.Equal("UnsupportedSourceAvailabilityProbe", rows[2]!["probe"]!.Value<string>());
 
         var batch = (await Send(client, "source-availability/acquisitions/preview", new { acquisitionIds = new[] { id } }))["data"]!;
