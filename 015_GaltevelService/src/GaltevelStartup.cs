@@ -1,5 +1,6 @@
 using Bootstrap.Components.Configuration.Abstractions;
 using Bootstrap.Models.ResponseModels;
+using Galtevel.Abstractions.Components.Network;
 using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
@@ -26,6 +27,8 @@ using Galtevel.Service.Components.DownloadIntents;
 using Galtevel.Service.Components.Downloader;
 using Galtevel.Service.Components.Mcp;
 using Galtevel.Service.Components.ModelBinding;
+using Galtevel.Service.Components.SourceAvailability;
+using Galtevel.Service.Components.SourceAvailability.Probes;
 using Galtevel.Service.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
@@ -85,6 +88,9 @@ public sealed class GaltevelStartup
         services.AddCors();
         services.AddSignalR(o => o.AddFilter<InstanceAccessHubFilter>());
         services.AddGaltevelMcp();
+        services.AddSingleton<GaltevelWebProxy>();
+        services.AddSourceAvailabilityProbes();
+        services.AddScoped<SourceAvailabilityBatchService>();
 
         services.AddControllers(o =>
             {
