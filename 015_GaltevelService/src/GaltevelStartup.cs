@@ -4,6 +4,7 @@ using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.RenviRix.Business;
+using Galtevel.RenviRix.Business.Components.PostParser.Extensions;
 using Galtevel.Service.Components.Changelog;
 using Galtevel.Service.Components.ModelBinding;
 using Galtevel.Service.Services;
@@ -34,6 +35,7 @@ public sealed class GaltevelStartup
         services.AddScoped<IResourceProfileService, ResourceProfileService>();
         services.AddSingleton<ChangelogService>();
         services.AddSingleton<ResourceUsageService>();
+        services.AddPostParser();
 
         services.AddControllers(o =>
             {

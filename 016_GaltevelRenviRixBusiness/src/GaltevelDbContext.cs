@@ -1,6 +1,7 @@
 using Galtevel.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
+using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galtevel.RenviRix.Business;
@@ -19,6 +20,7 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<ArtifactOperationBindingDbModel> ArtifactOperationBindings { get; set; } = null!;
     public DbSet<ArtifactLineageDbModel> ArtifactLineage { get; set; } = null!;
     public DbSet<ArtifactConsumerDbModel> ArtifactConsumers { get; set; } = null!;
+    public DbSet<PostParserTaskDbModel> PostParserTasks { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

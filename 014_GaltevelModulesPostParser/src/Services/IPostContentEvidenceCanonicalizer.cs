@@ -16,3 +16,17 @@ public interface IPostAnalysisPromptContributor
     string Version { get; }
     string Instructions { get; }
 }
+
+/// <summary>A site rule on whether a locked block may be left unbought for the purpose the analysis gave it.</summary>
+public interface IPostContentDecisionValidator
+{
+    string Source { get; }
+    bool CanIgnore(PostContentLock block, PostContentBlockDecision decision);
+}
+
+/// <summary>A site rule that groups locked blocks by the purchase that unlocks them and quotes its price.</summary>
+public interface ISharedContentPurchasePricing
+{
+    bool TryGetTargetKey(PostContent content, PostContentLock block, out string key);
+    bool TryQuote(PostContent content, IReadOnlyList<PostContentLock> orderedBlocks, out decimal? price);
+}

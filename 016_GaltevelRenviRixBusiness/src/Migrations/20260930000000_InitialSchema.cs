@@ -145,12 +145,32 @@ namespace Galtevel.RenviRix.Business.Migrations
                     ReleasedAt = t.Column<DateTime>(type: "TEXT", nullable: true)
                 },
                 constraints: t => t.PrimaryKey("PK_ArtifactConsumers", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "PostParserTasks",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    Source = t.Column<int>(type: "INTEGER", nullable: false),
+                    Link = t.Column<string>(type: "TEXT", nullable: false),
+                    Title = t.Column<string>(type: "TEXT", nullable: true),
+                    ParsingState = t.Column<string>(type: "TEXT", nullable: false),
+                    Revision = t.Column<int>(type: "INTEGER", nullable: false),
+                    WorkflowRunId = t.Column<int>(type: "INTEGER", nullable: true),
+                    IsDeleted = t.Column<bool>(type: "INTEGER", nullable: false),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    ParsedAt = t.Column<DateTime>(type: "TEXT", nullable: true),
+                    Error = t.Column<string>(type: "TEXT", nullable: true),
+                    ResultsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    AvailabilityJson = t.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: t => t.PrimaryKey("PK_PostParserTasks", x => x.Id));
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             foreach (var table in KeyedTables.Concat(["Resources", "ResourceProfiles", "AcquisitionTasks", "AcquisitionHandoffs",
-                         "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers"]))
+                         "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers", "PostParserTasks"]))
             {
                 migrationBuilder.DropTable(name: table);
             }

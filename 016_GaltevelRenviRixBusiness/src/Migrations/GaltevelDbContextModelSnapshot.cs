@@ -368,6 +368,61 @@ namespace Galtevel.RenviRix.Business.Migrations
 
                     b.ToTable("ArtifactOperationBindings");
                 });
+
+            modelBuilder.Entity("Galtevel.RenviRix.Business.Components.PostParser.Models.Db.PostParserTaskDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("AvailabilityJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ContentReadinessJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ContentSnapshotJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Error")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("IsDeleted")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Link")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("ParsedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ParsingState")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ResultsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Revision")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Source")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Title")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("WorkflowRunId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("PostParserTasks");
+                });
         }
     }
 }

@@ -26,12 +26,15 @@ public record PostComment
 {
     public string? Id { get; init; }
     public string Floor { get; init; } = "";
+    public string? Author { get; init; }
+    public string? PostedAt { get; init; }
     public string Html { get; init; } = "";
 }
 
 /// <summary>A block of the post that is hidden until bought.</summary>
 public record PostContentLock
 {
+    public string? Id { get; init; }
     public string Url { get; init; } = "";
     public decimal? Price { get; init; }
     public bool IsBought { get; init; }

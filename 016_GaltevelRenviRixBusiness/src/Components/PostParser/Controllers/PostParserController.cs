@@ -19,7 +19,7 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Controllers;
 /// The leading "~/" keeps this path from being combined with any route prefix.
 /// </summary>
 [Route("~/post-parser")]
-public class PostParserController(PostParserHostedService parserService, PostParserTaskService taskService)
+public class PostParserController(PostParserHostedService parserService, IPostParserTaskService taskService)
     : Controller
 {
     [HttpGet("tasks")]
@@ -28,7 +28,7 @@ public class PostParserController(PostParserHostedService parserService, PostPar
     [ProcessDbCancellation]
     public async Task<ListResponse<PostParserTaskViewModel>> List([FromQuery] PostParserTaskSearchInputModel model)
     {
-        var tasks = await taskService.Search(model.ToDomainModel());
+        var tasks = (await taskService.SearchPage(model.ToDomainModel(), HttpContext.RequestAborted)).Items;
 
         return new ListResponse<PostParserTaskViewModel>(tasks.Select(t => t.ToViewModel()));
     }
@@ -40,7 +40,7 @@ public class PostParserController(PostParserHostedService parserService, PostPar
     public async Task<SingletonResponse<Dictionary<string, List<PostParserTaskViewModel>>>> ListGroupedByLink(
         [FromQuery] PostParserTaskSearchInputModel model)
     {
-        var tasks = await taskService.Search(model.ToDomainModel());
+        var tasks = (await taskService.SearchPage(model.ToDomainModel(), HttpContext.RequestAborted)).Items;
 
         // Each task lands in exactly one group, in search order; links a, b, a give { a: [1, 3],
         // b: [2] }. A null Link would make ToDictionary throw.
@@ -52,7 +52,7 @@ public class PostParserController(PostParserHostedService parserService, PostPar
     [SwaggerResponse((int) StatusCodes.Status200OK)]
     [SwaggerOperation(OperationId = "DeletePostParserTasksByLinks")]
     [ProcessDbCancellation]
-    public async Task<BaseResponse> DeleteByLinks(DeletePostParserTasksByLinksInput input)
+    public async Task<BaseResponse> DeleteByLinks([FromBody] DeletePostParserTasksByLinksInput input)
     {
         // An empty list returns Ok without calling the service, so no delete runs at all.
         if (input.Links.Any())

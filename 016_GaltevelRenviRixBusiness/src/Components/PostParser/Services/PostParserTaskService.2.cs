@@ -17,7 +17,7 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services
         {
             // A taskId of 0 widens the id range to every int so all tasks are returned. Any other
             // value gives a one-id range that matches only that task.
-            var facts = await dbContext.Database
+            var facts = await db.Database
                 .SqlQueryRaw<ParserPageFact>(FactsSql,
                     keyword,
                     "The parsing workflow run no longer exists. Parse this task again.",
@@ -30,7 +30,7 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services
                 return facts;
             }
 
-            var runHandlers = taskManager.Tasks.ToDictionary(t => t.Id);
+            var runHandlers = tasks.Tasks.ToDictionary(t => t.Id);
             foreach (var fact in facts)
             {
                 // Live handlers are keyed as "workflow.run.{runId}". A row without a run id never
@@ -117,8 +117,8 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services
                         availability,
                         fact.AvailabilityStatus,
                         downloadFailures,
-                        (decimal)soulPlusOptions.Value.AutoBuyThreshold,
-                        (decimal)soulPlusOptions.Value.MinimumRemainingCoins,
+                        (decimal)purchaseOptions.Value.AutoBuyThreshold,
+                        (decimal)purchaseOptions.Value.MinimumRemainingCoins,
                         blockingLocks);
                 }
                 if (fact.Group == "running")

@@ -66,7 +66,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
             RunningTaskId = facts.FirstOrDefault(f => f.Group == "running")?.Id,
             StartableCount = facts.Count(f => f.Startable),
             PendingHandoffCount = await EntityFrameworkQueryableExtensions.CountAsync(
-                gig.Set<Galtevel.Modules.Acquisition.Abstractions.Models.Db.AcquisitionHandoffDbModel>(),
+                db.Set<Galtevel.Modules.Acquisition.Abstractions.Models.Db.AcquisitionHandoffDbModel>(),
                 h => h.SourceModule == "postParser" && h.SourceKind == "task" &&
                      (h.Status == "queued" || h.Status == "prepared"),
                 ct)

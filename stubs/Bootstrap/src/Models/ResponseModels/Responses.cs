@@ -15,6 +15,8 @@ public class BaseResponse
         Message = message;
     }
 
+    public static BaseResponse Ok => new(0, null);
+
     public int Code { get; set; }
     public string? Message { get; set; }
 }

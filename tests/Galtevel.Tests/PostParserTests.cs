@@ -1,0 +1,125 @@
+using System.Net.Http.Json;
+using Galtevel.Abstractions.Models.Domain.Constants;
+using Galtevel.RenviRix.Business;
+using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
+using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain.Constants;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Galtevel.Tests;
+
+/// <summary>
+/// Two parser tasks for posts of a forum served on 127.0.0.1, beside an OpenAI-compatible
+/// chat-completions endpoint that answers with the download information.
+/// </summary>
+public sealed class PostParserTests : IAsyncLifetime
+{
+    private const string Page = """
+        <html><head><title>Forum</title></head><body><span id="sp_balance">50</span>
+        <h1 id="subject_tpc">Sample game</h1>
+        <div id="read_tpc">Download: https://pan.example/s/abc code x1y2
+          <div>此帖售价 5 SP币 <a href="job.php?action=buytopic&amp;tid=1&amp;pid=tpc&amp;verify=v">购买</a></div></div>
+        <div id="read_7" data-author="reader">Thanks</div></body></html>
+        """;
+
+    private const string Answer = """{"title":"Sample game","isComplete":true,"availability":{"status":"available","evidence":[]},"resources":[{"link":"https://pan.example/s/abc","code":"x1y2"}]}""";
+
+    private readonly GaltevelAppFactory _factory = new();
+    private readonly List<string> _prompts = [];
+    private WebApplication _outside = null!;
+    private HttpClient _client = null!;
+    private string _link1 = "", _link2 = "";
+
+    public async Task InitializeAsync()
+    {
+        _outside = WebApplication.CreateBuilder().Build();
+        _outside.Urls.Add("http://127.0.0.1:0");
+        _outside.MapGet("/read.php", () => Results.Content(Page, "text/html"));
+        _outside.MapPost("/v1/chat/completions", async (HttpRequest request) =>
+        {
+            lock (_prompts) _prompts.Add(new StreamReader(request.Body).ReadToEndAsync().Result);
+            return Results.Json(new
+            {
+                id = "c1", @object = "chat.completion", created = 1, model = "test",
+                choices = new[] { new { index = 0, message = new { role = "assistant", content = Answer }, finish_reason = "stop" } },
+                usage = new { prompt_tokens = 1, completion_tokens = 1, total_tokens = 2 }
+            });
+        });
+        await _outside.StartAsync();
+        var address = _outside.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var options = Directory.CreateDirectory(Path.Combine(_factory.DataDirectory, "options")).FullName;
+        File.WriteAllText(Path.Combine(options, "SoulPlusOptions.json"), $$"""{"BaseUrl":"{{address}}"}""");
+        File.WriteAllText(Path.Combine(options, "AiOptions.json"), $$"""{"Endpoint":"{{address}}/v1","Model":"test","ApiKey":"k"}""");
+        _link1 = $"{address}/read.php?tid-1.html";
+        _link2 = $"{address}/read.php?tid-2.html";
+        _client = _factory.CreateClient();
+        using var scope = _factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
+        foreach (var link in new[] { _link1, _link2 })
+            db.PostParserTasks.Add(new PostParserTaskDbModel { Source = PostParserSource.SoulPlus, Link = link, CreatedAt = DateTime.Now });
+        db.SaveChanges();
+    }
+
+    public async Task DisposeAsync()
+    {
+        _client.Dispose();
+        _factory.Dispose();
+        await _outside.DisposeAsync();
+    }
+
+    private async Task<JObject> Json(string url) => JObject.Parse(await (await _client.GetAsync(url)).Content.ReadAsStringAsync());
+
+    private Task<HttpResponseMessage> Post(string url, object? body = null) =>
+        _client.PostAsync(url, body == null ? null : JsonContent.Create(body));
+
+    [Fact]
+    public async Task Lists_and_groups_tasks()
+    {
+        var tasks = await Json("/post-parser/tasks");
+        Assert.Equal([_link1, _link2], tasks["data"]!.Select(t => t["link"]!.Value<string>()));
+        Assert.All(tasks["data"]!, t => Assert.Equal("pending", t["group"]!.Value<string>()));
+        Assert.Single((await Json("/post-parser/tasks?keyword=tid-2"))["data"]!);
+        var grouped = (JObject)(await Json("/post-parser/tasks/grouped-by-link"))["data"]!;
+        Assert.Equal([_link1, _link2], grouped.Properties().Select(p => p.Name));
+        Assert.Single(grouped[_link1]!);
+    }
+
+    [Fact]
+    public async Task Parses_a_task_with_the_llm_then_pauses_and_stops()
+    {
+        (await Post("/post-parser/start")).EnsureSuccessStatusCode();
+        JToken? parsed = null;
+        for (var i = 0; i < 100 && parsed == null; i++)
+        {
+            await Task.Delay(200);
+            parsed = (await Json("/post-parser/tasks"))["data"]!.FirstOrDefault(t => t["parsingState"]!.Value<string>() == "complete");
+        }
+
+        Assert.NotNull(parsed);
+        Assert.Equal("Sample game", parsed["title"]!.Value<string>());
+        Assert.Contains("https://pan.example/s/abc", parsed["results"]!["DownloadInfo"]!.Value<string>());
+        lock (_prompts) Assert.Contains(_prompts, p => p.Contains("pan.example") && p.Contains("SoulPlus"));
+
+        (await Post("/post-parser/pause")).EnsureSuccessStatusCode();
+        var status = (await Json("/post-parser/status"))["data"]!;
+        Assert.Equal((int)BTaskStatus.Paused, status["status"]!.Value<int>());
+        Assert.Contains(status["log"]!, l => l.Value<string>()!.Contains("Parsed task"));
+        (await Post("/post-parser/stop")).EnsureSuccessStatusCode();
+        Assert.Equal((int)BTaskStatus.Cancelled, (await Json("/post-parser/status"))["data"]!["status"]!.Value<int>());
+    }
+
+    [Fact]
+    public async Task Deletes_tasks_by_link_of_one_source()
+    {
+        (await Post("/post-parser/tasks/delete-by-links", new { source = 1, links = Array.Empty<string>() })).EnsureSuccessStatusCode();
+        (await Post("/post-parser/tasks/delete-by-links", new { source = 2, links = new[] { _link1 } })).EnsureSuccessStatusCode();
+        Assert.Equal(2, (await Json("/post-parser/tasks"))["data"]!.Count());
+        (await Post("/post-parser/tasks/delete-by-links", new { source = 1, links = new[] { _link1 } })).EnsureSuccessStatusCode();
+        Assert.Equal([_link2], (await Json("/post-parser/tasks"))["data"]!.Select(t => t["link"]!.Value<string>()));
+    }
+}
