@@ -161,7 +161,7 @@ namespace Galtevel.RenviRix.Business.Migrations
                     CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
                     ParsedAt = t.Column<DateTime>(type: "TEXT", nullable: true),
                     Error = t.Column<string>(type: "TEXT", nullable: true),
-                    ResultsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    Results = t.Column<string>(type: "TEXT", nullable: true),
                     AvailabilityJson = t.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: t => t.PrimaryKey("PK_PostParserTasks", x => x.Id));

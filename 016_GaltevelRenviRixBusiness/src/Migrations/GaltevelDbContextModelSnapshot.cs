@@ -404,7 +404,7 @@ namespace Galtevel.RenviRix.Business.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("ResultsJson")
+                    b.Property<string>("Results")
                         .HasColumnType("TEXT");
 
                     b.Property<int>("Revision")

@@ -23,7 +23,7 @@ public static class PostParserTaskExtensions
         CreatedAt = model.CreatedAt,
         ParsedAt = model.ParsedAt,
         Error = model.Error,
-        Results = Read<Dictionary<PostParseTarget, JsonNode?>>(model.ResultsJson),
+        Results = Read<Dictionary<PostParseTarget, JsonNode?>>(model.Results),
         ContentSnapshot = Read<PostContent>(model.ContentSnapshotJson),
         Availability = Read<PostAvailabilityAssessment>(model.AvailabilityJson)
     };

@@ -163,7 +163,7 @@ public class PostParserHostedService(
                 var json = text[Math.Max(0, text.IndexOf('{'))..(text.LastIndexOf('}') + 1)];
                 var info = JsonSerializer.Deserialize<PostDownloadInfo>(json, JsonSerializerOptions.Web)!;
                 task.Title = info.Title ?? post.Title;
-                task.ResultsJson = JsonSerializer.Serialize(
+                task.Results = JsonSerializer.Serialize(
                     new Dictionary<PostParseTarget, PostDownloadInfo> { [PostParseTarget.DownloadInfo] = info },
                     JsonSerializerOptions.Web);
                 task.ContentSnapshotJson = JsonSerializer.Serialize(content, JsonSerializerOptions.Web);

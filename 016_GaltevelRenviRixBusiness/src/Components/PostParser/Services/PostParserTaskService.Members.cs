@@ -37,9 +37,9 @@ public partial class PostParserTaskService<TDbContext>(
             EXISTS (SELECT 1 FROM json_each(coalesce(t.ContentSnapshotJson, '{{}}'), '$.locks') l
                     WHERE NOT coalesce(json_extract(l.value, '$.isBought'), 0)) AS HasLocks,
             0 AS TargetError,
-            (coalesce(json_extract(t.ResultsJson, '$.DownloadInfo.isComplete'), 1) = 0) AS DownloadIncomplete,
-            (coalesce(json_array_length(t.ResultsJson, '$.DownloadInfo.resources'), 0) > 0) AS HasResources,
-            (json_type(t.ResultsJson, '$.DownloadInfo') IS NOT NULL) AS AllTargetsHaveData,
+            (coalesce(json_extract(t.Results, '$.DownloadInfo.isComplete'), 1) = 0) AS DownloadIncomplete,
+            (coalesce(json_array_length(t.Results, '$.DownloadInfo.resources'), 0) > 0) AS HasResources,
+            (json_type(t.Results, '$.DownloadInfo') IS NOT NULL) AS AllTargetsHaveData,
             json_extract(t.ContentSnapshotJson, '$.locks') AS LockJson,
             json_extract(t.ContentReadinessJson, '$.projection') AS ReadinessProjectionJson,
             json_extract(t.ContentSnapshotJson, '$.readiness.fingerprint') AS ReadinessFingerprint,

@@ -21,7 +21,7 @@ public record PostParserTaskDbModel
     public DateTime CreatedAt { get; set; }
     public DateTime? ParsedAt { get; set; }
     public string? Error { get; set; }
-    public string? ResultsJson { get; set; }
+    public string? Results { get; set; }
     public string? ContentSnapshotJson { get; set; }
     public string? AvailabilityJson { get; set; }
     public string? ContentReadinessJson { get; set; }
