@@ -27,7 +27,7 @@ public sealed class PostParserTests : IAsyncLifetime
         <div id="read_7" data-author="reader">Thanks</div></body></html>
         """;
 
-    private const string Answer = """{"title":"Sample game","isComplete":true,"availability":{"status":"available","evidence":[]},"resources":[{"link":"https://pan.example/s/abc","code":"x1y2"}]}""";
+    private const string Answer = """{"title":"Sample game","isComplete":true,"availability":{"status":"available","evidence":[]},"resources":[{"link":"https://pan.example/s/abc","code":"x1y2"}],"contentReadiness":{"decisions":[{"blockId":"0:0","relevance":"required","purpose":"download"}]}}""";
 
     private readonly GaltevelAppFactory _factory = new();
     private readonly List<string> _prompts = [];
@@ -102,6 +102,7 @@ public sealed class PostParserTests : IAsyncLifetime
 
         Assert.NotNull(parsed);
         Assert.Equal("Sample game", parsed["title"]!.Value<string>());
+        Assert.Contains("purchaseRequired", parsed["attentionReasons"]!.Values<string>());
         Assert.Contains("https://pan.example/s/abc", parsed["results"]!["DownloadInfo"]!.Value<string>());
         lock (_prompts) Assert.Contains(_prompts, p => p.Contains("pan.example") && p.Contains("SoulPlus"));
 
