@@ -18,6 +18,7 @@ using Galtevel.Modules.RemoteAccess.Components.Pairing;
 using Galtevel.RenviRix.Business.Components.Gui;
 using Galtevel.Service.Components.Access;
 using Galtevel.Service.Components.Acquisition.Planning;
+using Galtevel.RenviRix.Business.Components.PostParser.Extensions;
 using Galtevel.Service.Components.Changelog;
 using Galtevel.Service.Components.RemoteAccess;
 using Galtevel.Service.Components.Federation;
@@ -91,6 +92,7 @@ public sealed class GaltevelStartup
         services.AddSingleton<GaltevelWebProxy>();
         services.AddSourceAvailabilityProbes();
         services.AddScoped<SourceAvailabilityBatchService>();
+        services.AddPostParser();
 
         services.AddControllers(o =>
             {

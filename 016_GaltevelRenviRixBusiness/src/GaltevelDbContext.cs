@@ -4,6 +4,7 @@ using Galtevel.Modules.Federation.Models.Db;
 using Galtevel.RenviRix.Business.Components.Downloader.Models.Db;
 using Galtevel.Modules.Comparison.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
+using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Microsoft.EntityFrameworkCore;
 
 namespace Galtevel.RenviRix.Business;
@@ -29,6 +30,7 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<ComparisonResultGroupDbModel> ComparisonResultGroups { get; set; } = null!;
     public DbSet<ComparisonResultGroupMemberDbModel> ComparisonResultGroupMembers { get; set; } = null!;
     public DbSet<ComparisonResultPairDbModel> ComparisonResultPairs { get; set; } = null!;
+    public DbSet<PostParserTaskDbModel> PostParserTasks { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
