@@ -84,6 +84,7 @@ public sealed class GaltevelStartup
         services.AddScoped<CloudDownloadOwnedCopyService>();
         services.AddSingleton(new InstanceAccessSessions(dataDirectory, TimeProvider.System));
         services.AddSingleton<RemoteDeviceAuthenticator>();
+        services.AddSingleton<IManagedServerService, ManagedServerService>();
         services.AddSingleton<ServiceCorsOrigins>();
         services.AddSingleton<IRemoteAccessService, RemoteAccessService>();
         services.AddCors();

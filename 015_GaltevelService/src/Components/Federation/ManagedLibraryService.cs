@@ -1,7 +1,12 @@
 using Galtevel.Modules.Federation.Identity;
+using Galtevel.Modules.Federation.Security;
+using Galtevel.Modules.RemoteAccess.Abstractions.Models;
+using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.RenviRix.Business;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
 
 namespace Galtevel.Service.Components.Federation;
 
@@ -16,14 +21,49 @@ public sealed record ManagedLibraryInfo(
     long ResourceCount,
     string? SummaryEditorVersion = null);
 
-/// <summary>This library as a managing device sees it.</summary>
-public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityProvider identities)
+/// <summary>This library as a managing device sees it, and the managed devices' libraries as this manager reads them.</summary>
+public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityProvider identities, IManagedServerService servers)
 {
+    /// <summary>The device routes the manager's library operations go to.</summary>
+    private static readonly Dictionary<string, (HttpMethod Method, string Path)> Operations = new(StringComparer.Ordinal)
+    {
+        ["resourcePathMappingTree"] = (HttpMethod.Get, "/management/library/path-mapping-tree"),
+    };
+
     public async Task<ManagedLibraryInfo> InfoAsync(CancellationToken ct)
     {
         var identity = await identities.GetAsync(ct);
         return new ManagedLibraryInfo(identity.NodeId, identity.Name, identity.LibraryEpoch,
             await db.Resources.LongCountAsync(ct));
+    }
+
+    /// <summary>The managed device's library info, read from the device itself.</summary>
+    public async Task<ManagedLibraryInfo> RemoteInfoAsync(string serverId, CancellationToken ct)
+    {
+        var response = await SendAsync(serverId, new(HttpMethod.Get, "/management/library/info", null), ct);
+        if (response.StatusCode is < 200 or >= 300)
+            throw new FederationAccessException(response.StatusCode is 401 or 403 ? "ManagedSourceDenied" : "ManagedSourceUnavailable",
+                response.StatusCode is 401 or 403 ? 403 : 502, "The managed device did not answer its library info.");
+        return JsonConvert.DeserializeObject<ManagedLibraryInfo>(response.Body)!;
+    }
+
+    /// <summary>Sends one library operation to the managed device, bound to the library epoch the caller saw.</summary>
+    public Task<ManagedServerResponse> ExecuteAsync(string serverId, ManagedLibraryRequest request, CancellationToken ct)
+    {
+        if (!Operations.TryGetValue(request.Operation, out var route))
+            throw new FederationAccessException("UnknownOperation", 400, "This library operation is not supported.");
+        var query = new Dictionary<string, string?> { ["managedLibraryEpoch"] = request.LibraryEpoch };
+        foreach (var (key, values) in request.Query ?? [])
+            query[key] = string.Join(",", values);
+        var path = route.Path.Replace("{id}", request.Id?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        return SendAsync(serverId, new(route.Method, QueryHelpers.AddQueryString(path, query), request.Body?.ToString(Formatting.None)), ct);
+    }
+
+    private async Task<ManagedServerResponse> SendAsync(string serverId, ManagedLibraryOperation operation, CancellationToken ct)
+    {
+        try { return await servers.SendAsync(serverId, operation.Method, operation.Path, operation.Json, ct); }
+        catch (KeyNotFoundException) { throw new FederationAccessException("InvalidServer", 404, "Choose a managed device."); }
+        catch (HttpRequestException) { throw new FederationAccessException("ManagedSourceOffline", 503, "The managed device cannot be reached."); }
     }
 }
 
