@@ -12,6 +12,7 @@ using Galtevel.Modules.Downloader.Components;
 using Galtevel.Modules.HttpDownloads.Abstractions;
 using Galtevel.Modules.HttpDownloads.Components;
 using Galtevel.RenviRix.Business;
+using Galtevel.RenviRix.Business.Components.CollectionMemo;
 using Galtevel.Modules.RemoteAccess.Abstractions.Components;
 using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.Modules.RemoteAccess.Components.Pairing;
@@ -67,6 +68,8 @@ public sealed class GaltevelStartup
         services.AddSingleton<ManagedLibraryMappingTreeTokens>();
         services.AddSingleton<MetadataSourceJournalGate>();
         services.AddScoped<ManagedLibraryService>();
+        services.AddScoped<AcquisitionPlanService>();
+        services.AddScoped<CollectionMemoService>();
         services.AddScoped<ManagedLibraryMappingTreeService>();
         services.AddScoped<MetadataSourceFeed>();
         services.AddHttpClient();

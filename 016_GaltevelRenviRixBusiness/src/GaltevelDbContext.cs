@@ -1,6 +1,7 @@
 using Galtevel.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Federation.Models.Db;
+using Galtevel.RenviRix.Business.Components.CollectionMemo.Models.Db;
 using Galtevel.RenviRix.Business.Components.Downloader.Models.Db;
 using Galtevel.Modules.Comparison.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
@@ -31,6 +32,8 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<ComparisonResultGroupMemberDbModel> ComparisonResultGroupMembers { get; set; } = null!;
     public DbSet<ComparisonResultPairDbModel> ComparisonResultPairs { get; set; } = null!;
     public DbSet<PostParserTaskDbModel> PostParserTasks { get; set; } = null!;
+    public DbSet<CollectionMemoDbModel> CollectionMemos { get; set; } = null!;
+    public DbSet<CollectionMemoRangeDbModel> CollectionMemoRanges { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

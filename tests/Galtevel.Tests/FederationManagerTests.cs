@@ -1,6 +1,13 @@
 using System.Net;
 using Galtevel.Abstractions.Models.Db;
+using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
+using Galtevel.Modules.Acquisition.Abstractions.Models.Domain.Constants;
+using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.RenviRix.Business;
+using Galtevel.RenviRix.Business.Components.CollectionMemo.Models.Db;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -10,24 +17,41 @@ namespace Galtevel.Tests;
 /// <summary>
 /// Two instances: a device listening on a real port of 127.0.0.1, and a manager paired to it as the
 /// README says (the device lists the manager in remote-access/devices.json, the manager lists the
-/// device in remote-access/managed-servers.json).
+/// device in remote-access/managed-servers.json). All of them run on 127.0.0.1, so the device
+/// takes a request carrying a signature or X-Test-Remote-Address as one from another machine.
 /// </summary>
 public sealed class FederationManagerTests : IDisposable
 {
     private const string Key = "AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8";
-    private readonly GaltevelAppFactory _device = new();
+    private readonly GaltevelAppFactory _deviceRoot = new();
+    private readonly WebApplicationFactory<Galtevel.App.Program> _device;
     private readonly GaltevelAppFactory _manager;
     private readonly HttpClient _deviceClient;
     private readonly HttpClient _client;
     private readonly string _library;
     private readonly string _serverId;
 
+    private sealed class RemoteCaller : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((context, nextMiddleware) =>
+            {
+                if (context.Request.Headers.ContainsKey("Authorization") || context.Request.Headers.ContainsKey("X-Test-Remote-Address"))
+                    context.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.10");
+                return nextMiddleware(context);
+            });
+            next(app);
+        };
+    }
+
     public FederationManagerTests()
     {
+        _device = _deviceRoot.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<IStartupFilter, RemoteCaller>()));
         _device.UseKestrel(0);
         _device.StartServer();
         _deviceClient = _device.CreateClient();
-        _library = Path.Combine(_device.Root, "library");
+        _library = Path.Combine(_deviceRoot.Root, "library");
         using (var scope = _device.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
@@ -35,8 +59,8 @@ public sealed class FederationManagerTests : IDisposable
                 db.Resources.Add(new ResourceDbModel { Path = Path.Combine(_library, folder), CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
             db.SaveChanges();
         }
-        Directory.CreateDirectory(Path.Combine(_device.DataDirectory, "remote-access"));
-        File.WriteAllText(Path.Combine(_device.DataDirectory, "remote-access", "devices.json"),
+        Directory.CreateDirectory(Path.Combine(_deviceRoot.DataDirectory, "remote-access"));
+        File.WriteAllText(Path.Combine(_deviceRoot.DataDirectory, "remote-access", "devices.json"),
             $$"""[{ "id": "manager", "name": "Manager", "key": "{{Key}}", "manager": true }]""");
         _serverId = JObject.Parse(_deviceClient.GetStringAsync("/management/library/info").Result)["serverId"]!.Value<string>()!;
 
@@ -53,6 +77,7 @@ public sealed class FederationManagerTests : IDisposable
         _deviceClient.Dispose();
         _manager.Dispose();
         _device.Dispose();
+        _deviceRoot.Dispose();
     }
 
     private static async Task<JObject> Json(HttpResponseMessage response) => JObject.Parse(await response.Content.ReadAsStringAsync());
@@ -65,5 +90,43 @@ public sealed class FederationManagerTests : IDisposable
         Assert.Equal(["x", "y"], (await Json(response))["nodes"]!.Select(n => n["name"]!.Value<string>()));
         var unknown = await _client.GetAsync($"/federation/local/servers/{new string('0', 32)}/path-mapping-tree");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Renames_a_draft_and_a_memo_through_a_signed_edit_only_at_the_expected_values()
+    {
+        int task, memo;
+        using (var scope = _device.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
+            var draft = new AcquisitionTaskDbModel { Title = "Old", Status = AcquisitionStatus.Pending, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
+            var note = new CollectionMemoDbModel { Name = "Memo", UpdatedAt = DateTime.UtcNow };
+            db.AddRange(draft, note);
+            db.SaveChanges();
+            (task, memo) = (draft.Id, note.Id);
+        }
+        var epoch = JObject.Parse(await _deviceClient.GetStringAsync("/management/library/info"))["libraryEpoch"];
+        var query = $"?managedLibraryEpoch={epoch}&managedEditorVersion=1";
+        var servers = _manager.Services.GetRequiredService<IManagedServerService>();
+        Task<Modules.RemoteAccess.Abstractions.Models.ManagedServerResponse> Edit(string path, object body) =>
+            servers.SendAsync(_serverId, HttpMethod.Put, $"/management/library/summary-edits/{path}{query}", JObject.FromObject(body).ToString());
+
+        Assert.Equal(200, (await Edit($"acquisition/{task}/title", new { expectedRevision = 0, title = "New" })).StatusCode);
+        var stale = await Edit($"acquisition/{task}/title", new { expectedRevision = 0, title = "Newer" });
+        Assert.Equal(409, stale.StatusCode);
+        Assert.Equal("ManagedSummaryChanged", JObject.Parse(stale.Body)["code"]!.Value<string>());
+        Assert.Equal(200, (await Edit($"memos/{memo}/name", new { name = "Renamed", expectedName = "Memo" })).StatusCode);
+        Assert.Equal(409, (await Edit($"memos/{memo}/name", new { name = "Again", expectedName = "Memo" })).StatusCode);
+
+        var unsigned = new HttpRequestMessage(HttpMethod.Put, $"/management/library/summary-edits/memos/{memo}/name{query}")
+            { Content = new StringContent("""{ "name": "Other", "expectedName": "Renamed" }""", System.Text.Encoding.UTF8, "application/json") };
+        unsigned.Headers.Add("X-Test-Remote-Address", "192.0.2.10");
+        Assert.Equal(HttpStatusCode.Forbidden, (await _deviceClient.SendAsync(unsigned)).StatusCode);
+        using (var scope = _device.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
+            Assert.Equal(("New", 1), db.AcquisitionTasks.Where(t => t.Id == task).Select(t => ValueTuple.Create(t.Title, t.PlanRevision)).Single());
+            Assert.Equal("Renamed", db.CollectionMemos.Single(m => m.Id == memo).Name);
+        }
     }
 }

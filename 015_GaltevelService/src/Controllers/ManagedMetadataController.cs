@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Galtevel.Service.Components.Federation.MetadataReplicas;
+using Galtevel.Service.Components.RemoteAccess;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
@@ -10,6 +11,7 @@ namespace Galtevel.Service.Controllers;
 /// <summary>Serves a bounded metadata-only replica of this management library.</summary>
 [ApiController]
 [Route("management/library/metadata")]
+[RemoteAccessible(true)]
 public sealed class ManagedMetadataController : ControllerBase
 {
     private readonly MetadataSourceFeed _feed;

@@ -6,6 +6,7 @@ using Galtevel.RenviRix.Business.Components.CollectionMemo.Models.Input;
 using Galtevel.Modules.Federation.Security;
 using Galtevel.Service.Components.Acquisition.Planning;
 using Galtevel.Service.Components.Federation;
+using Galtevel.Service.Components.RemoteAccess;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -59,6 +60,7 @@ public sealed class ManagedMemoRangeEditInput : ManagedMemoRangeInput
 [ApiController]
 [Route("management/library/summary-edits")]
 [RequestSizeLimit(1_048_576)]
+[RemoteAccessible]
 public sealed class ManagedSummaryEditorController : Controller
 {
     private readonly AcquisitionPlanService _plans;

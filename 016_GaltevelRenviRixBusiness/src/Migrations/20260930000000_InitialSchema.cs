@@ -212,13 +212,36 @@ namespace Galtevel.RenviRix.Business.Migrations
                     AvailabilityJson = t.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: t => t.PrimaryKey("PK_PostParserTasks", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "CollectionMemos",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    CollectionId = t.Column<int>(type: "INTEGER", nullable: true),
+                    Name = t.Column<string>(type: "TEXT", nullable: false),
+                    GlobalStartAt = t.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_CollectionMemos", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "CollectionMemoRanges",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    MemoId = t.Column<int>(type: "INTEGER", nullable: false),
+                    Start = t.Column<string>(type: "TEXT", nullable: false),
+                    End = t.Column<string>(type: "TEXT", nullable: true)
+                },
+                constraints: t => t.PrimaryKey("PK_CollectionMemoRanges", x => x.Id));
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             foreach (var table in KeyedTables.Concat(["Resources", "ResourceProfiles", "AcquisitionTasks", "AcquisitionHandoffs",
                          "DownloadTasks", "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers", "ComparisonResultGroups",
-                         "ComparisonResultGroupMembers", "ComparisonResultPairs", "PostParserTasks"]))
+                         "ComparisonResultGroupMembers", "ComparisonResultPairs", "PostParserTasks", "CollectionMemos", "CollectionMemoRanges"]))
             {
                 migrationBuilder.DropTable(name: table);
             }

@@ -459,6 +459,57 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.ToTable("ArtifactOperationBindings");
                 });
 
+            modelBuilder.Entity("Galtevel.RenviRix.Business.Components.CollectionMemo.Models.Db.CollectionMemoDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("CollectionId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("GlobalStartAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("CollectionMemos");
+                });
+
+            modelBuilder.Entity("Galtevel.RenviRix.Business.Components.CollectionMemo.Models.Db.CollectionMemoRangeDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("End")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Label")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("MemoId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Note")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Start")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("CollectionMemoRanges");
+                });
+
             modelBuilder.Entity("Galtevel.RenviRix.Business.Components.Downloader.Models.Db.CloudDownloadOperationDbModel", b =>
                 {
                     b.Property<int>("Id")

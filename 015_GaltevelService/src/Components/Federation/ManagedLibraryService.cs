@@ -80,4 +80,7 @@ public static class ManagedSummaryEdits
     public static readonly object PairedManagerKey = new();
 
     public static bool IsPairedManager(HttpContext context) => context.Items[PairedManagerKey] is true;
+
+    /// <summary>A summary edit passes only as a paired managing device's signed request.</summary>
+    public static bool HasEditProof(HttpContext context) => IsPairedManager(context);
 }
