@@ -68,6 +68,7 @@ public sealed class GaltevelStartup
         services.AddSingleton<ManagedLibraryMappingTreeTokens>();
         services.AddSingleton<MetadataSourceJournalGate>();
         services.AddScoped<ManagedLibraryService>();
+        services.AddScoped<SourceResourceProfileService>();
         services.AddScoped<AcquisitionPlanService>();
         services.AddScoped<CollectionMemoService>();
         services.AddScoped<ManagedLibraryMappingTreeService>();

@@ -129,4 +129,19 @@ public sealed class FederationManagerTests : IDisposable
             Assert.Equal("Renamed", db.CollectionMemos.Single(m => m.Id == memo).Name);
         }
     }
+
+    [Fact]
+    public async Task Lists_the_profile_sources_and_previews_a_devices_resources()
+    {
+        var sources = (await Json(await _client.GetAsync("/resource-profile/sources")))["data"]!;
+        Assert.Equal(["local", "managed"], sources.Select(s => s["kind"]!.Value<string>()));
+        Assert.Equal(_serverId, sources[1]!["deviceId"]!.Value<string>());
+
+        var preview = await _client.PostAsync($"/resource-profile/sources/{_serverId}/preview",
+            new StringContent("""{ "keyword": "b" }""", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, preview.StatusCode);
+        var page = await Json(preview);
+        Assert.Equal(1, page["totalCount"]!.Value<int>());
+        Assert.Equal(Path.Combine(_library, "y", "B"), page["data"]![0]!["path"]!.Value<string>());
+    }
 }

@@ -28,6 +28,10 @@ public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityPro
     private static readonly Dictionary<string, (HttpMethod Method, string Path)> Operations = new(StringComparer.Ordinal)
     {
         ["resourcePathMappingTree"] = (HttpMethod.Get, "/management/library/path-mapping-tree"),
+        ["resourceProfile.properties"] = (HttpMethod.Get, "/resource-profile/sources/{server}/properties"),
+        ["resourceProfile.filter-value"] = (HttpMethod.Post, "/resource-profile/sources/{server}/filter-value"),
+        ["resourceProfile.search-resolve"] = (HttpMethod.Post, "/resource-profile/sources/{server}/search/resolve"),
+        ["resourceProfile.preview"] = (HttpMethod.Post, "/resource-profile/sources/{server}/preview"),
     };
 
     public async Task<ManagedLibraryInfo> InfoAsync(CancellationToken ct)
@@ -55,7 +59,7 @@ public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityPro
         var query = new Dictionary<string, string?> { ["managedLibraryEpoch"] = request.LibraryEpoch };
         foreach (var (key, values) in request.Query ?? [])
             query[key] = string.Join(",", values);
-        var path = route.Path.Replace("{id}", request.Id?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        var path = route.Path.Replace("{server}", serverId);
         return SendAsync(serverId, new(route.Method, QueryHelpers.AddQueryString(path, query), request.Body?.ToString(Formatting.None)), ct);
     }
 
