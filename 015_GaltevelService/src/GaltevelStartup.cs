@@ -1,6 +1,8 @@
 using Bootstrap.Components.Configuration.Abstractions;
 using Bootstrap.Models.ResponseModels;
+using Galtevel.Abstractions.Components.Localization;
 using Galtevel.Abstractions.Components.Network;
+using Galtevel.Abstractions.Components.Tasks;
 using Galtevel.Abstractions.Services;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
@@ -24,6 +26,7 @@ using Galtevel.Service.Components.Changelog;
 using Galtevel.Service.Components.RemoteAccess;
 using Galtevel.Service.Components.Federation;
 using Galtevel.Service.Components.Federation.MetadataReplicas;
+using Galtevel.Service.Components.Localization;
 using Galtevel.Service.Components.CloudDownloads;
 using Galtevel.Service.Components.DownloadIntents;
 using Galtevel.Service.Components.Downloader;
@@ -37,6 +40,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Galtevel.Service;
 
@@ -73,6 +77,16 @@ public sealed class GaltevelStartup
         services.AddScoped<CollectionMemoService>();
         services.AddScoped<ManagedLibraryMappingTreeService>();
         services.AddScoped<MetadataSourceFeed>();
+        services.AddSingleton<IFederationDataDirectory, FederationDataDirectory>();
+        services.AddSingleton<MetadataReplicaStore>();
+        services.AddSingleton<MetadataReplicaRegistry>();
+        services.AddSingleton<MetadataSyncActivityStore>();
+        services.AddSingleton<MetadataReplicaCoordinator>();
+        services.AddScoped<MetadataReplicaSyncService>();
+        services.AddSingleton<IGaltevelLocalizer, GaltevelLocalizer>();
+        services.TryAddSingleton<BTaskManager>();
+        services.AddSingleton<AbstractPredefinedBTaskBuilder, MetadataSyncTask>();
+        services.AddHostedService<PredefinedBTaskHost>();
         services.AddHttpClient();
         services.AddSingleton<IHttpDownloader, HttpDownloader>();
         services.AddSingleton<ITorrentDownloader, TorrentEngine.StandInTorrentDownloader>();

@@ -5,6 +5,8 @@ using Galtevel.Modules.Acquisition.Abstractions.Models.Domain.Constants;
 using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.RenviRix.Business;
 using Galtevel.RenviRix.Business.Components.CollectionMemo.Models.Db;
+using Galtevel.Abstractions.Components.Tasks;
+using Galtevel.Service.Components.Federation.MetadataReplicas;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -143,5 +145,33 @@ public sealed class FederationManagerTests : IDisposable
         var page = await Json(preview);
         Assert.Equal(1, page["totalCount"]!.Value<int>());
         Assert.Equal(Path.Combine(_library, "y", "B"), page["data"]![0]!["path"]!.Value<string>());
+    }
+
+    [Fact]
+    public async Task Syncs_the_devices_metadata_into_the_managers_replica_and_carries_a_change()
+    {
+        Assert.Contains(_manager.Services.GetRequiredService<BTaskManager>().Tasks, t => t.Id == "MetadataSync");
+        var epoch = JObject.Parse(await _deviceClient.GetStringAsync("/management/library/info"))["libraryEpoch"]!.Value<string>()!;
+        var replica = new ReplicaIdentity(_serverId, epoch);
+        var store = _manager.Services.GetRequiredService<MetadataReplicaStore>();
+        async Task<JObject> Synced(int id)
+        {
+            using var scope = _manager.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<MetadataReplicaSyncService>().SyncAllAsync(scope.ServiceProvider, default);
+            return JObject.Parse(Assert.Single(await store.GetRowsByIdsAsync(replica, [id], default)).ResourceJson);
+        }
+
+        int first;
+        using (var scope = _device.Services.CreateScope())
+            first = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().Resources.Min(r => r.Id);
+        Assert.Equal(JTokenType.Null, (await Synced(first))["playedAt"]!.Type);
+
+        using (var scope = _device.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
+            db.Resources.Single(r => r.Id == first).PlayedAt = DateTime.UtcNow;
+            db.SaveChanges();
+        }
+        Assert.NotEqual(JTokenType.Null, (await Synced(first))["playedAt"]!.Type);
     }
 }

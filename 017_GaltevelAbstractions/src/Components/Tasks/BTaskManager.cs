@@ -37,4 +37,8 @@ public class BTask
 {
     public BTaskStatus Status { get; set; } = BTaskStatus.NotStarted;
     public object? Data { get; set; }
+    public BTaskText? Process { get; private set; }
+    public string? Error { get; set; }
+
+    public void SetProcess(BTaskText process) => Process = process;
 }
