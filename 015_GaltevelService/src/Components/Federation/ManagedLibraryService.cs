@@ -56,9 +56,8 @@ public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityPro
     {
         if (!Operations.TryGetValue(request.Operation, out var route))
             throw new FederationAccessException("UnknownOperation", 400, "This library operation is not supported.");
-        var query = new Dictionary<string, string?> { ["managedLibraryEpoch"] = request.LibraryEpoch };
-        foreach (var (key, values) in request.Query ?? [])
-            query[key] = string.Join(",", values);
+        var query = new List<KeyValuePair<string, string?>> { new("managedLibraryEpoch", request.LibraryEpoch) };
+        query.AddRange((request.Query ?? []).SelectMany(q => q.Value.Select(v => new KeyValuePair<string, string?>(q.Key, v))));
         var path = route.Path.Replace("{server}", serverId);
         return SendAsync(serverId, new(route.Method, QueryHelpers.AddQueryString(path, query), request.Body?.ToString(Formatting.None)), ct);
     }

@@ -43,10 +43,10 @@ public sealed class SourceResourceProfileService(GaltevelDbContext db, INodeIden
     public async Task<ResourceProfileSourceInfo> InfoAsync(string deviceId, string? libraryEpoch, CancellationToken ct)
     {
         var identity = await identities.GetAsync(ct);
-        var info = deviceId == identity.NodeId
+        var remote = deviceId == identity.NodeId ? null : await library.RemoteInfoAsync(deviceId, ct);
+        var info = remote is null
             ? new ResourceProfileSourceInfo(identity.NodeId, identity.Name, identity.LibraryEpoch)
-            : await library.RemoteInfoAsync(deviceId, ct) is var remote
-                ? new ResourceProfileSourceInfo(remote.ServerId, remote.Name, remote.LibraryEpoch) : null!;
+            : new ResourceProfileSourceInfo(remote.ServerId, remote.Name, remote.LibraryEpoch);
         Expect(info.LibraryEpoch, libraryEpoch);
         return info;
     }
