@@ -69,7 +69,7 @@ public sealed class FederationManagerTests : IDisposable
         _manager = new GaltevelAppFactory();
         Directory.CreateDirectory(Path.Combine(_manager.DataDirectory, "remote-access"));
         File.WriteAllText(Path.Combine(_manager.DataDirectory, "remote-access", "managed-servers.json"),
-            $$"""[{ "serverId": "{{_serverId}}", "name": "Device", "address": "{{_deviceClient.BaseAddress}}", "deviceId": "manager", "key": "{{Key}}" }]""");
+            $$"""[{ "serverId": "{{_serverId}}", "name": "Device", "address": "{{_deviceClient.BaseAddress}}", "deviceId": "manager", "key": "{{Key}}", "state": "Active" }]""");
         _client = _manager.CreateClient();
     }
 

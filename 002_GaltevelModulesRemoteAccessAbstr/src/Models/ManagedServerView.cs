@@ -1,5 +1,9 @@
+using System.Text.Json.Serialization;
+
 namespace Galtevel.Modules.RemoteAccess.Abstractions.Models;
 
+/// <summary>Written by name in the pairing file.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ManagedServerState>))]
 public enum ManagedServerState
 {
     Active = 1,
