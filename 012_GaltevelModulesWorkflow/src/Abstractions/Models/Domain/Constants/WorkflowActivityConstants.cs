@@ -24,3 +24,9 @@ public enum WorkflowActivationMode
 {
     ReActive
 }
+
+public enum WorkflowState
+{
+    Draft,
+    Ready
+}

@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Galtevel.Modules.Workflow.Abstractions.Components;
+
+public interface IWorkflowTriggerRegistry
+{
+    IReadOnlyList<IWorkflowTrigger> All { get; }
+    bool TryGet(string kind, [NotNullWhen(true)] out IWorkflowTrigger? trigger);
+}
