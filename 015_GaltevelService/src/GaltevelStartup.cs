@@ -1,7 +1,16 @@
 using Bootstrap.Components.Configuration.Abstractions;
 using Bootstrap.Models.ResponseModels;
 using Galtevel.Abstractions.Components.Network;
+using Galtevel.Abstractions.Components.FileSystem;
 using Galtevel.Abstractions.Services;
+using Galtevel.Modules.Acquisition.Components.Workflow;
+using Galtevel.Modules.Workflow.Abstractions.Components;
+using Galtevel.Modules.Workflow.Artifacts;
+using Galtevel.Modules.Workflow.Extensions;
+using Galtevel.RenviRix.Business.Components.Artifacts;
+using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain;
+using Galtevel.RenviRix.Business.Components.PostParser.Workflow;
+using Galtevel.Service.Components.Workflow;
 using Galtevel.RenviRix.Business.Services;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.Modules.Federation.Identity;
@@ -93,6 +102,19 @@ public sealed class GaltevelStartup
         services.AddSourceAvailabilityProbes();
         services.AddScoped<SourceAvailabilityBatchService>();
         services.AddPostParser();
+        services.AddWorkflow<GaltevelDbContext>();
+        services.AddScoped<IArtifactOperationStore>(sp => new ArtifactOperationStore(sp.GetRequiredService<GaltevelDbContext>(),
+            sp.GetRequiredService<AppService>(), sp.GetService<IUserStoragePolicy>()));
+        services.AddSingleton<IWorkflowTrigger, AcquisitionStatusChangedTrigger>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, AcquisitionItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, AcquisitionStatusChangeItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, SubscriptionAnyItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, PixivIllustItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, ExHentaiGalleryItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, SearchQueryItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor, DownloaderCompletedItemTypeDescriptor>();
+        services.AddSingleton<IWorkflowItemTypeDescriptor>(
+            new PostParserItemTypeDescriptor("item.postParser.task", "Post parser task", typeof(PostParserTask)));
 
         services.AddControllers(o =>
             {

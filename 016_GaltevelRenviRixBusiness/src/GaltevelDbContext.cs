@@ -3,6 +3,7 @@ using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Federation.Models.Db;
 using Galtevel.RenviRix.Business.Components.Downloader.Models.Db;
 using Galtevel.Modules.Comparison.Models.Db;
+using Galtevel.Modules.Workflow.Abstractions.Models.Db;
 using Galtevel.Modules.Workflow.Artifacts;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Microsoft.EntityFrameworkCore;
@@ -20,6 +21,13 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     public DbSet<AcquisitionTaskDbModel> AcquisitionTasks { get; set; } = null!;
     public DbSet<AcquisitionHandoffDbModel> AcquisitionHandoffs { get; set; } = null!;
     public DbSet<ProcessingPlanRevisionDbModel> ProcessingPlanRevisions { get; set; } = null!;
+    public DbSet<WorkflowDefinitionDbModel> WorkflowDefinitions { get; set; } = null!;
+    public DbSet<WorkflowActivityDbModel> WorkflowActivities { get; set; } = null!;
+    public DbSet<WorkflowRunDbModel> WorkflowRuns { get; set; } = null!;
+    public DbSet<WorkflowRunSourceDbModel> WorkflowRunSources { get; set; } = null!;
+    public DbSet<WorkflowNodeExecutionDbModel> WorkflowNodeExecutions { get; set; } = null!;
+    public DbSet<ArtifactOperationDbModel> ArtifactOperations { get; set; } = null!;
+    public DbSet<ArtifactDbModel> Artifacts { get; set; } = null!;
     public DbSet<ArtifactOperationBindingDbModel> ArtifactOperationBindings { get; set; } = null!;
     public DbSet<ArtifactLineageDbModel> ArtifactLineage { get; set; } = null!;
     public DbSet<ArtifactConsumerDbModel> ArtifactConsumers { get; set; } = null!;
@@ -36,6 +44,13 @@ public class GaltevelDbContext(DbContextOptions<GaltevelDbContext> options) : Db
     {
         base.OnModelCreating(modelBuilder);
         modelBuilder.Entity<ArtifactOperationBindingDbModel>().HasIndex(x => x.OperationId);
+        modelBuilder.Entity<WorkflowRunDbModel>(b =>
+        {
+            b.HasMany(x => x.Sources).WithOne().HasForeignKey(x => x.WorkflowRunId);
+            b.HasMany(x => x.NodeExecutions).WithOne().HasForeignKey(x => x.WorkflowRunId);
+        });
+        modelBuilder.Entity<WorkflowActivityDbModel>().HasIndex(x => x.WorkflowDefinitionId);
+        modelBuilder.Entity<ArtifactOperationDbModel>().HasIndex(x => x.IntentKey);
         modelBuilder.Entity<AcquisitionTaskDbModel>(b =>
         {
             b.HasIndex(x => x.WorkflowRunId);

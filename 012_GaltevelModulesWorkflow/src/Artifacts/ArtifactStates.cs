@@ -8,7 +8,8 @@ public enum ArtifactLocationState
     Committed,
     Unavailable,
     Missing,
-    Corrupt
+    Corrupt,
+    Quarantined
 }
 
 public enum ArtifactOperationState
@@ -22,5 +23,12 @@ public enum ArtifactOperationState
 
 public enum ArtifactClaimStatus
 {
-    PublicationPending
+    /// <summary>The caller holds a new lease on the operation.</summary>
+    Claimed,
+    /// <summary>The operation already committed an artifact that still validates.</summary>
+    Committed,
+    /// <summary>Another owner holds a live lease.</summary>
+    PublicationPending,
+    /// <summary>The operation failed and the request does not allow a retry, or the expected attempt did not match.</summary>
+    Refused
 }

@@ -17,8 +17,7 @@ namespace Galtevel.RenviRix.Business.Migrations
     {
         private static readonly string[] KeyedTables =
         [
-            "AcquisitionLeads", "WorkflowRuns", "WorkflowDefinitions", "WorkflowActivities",
-            "WorkflowNodeExecutions", "ComparisonPlans",
+            "AcquisitionLeads", "ComparisonPlans",
             "ResourceProcessingJobs", "DownloadResults",
             "DownloadResultProcessing"
         ];
@@ -125,6 +124,138 @@ namespace Galtevel.RenviRix.Business.Migrations
                 },
                 constraints: t => t.PrimaryKey("PK_DownloadTasks", x => x.Id));
 
+            // PlanSnapshotJson comes with AddAcquisitionPlansAndWorkflowSnapshots.
+            migrationBuilder.CreateTable(
+                name: "WorkflowRuns",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    WorkflowDefinitionId = t.Column<int>(type: "INTEGER", nullable: false),
+                    Status = t.Column<int>(type: "INTEGER", nullable: false),
+                    TriggerSource = t.Column<string>(type: "TEXT", nullable: true),
+                    BusinessKeyId = t.Column<int>(type: "INTEGER", nullable: false),
+                    PayloadJson = t.Column<string>(type: "TEXT", nullable: true),
+                    CurrentStepIndex = t.Column<int>(type: "INTEGER", nullable: true),
+                    CurrentItemJson = t.Column<string>(type: "TEXT", nullable: true),
+                    WaitPromptJson = t.Column<string>(type: "TEXT", nullable: true),
+                    StepStatsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    ErrorMessage = t.Column<string>(type: "TEXT", nullable: true),
+                    ErrorCode = t.Column<string>(type: "TEXT", nullable: true),
+                    ErrorCategory = t.Column<string>(type: "TEXT", nullable: true),
+                    AttemptCount = t.Column<int>(type: "INTEGER", nullable: false),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    StartedAt = t.Column<DateTime>(type: "TEXT", nullable: true),
+                    CompletedAt = t.Column<DateTime>(type: "TEXT", nullable: true)
+                },
+                constraints: t => t.PrimaryKey("PK_WorkflowRuns", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "WorkflowRunSources",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    WorkflowRunId = t.Column<int>(type: "INTEGER", nullable: false),
+                    Module = t.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    EntityKind = t.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    EntityId = t.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
+                    Revision = t.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    ResultKey = t.Column<string>(type: "TEXT", maxLength: 500, nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_WorkflowRunSources", x => x.Id));
+
+            // ParametersJson comes with AddWorkflowInvocationParameters.
+            migrationBuilder.CreateTable(
+                name: "WorkflowDefinitions",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    Name = t.Column<string>(type: "TEXT", nullable: false),
+                    Description = t.Column<string>(type: "TEXT", nullable: true),
+                    TriggerKind = t.Column<string>(type: "TEXT", nullable: false),
+                    TriggerFilterJson = t.Column<string>(type: "TEXT", nullable: true),
+                    Enabled = t.Column<bool>(type: "INTEGER", nullable: false),
+                    State = t.Column<int>(type: "INTEGER", nullable: false),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_WorkflowDefinitions", x => x.Id));
+
+            // ParameterBindingsJson comes with AddWorkflowInvocationParameters.
+            migrationBuilder.CreateTable(
+                name: "WorkflowActivities",
+                columns: t => new
+                {
+                    Id = t.Column<int>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    WorkflowDefinitionId = t.Column<int>(type: "INTEGER", nullable: false),
+                    Order = t.Column<int>(type: "INTEGER", nullable: false),
+                    NodeId = t.Column<string>(type: "TEXT", nullable: true),
+                    Kind = t.Column<string>(type: "TEXT", nullable: false),
+                    Notes = t.Column<string>(type: "TEXT", nullable: true),
+                    ConfigJson = t.Column<string>(type: "TEXT", nullable: false),
+                    OnItemError = t.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_WorkflowActivities", x => x.Id));
+
+            // InputsJson and InputsTruncated come with WorkflowNodeInputMetadata.
+            migrationBuilder.CreateTable(
+                name: "WorkflowNodeExecutions",
+                columns: t => new
+                {
+                    Id = t.Column<long>(type: "INTEGER", nullable: false).Annotation("Sqlite:Autoincrement", true),
+                    WorkflowRunId = t.Column<int>(type: "INTEGER", nullable: false),
+                    NodeId = t.Column<string>(type: "TEXT", nullable: false),
+                    StepIndex = t.Column<int>(type: "INTEGER", nullable: false),
+                    Kind = t.Column<string>(type: "TEXT", nullable: false),
+                    Attempt = t.Column<int>(type: "INTEGER", nullable: false),
+                    Status = t.Column<string>(type: "TEXT", nullable: false),
+                    StartedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    CompletedAt = t.Column<DateTime>(type: "TEXT", nullable: true),
+                    OutputsJson = t.Column<string>(type: "TEXT", nullable: true),
+                    OutputsTruncated = t.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_WorkflowNodeExecutions", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "ArtifactOperations",
+                columns: t => new
+                {
+                    Id = t.Column<string>(type: "TEXT", nullable: false),
+                    IntentKey = t.Column<string>(type: "TEXT", nullable: false),
+                    Kind = t.Column<string>(type: "TEXT", nullable: false),
+                    InputFingerprint = t.Column<string>(type: "TEXT", nullable: false),
+                    Restartable = t.Column<bool>(type: "INTEGER", nullable: false),
+                    LeaseOwner = t.Column<string>(type: "TEXT", nullable: true),
+                    LeaseToken = t.Column<string>(type: "TEXT", nullable: true),
+                    LeaseUntil = t.Column<DateTime>(type: "TEXT", nullable: true),
+                    OutputArtifactId = t.Column<string>(type: "TEXT", nullable: true),
+                    Error = t.Column<string>(type: "TEXT", nullable: true),
+                    Attempt = t.Column<int>(type: "INTEGER", nullable: false),
+                    State = t.Column<int>(type: "INTEGER", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_ArtifactOperations", x => x.Id));
+
+            migrationBuilder.CreateTable(
+                name: "Artifacts",
+                columns: t => new
+                {
+                    Id = t.Column<string>(type: "TEXT", nullable: false),
+                    OperationId = t.Column<string>(type: "TEXT", nullable: false),
+                    Kind = t.Column<string>(type: "TEXT", nullable: false),
+                    RootPath = t.Column<string>(type: "TEXT", nullable: false),
+                    RootIsAppData = t.Column<bool>(type: "INTEGER", nullable: false),
+                    QuarantineSourceRootPath = t.Column<string>(type: "TEXT", nullable: true),
+                    QuarantineSourceRootIsAppData = t.Column<bool>(type: "INTEGER", nullable: false),
+                    ManifestJson = t.Column<string>(type: "TEXT", nullable: false),
+                    Fingerprint = t.Column<string>(type: "TEXT", nullable: false),
+                    State = t.Column<int>(type: "INTEGER", nullable: false),
+                    Managed = t.Column<bool>(type: "INTEGER", nullable: false),
+                    MetadataJson = t.Column<string>(type: "TEXT", nullable: true),
+                    CreatedAt = t.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = t.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: t => t.PrimaryKey("PK_Artifacts", x => x.Id));
+
             migrationBuilder.CreateTable(
                 name: "ArtifactOperationBindings",
                 columns: t => new
@@ -217,6 +348,8 @@ namespace Galtevel.RenviRix.Business.Migrations
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             foreach (var table in KeyedTables.Concat(["Resources", "ResourceProfiles", "AcquisitionTasks", "AcquisitionHandoffs",
+                         "WorkflowRuns", "WorkflowRunSources", "WorkflowDefinitions", "WorkflowActivities", "WorkflowNodeExecutions",
+                         "ArtifactOperations", "Artifacts",
                          "DownloadTasks", "ArtifactOperationBindings", "ArtifactLineage", "ArtifactConsumers", "ComparisonResultGroups",
                          "ComparisonResultGroupMembers", "ComparisonResultPairs", "PostParserTasks"]))
             {

@@ -3,6 +3,7 @@ using System;
 using Galtevel.RenviRix.Business;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 #nullable disable
 
@@ -14,6 +15,7 @@ namespace Galtevel.RenviRix.Business.Migrations
     {
         protected override void BuildModel(ModelBuilder modelBuilder)
         {
+#pragma warning disable 612, 618
             modelBuilder.HasAnnotation("ProductVersion", "10.0.15");
 
             modelBuilder.Entity("Galtevel.Abstractions.Models.Db.ResourceDbModel", b =>
@@ -97,7 +99,6 @@ namespace Galtevel.RenviRix.Business.Migrations
             modelBuilder.Entity("Galtevel.Modules.Acquisition.Abstractions.Models.Db.AcquisitionHandoffDbModel", b =>
                 {
                     b.Property<string>("Id")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int?>("AcquisitionTaskId")
@@ -249,7 +250,6 @@ namespace Galtevel.RenviRix.Business.Migrations
             modelBuilder.Entity("Galtevel.Modules.Acquisition.Abstractions.Models.Db.ProcessingPlanRevisionDbModel", b =>
                 {
                     b.Property<string>("Id")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("CreatedAt")
@@ -380,10 +380,243 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.ToTable("MetadataSourceHeads");
                 });
 
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowActivityDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ConfigJson")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("NodeId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Notes")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("OnItemError")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Order")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ParameterBindingsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("WorkflowDefinitionId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("WorkflowDefinitionId");
+
+                    b.ToTable("WorkflowActivities");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowDefinitionDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("Enabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ParametersJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("State")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("TriggerFilterJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("TriggerKind")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("WorkflowDefinitions");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowNodeExecutionDbModel", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Attempt")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("InputsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("InputsTruncated")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("NodeId")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OutputsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("OutputsTruncated")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("StartedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Status")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("StepIndex")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("WorkflowRunId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("WorkflowRunId");
+
+                    b.ToTable("WorkflowNodeExecutions");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("AttemptCount")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("BusinessKeyId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("CurrentItemJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("CurrentStepIndex")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ErrorCategory")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ErrorCode")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ErrorMessage")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PayloadJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PlanSnapshotJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("StartedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("StepStatsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("TriggerSource")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("WaitPromptJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("WorkflowDefinitionId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("WorkflowRuns");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunSourceDbModel", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("EntityId")
+                        .IsRequired()
+                        .HasMaxLength(500)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("EntityKind")
+                        .IsRequired()
+                        .HasMaxLength(100)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Module")
+                        .IsRequired()
+                        .HasMaxLength(100)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ResultKey")
+                        .IsRequired()
+                        .HasMaxLength(500)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Revision")
+                        .IsRequired()
+                        .HasMaxLength(100)
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("WorkflowRunId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("WorkflowRunId");
+
+                    b.ToTable("WorkflowRunSources");
+                });
+
             modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactConsumerDbModel", b =>
                 {
                     b.Property<string>("Id")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ConsumerKey")
@@ -411,10 +644,63 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.ToTable("ArtifactConsumers");
                 });
 
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactDbModel", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Fingerprint")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("Managed")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ManifestJson")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("MetadataJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OperationId")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("QuarantineSourceRootIsAppData")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("QuarantineSourceRootPath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("RootIsAppData")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("RootPath")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("State")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Artifacts");
+                });
+
             modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactLineageDbModel", b =>
                 {
                     b.Property<string>("Id")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ChildArtifactId")
@@ -433,7 +719,6 @@ namespace Galtevel.RenviRix.Business.Migrations
             modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactOperationBindingDbModel", b =>
                 {
                     b.Property<string>("Id")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("OperationId")
@@ -457,6 +742,57 @@ namespace Galtevel.RenviRix.Business.Migrations
                     b.HasIndex("OperationId");
 
                     b.ToTable("ArtifactOperationBindings");
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Artifacts.ArtifactOperationDbModel", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Attempt")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Error")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("InputFingerprint")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("IntentKey")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("LeaseOwner")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("LeaseToken")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("LeaseUntil")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OutputArtifactId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("Restartable")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("State")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("IntentKey");
+
+                    b.ToTable("ArtifactOperations");
                 });
 
             modelBuilder.Entity("Galtevel.RenviRix.Business.Components.Downloader.Models.Db.CloudDownloadOperationDbModel", b =>
@@ -609,6 +945,32 @@ namespace Galtevel.RenviRix.Business.Migrations
 
                     b.ToTable("PostParserTasks");
                 });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowNodeExecutionDbModel", b =>
+                {
+                    b.HasOne("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunDbModel", null)
+                        .WithMany("NodeExecutions")
+                        .HasForeignKey("WorkflowRunId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunSourceDbModel", b =>
+                {
+                    b.HasOne("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunDbModel", null)
+                        .WithMany("Sources")
+                        .HasForeignKey("WorkflowRunId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunDbModel", b =>
+                {
+                    b.Navigation("NodeExecutions");
+
+                    b.Navigation("Sources");
+                });
+#pragma warning restore 612, 618
         }
     }
 }

@@ -63,7 +63,7 @@ public sealed partial class ArtifactOperationStore : IArtifactOperationStore
         {
             var record = await GetArtifactAsync(artifactId, ct);
             if (record is not null && record.Kind == "publishedFiles" &&
-                record.State == ArtifactLocationState.Committed && record.RootDirectory == root &&
+                record.State == ArtifactLocationState.Available && record.RootDirectory == root &&
                 record.Fingerprint == fingerprint)
             {
                 var scope = ArtifactVerifiedFileScope.TryCapture(root, record.Manifest, files, ct, _verifiedMount);
@@ -134,10 +134,10 @@ public sealed partial class ArtifactOperationStore : IArtifactOperationStore
     {
         ArtifactDbModel? row = await _db.Set<ArtifactDbModel>().AsNoTracking().SingleOrDefaultAsync(a => a.Id == artifactId, ct);
         // A missing row also returns null here, since null?.State is not Committed.
-        if (row?.State != ArtifactLocationState.Committed)
+        if (row?.State != ArtifactLocationState.Available)
             return null;
         ArtifactValidation validation = await ValidateAsync(artifactId, ct: ct);
-        if (!validation.IsAllowed)
+        if (!validation.Available)
             return null;
         return await Project(row, ct);
     }
@@ -186,9 +186,9 @@ public sealed partial class ArtifactOperationStore : IArtifactOperationStore
     /// true only when exactly one row changed.
     /// </summary>
     private async Task<bool> RenewCore(ArtifactOperationLease lease, TimeSpan duration, CancellationToken ct) =>
-        await _db.Set<ArtifactOperationDbModel>().Where(o => o.Id == lease.OperationId && o.LeaseGeneration == lease.Generation &&
-                o.OwnerId == lease.OwnerId && o.State == ArtifactOperationState.Running)
-            .ExecuteUpdateAsync(p => p.SetProperty(o => o.LeaseExpiresAt, DateTime.UtcNow.Add(duration)), ct) == 1;
+        await _db.Set<ArtifactOperationDbModel>().Where(o => o.Id == lease.OperationId && o.LeaseToken == lease.Token &&
+                o.State == ArtifactOperationState.Running)
+            .ExecuteUpdateAsync(p => p.SetProperty(o => o.LeaseUntil, DateTime.UtcNow.Add(duration)), ct) == 1;
 
     public async Task<ArtifactRecord> CompleteAsync(ArtifactOperationLease lease, ArtifactRegistration registration,
         CancellationToken ct = default)
@@ -204,11 +204,11 @@ public sealed partial class ArtifactOperationStore : IArtifactOperationStore
         // Pure SQLite retains a coarse write lock across optimistic command results. Do not
         // acquire the maintenance gate while that transaction is live; a waiting maintenance
         // gate would otherwise prevent the mutation from obtaining SQLite's writer lock.
-        int updated = await _db.Set<ArtifactOperationDbModel>().Where(o => o.Id == lease.OperationId && o.LeaseGeneration == lease.Generation &&
-                o.OwnerId == lease.OwnerId && o.State != ArtifactOperationState.Committed)
+        int updated = await _db.Set<ArtifactOperationDbModel>().Where(o => o.Id == lease.OperationId && o.LeaseToken == lease.Token &&
+                o.State != ArtifactOperationState.Committed)
             .ExecuteUpdateAsync(p => p.SetProperty(o => o.State, outcomeUnknown
                     ? ArtifactOperationState.Abandoned : ArtifactOperationState.Failed)
-                .SetProperty(o => o.LeaseExpiresAt, (DateTime?)null).SetProperty(o => o.Error, error)
+                .SetProperty(o => o.LeaseUntil, (DateTime?)null).SetProperty(o => o.Error, error)
                 .SetProperty(o => o.UpdatedAt, DateTime.UtcNow), ct);
         // Exactly one row must match on id, generation and owner. A committed operation is never
         // moved to Failed or Abandoned.
@@ -277,7 +277,7 @@ public sealed partial class ArtifactOperationStore : IArtifactOperationStore
         CancellationToken ct = default)
     {
         ValidateDuration(leaseDuration);
-        int renewed = await _db.Set<ArtifactOperationBindingDbModel>().Where(b => b.OperationId == operationId && b.ConsumerId == consumerKey && b.State == ArtifactOperationBindingState.Active).ExecuteUpdateAsync(p => p.SetProperty(b => b.RenewUntil, DateTime.UtcNow.Add(leaseDuration)), ct);
+        int renewed = await _db.Set<ArtifactConsumerDbModel>().Where(b => b.OperationId == operationId && b.ConsumerKey == consumerKey && b.ReleasedAt == null).ExecuteUpdateAsync(p => p.SetProperty(b => b.LeaseUntil, DateTime.UtcNow.Add(leaseDuration)), ct);
         // Any number of matching active bindings counts as renewed.
         return renewed > 0;
     }
