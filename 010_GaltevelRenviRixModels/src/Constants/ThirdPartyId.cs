@@ -6,5 +6,8 @@ public enum ThirdPartyId
     GoFile,
     Pixeldrain,
     GoogleDrive,
-    Mega
+    Mega,
+    Steam,
+    DLsite,
+    Bangumi
 }

@@ -1,5 +1,4 @@
 using System;
-using Galtevel.Abstractions.Models.View;
 using Galtevel.Infrastructures.Components.Gui;
 using Galtevel.Infrastructures.Components.App;
 
