@@ -19,3 +19,10 @@ public record PythonRuntimeConfiguration
 
 /// <summary>What a probe of a Python source found; the fingerprint tells sources apart.</summary>
 public record PythonRuntimeInfo(string PythonVersion, string Architecture, string Executable, string SourceFingerprint);
+
+/// <summary>The saved Python source for cloud tools and what its last probe found.</summary>
+public record PythonRuntimeOptions
+{
+    public PythonRuntimeConfiguration Configuration { get; set; } = new();
+    public PythonRuntimeInfo? Runtime { get; set; }
+}

@@ -9,5 +9,12 @@ public enum ThirdPartyId
     Mega,
     Steam,
     DLsite,
-    Bangumi
+    Bangumi,
+    Bilibili,
+    ExHentai,
+    Pixiv,
+    Fanbox,
+    Fantia,
+    Cien,
+    Patreon
 }
