@@ -6,6 +6,8 @@ using Galtevel.Abstractions.Services;
 using Galtevel.Modules.Acquisition.Components.Workflow;
 using Galtevel.Modules.Workflow.Abstractions.Components;
 using Galtevel.Modules.Workflow.Artifacts;
+using Galtevel.Modules.Player.Extensions;
+using Galtevel.Modules.Player.Services;
 using Galtevel.Modules.Workflow.Extensions;
 using Galtevel.RenviRix.Business.Components.Artifacts;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain;
@@ -103,6 +105,8 @@ public sealed class GaltevelStartup
         services.AddScoped<SourceAvailabilityBatchService>();
         services.AddPostParser();
         services.AddWorkflow<GaltevelDbContext>();
+        services.AddPlayerModule(o => o.DevicePlaybackPreferencesFile =
+            () => Path.Combine(dataDirectory, DevicePlaybackPreferencesStore.FileName));
         services.AddScoped<IArtifactOperationStore>(sp => new ArtifactOperationStore(sp.GetRequiredService<GaltevelDbContext>(),
             sp.GetRequiredService<AppService>(), sp.GetService<IUserStoragePolicy>()));
         services.AddSingleton<IWorkflowTrigger, AcquisitionStatusChangedTrigger>();
