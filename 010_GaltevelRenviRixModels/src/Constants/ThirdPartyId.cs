@@ -6,5 +6,15 @@ public enum ThirdPartyId
     GoFile,
     Pixeldrain,
     GoogleDrive,
-    Mega
+    Mega,
+    Steam,
+    DLsite,
+    Bangumi,
+    Bilibili,
+    ExHentai,
+    Pixiv,
+    Fanbox,
+    Fantia,
+    Cien,
+    Patreon
 }
