@@ -32,6 +32,9 @@ public sealed class Program
 
         var app = builder.Build();
         GaltevelStartup.Configure(app);
+        // Released as soon as the host has stopped, so a new start on this directory never waits
+        // for this Main to return.
+        app.Lifetime.ApplicationStopped.Register(instanceLock.Dispose);
         app.Run();
     }
 }
