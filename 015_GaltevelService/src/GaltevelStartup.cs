@@ -82,6 +82,8 @@ public sealed class GaltevelStartup
         services.AddSingleton<MetadataReplicaRegistry>();
         services.AddSingleton<MetadataSyncActivityStore>();
         services.AddSingleton<MetadataReplicaCoordinator>();
+        services.AddSingleton<MetadataReplicaQuery>();
+        services.AddSingleton<ManagedMetadataReader>();
         services.AddScoped<MetadataReplicaSyncService>();
         services.AddSingleton<IGaltevelLocalizer, GaltevelLocalizer>();
         services.TryAddSingleton<BTaskManager>();

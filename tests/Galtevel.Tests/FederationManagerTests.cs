@@ -174,4 +174,28 @@ public sealed class FederationManagerTests : IDisposable
         }
         Assert.NotEqual(JTokenType.Null, (await Synced(first))["playedAt"]!.Type);
     }
+
+    [Fact]
+    public async Task Answers_the_managers_resource_reads_from_the_replica_with_the_device_stopped()
+    {
+        var epoch = JObject.Parse(await _deviceClient.GetStringAsync("/management/library/info"))["libraryEpoch"]!.Value<string>()!;
+        int first;
+        using (var scope = _device.Services.CreateScope())
+            first = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().Resources.Min(r => r.Id);
+        using (var scope = _manager.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<MetadataReplicaSyncService>().SyncAllAsync(scope.ServiceProvider, default);
+        _device.Dispose();
+
+        Task<HttpResponseMessage> Read(object request) => _client.PostAsync($"/federation/local/servers/{_serverId}/library",
+            new StringContent(JObject.FromObject(request).ToString(), System.Text.Encoding.UTF8, "application/json"));
+        var search = await Read(new { libraryEpoch = epoch, operation = "resourceSearch", body = new { pageSize = 1 } });
+        Assert.Equal(HttpStatusCode.OK, search.StatusCode);
+        var page = (await Json(search))["data"]!;
+        Assert.Equal(2, page["totalCount"]!.Value<int>());
+        Assert.Equal(Path.Combine(_library, "y", "B"), Assert.Single(page["data"]!)["path"]!.Value<string>());
+
+        var one = (await Json(await Read(new { libraryEpoch = epoch, operation = "resourceGet", ids = new[] { first } })))["data"]!;
+        Assert.Equal(Path.Combine(_library, "x", "A"), Assert.Single(one)["path"]!.Value<string>());
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await Read(new { libraryEpoch = epoch, operation = "resourcePathMappingTree" })).StatusCode);
+    }
 }

@@ -3,6 +3,7 @@ using Galtevel.Modules.Federation.Security;
 using Galtevel.Modules.RemoteAccess.Abstractions.Models;
 using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.RenviRix.Business;
+using Galtevel.Service.Components.Federation.MetadataReplicas;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
@@ -22,7 +23,8 @@ public sealed record ManagedLibraryInfo(
     string? SummaryEditorVersion = null);
 
 /// <summary>This library as a managing device sees it, and the managed devices' libraries as this manager reads them.</summary>
-public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityProvider identities, IManagedServerService servers)
+public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityProvider identities, IManagedServerService servers,
+    ManagedMetadataReader replica)
 {
     /// <summary>The device routes the manager's library operations go to.</summary>
     private static readonly Dictionary<string, (HttpMethod Method, string Path)> Operations = new(StringComparer.Ordinal)
@@ -51,15 +53,19 @@ public sealed class ManagedLibraryService(GaltevelDbContext db, INodeIdentityPro
         return JsonConvert.DeserializeObject<ManagedLibraryInfo>(response.Body)!;
     }
 
-    /// <summary>Sends one library operation to the managed device, bound to the library epoch the caller saw.</summary>
-    public Task<ManagedServerResponse> ExecuteAsync(string serverId, ManagedLibraryRequest request, CancellationToken ct)
+    /// <summary>
+    /// One library operation of the managed device, bound to the library epoch the caller saw: the
+    /// metadata reads its replica holds are answered from the replica, the others are sent to the device.
+    /// </summary>
+    public async Task<ManagedServerResponse> ExecuteAsync(string serverId, ManagedLibraryRequest request, CancellationToken ct)
     {
+        if (await replica.TryReadAsync(serverId, request, ct) is { } read) return read;
         if (!Operations.TryGetValue(request.Operation, out var route))
             throw new FederationAccessException("UnknownOperation", 400, "This library operation is not supported.");
         var query = new List<KeyValuePair<string, string?>> { new("managedLibraryEpoch", request.LibraryEpoch) };
         query.AddRange((request.Query ?? []).SelectMany(q => q.Value.Select(v => new KeyValuePair<string, string?>(q.Key, v))));
         var path = route.Path.Replace("{server}", serverId);
-        return SendAsync(serverId, new(route.Method, QueryHelpers.AddQueryString(path, query), request.Body?.ToString(Formatting.None)), ct);
+        return await SendAsync(serverId, new(route.Method, QueryHelpers.AddQueryString(path, query), request.Body?.ToString(Formatting.None)), ct);
     }
 
     private async Task<ManagedServerResponse> SendAsync(string serverId, ManagedLibraryOperation operation, CancellationToken ct)

@@ -1,4 +1,5 @@
 using Galtevel.Abstractions.Models.Domain.Constants;
+using Galtevel.Abstractions.Models.Input;
 
 namespace Galtevel.Service.Models.Input;
 
@@ -9,11 +10,25 @@ public record ResourceSearchInputModel
     public ResourceSearchFilterGroupInputModel? Group { get; set; }
     public int Page { get; set; }
     public int PageSize { get; set; }
+    public ResourceSearchOrderInputModel[]? Orders { get; set; }
+    public List<ResourceTag>? Tags { get; set; }
+    /// <summary>Device scopes; a search of a metadata replica takes them resolved, so they stay null there.</summary>
+    public string? Owner { get; set; }
+    public string[]? DeviceIds { get; set; }
+    public string? ListSessionId { get; set; }
+
+    /// <summary>Reads the first page of 20 when the page or its size is not given.</summary>
+    public void StandardPageable()
+    {
+        if (Page < 1) Page = 1;
+        if (PageSize < 1) PageSize = 20;
+    }
 }
 
 public record ResourceSearchFilterGroupInputModel
 {
     public bool Disabled { get; set; }
+    public SearchCombinator Combinator { get; set; } = SearchCombinator.And;
     public List<ResourceSearchFilterInputModel>? Filters { get; set; }
     public List<ResourceSearchFilterGroupInputModel>? Groups { get; set; }
 }
@@ -23,7 +38,8 @@ public record ResourceSearchFilterInputModel
 {
     public PropertyPool? PropertyPool { get; set; }
     public int? PropertyId { get; set; }
-    public int? Operation { get; set; }
+    public SearchOperation? Operation { get; set; }
     public string? DbValue { get; set; }
     public bool Disabled { get; set; }
+    public string? Owner { get; set; }
 }

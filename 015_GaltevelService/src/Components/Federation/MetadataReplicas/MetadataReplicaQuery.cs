@@ -641,7 +641,7 @@ ORDER BY resources DESC, id LIMIT $limit
                     }
                 ]
             };
-            foreach (var property in properties!.GetValueOrDefault(PropertyPool.Custom)?.Values ?? [])
+            foreach (var property in properties!.GetValueOrDefault(PropertyPool.Custom)?.Values ?? Enumerable.Empty<Property>())
             {
                 var handler = PropertySystem.Property.TryGetSearchHandler(property.Type);
                 var keywordFilter = handler?.BuildSearchFilterByKeyword(property, input.Keyword);

@@ -181,6 +181,69 @@ VALUES($g,$id,$ordinal,$pool,$property,$value,$rangeType,$rangeValue)
         return rows;
     }
 
+    /// <summary>The active generation's resource JSON of these ids; ids with no row are left out.</summary>
+    public async Task<IEnumerable<string>> GetByIdsAsync(ReplicaIdentity identity, IReadOnlyCollection<int> ids, CancellationToken ct)
+        => (await GetRowsByIdsAsync(identity, ids, ct)).Select(row => row.ResourceJson);
+
+    public async Task<string> ReadActiveGenerationAsync(ReplicaIdentity identity, CancellationToken ct)
+    {
+        await using var connection = await OpenAsync(identity, ct);
+        return (await RequireActiveAsync(connection, null, ct)).ActiveGeneration!;
+    }
+
+    /// <summary>Every catalog entry of one kind in the active generation, in key order.</summary>
+    public async Task<IReadOnlyList<ReplicaCatalog>> ReadCatalogAllAsync(ReplicaIdentity identity, string kind, CancellationToken ct)
+    {
+        await using var connection = await OpenAsync(identity, ct);
+        await using var transaction = connection.BeginTransaction(deferred: true);
+        var generation = (await RequireActiveAsync(connection, transaction, ct)).ActiveGeneration!;
+        return await ReadCatalogPageAsync(connection, transaction, generation, kind, null, int.MaxValue, ct);
+    }
+
+    /// <summary>Up to <paramref name="limit"/> catalog entries of one kind after the key <paramref name="after"/>, in key order.</summary>
+    public static async Task<IReadOnlyList<ReplicaCatalog>> ReadCatalogPageAsync(SqliteConnection connection, SqliteTransaction? transaction,
+        string generation, string kind, string? after, int limit, CancellationToken ct)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT key,json FROM catalog WHERE generation=$g AND kind=$kind AND ($after IS NULL OR key>$after) ORDER BY key LIMIT $limit";
+        command.Parameters.AddWithValue("$g", generation);
+        command.Parameters.AddWithValue("$kind", kind);
+        command.Parameters.AddWithValue("$after", (object?)after ?? DBNull.Value);
+        command.Parameters.AddWithValue("$limit", limit);
+        var page = new List<ReplicaCatalog>();
+        await using var reader = await command.ExecuteReaderAsync(ct);
+        while (await reader.ReadAsync(ct)) page.Add(new(kind, reader.GetString(0), reader.GetString(1)));
+        return page;
+    }
+
+    /// <summary>
+    /// The type, name and order of each property definition named "pool:id" in the catalog of
+    /// <paramref name="generation"/>; a generation no longer active is a checkpoint conflict.
+    /// </summary>
+    public async Task<Dictionary<string, ReplicaPropertyDisplay>> ReadPropertyDisplayAsync(ReplicaIdentity identity, string generation,
+        IReadOnlyCollection<string> keys, CancellationToken ct)
+    {
+        await using var connection = await OpenAsync(identity, ct);
+        await using var transaction = connection.BeginTransaction(deferred: true);
+        if ((await RequireActiveAsync(connection, transaction, ct)).ActiveGeneration != generation)
+            throw new ReplicaCheckpointConflictException();
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT json_extract(json,'$.type'),json_extract(json,'$.name'),coalesce(json_extract(json,'$.order'),0) FROM catalog WHERE generation=$g AND kind='properties' AND key=$key";
+        command.Parameters.AddWithValue("$g", generation);
+        command.Parameters.AddWithValue("$key", "");
+        var displays = new Dictionary<string, ReplicaPropertyDisplay>();
+        foreach (var key in keys)
+        {
+            command.Parameters["$key"].Value = key;
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            if (await reader.ReadAsync(ct) && !reader.IsDBNull(0))
+                displays[key] = new(reader.GetInt32(0), reader.IsDBNull(1) ? null : reader.GetString(1), reader.GetInt32(2));
+        }
+        return displays;
+    }
+
     private static async Task<ReplicaStatus> ReadStatusAsync(SqliteConnection connection, SqliteTransaction? transaction, CancellationToken ct)
     {
         await using var command = connection.CreateCommand();
