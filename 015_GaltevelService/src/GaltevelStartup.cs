@@ -93,6 +93,8 @@ public sealed class GaltevelStartup
         services.AddSingleton<MetadataReplicaRegistry>();
         services.AddSingleton<MetadataSyncActivityStore>();
         services.AddSingleton<MetadataReplicaCoordinator>();
+        services.AddSingleton<MetadataReplicaQuery>();
+        services.AddSingleton<ManagedMetadataReader>();
         services.AddScoped<MetadataReplicaSyncService>();
         services.AddSingleton<IGaltevelLocalizer, GaltevelLocalizer>();
         services.TryAddSingleton<BTaskManager>();
