@@ -1,8 +1,10 @@
+using Bootstrap.Components.Orm;
 using Galtevel.Abstractions.Components.Tasks;
 using Galtevel.Modules.AI.Components;
 using Galtevel.Modules.PostParser.Services;
 using Galtevel.Modules.ThirdParty.ThirdParties.SoulPlus;
 using Galtevel.RenviRix.Business.Components.PostParser.Fetchers;
+using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Galtevel.RenviRix.Business.Components.PostParser.Services;
 using Galtevel.RenviRix.Business.Components.PostParser.Workflow;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,6 +27,8 @@ public static class PostParserServiceCollectionExtensions
         services.AddSingleton<IPostContentDecisionValidator>(sp => sp.GetRequiredService<SoulPlusPostAnalysisPromptContributor>());
         services.AddSingleton<IPostContentEvidenceCanonicalizer, SoulPlusPostEvidenceCanonicalizer>();
         services.AddSingleton<ISharedContentPurchasePricing, SoulPlusPurchasePricing>();
+        services.AddScoped<FullMemoryCacheResourceService<GaltevelDbContext, PostParserTaskDbModel, int>>();
+        services.AddScoped<PostParserWorkflowService<GaltevelDbContext>>();
         services.AddScoped<IPostParserTaskService, PostParserTaskService<GaltevelDbContext>>();
         services.AddSingleton<PostParserHostedService>();
         services.AddHostedService(sp => sp.GetRequiredService<PostParserHostedService>());

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Galtevel.RenviRix.Business.Components.Configurations.Models.Domain;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain;
 using Galtevel.Modules.Workflow.Abstractions.Models.Db;
@@ -87,7 +86,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
             .ToListAsync(ct);
         var runIds = rows.Where(t => t.WorkflowRunId.HasValue).Select(t => t.WorkflowRunId!.Value).Distinct()
             .ToList();
-        var runs = await gig.Set<WorkflowRunDbModel>().AsNoTracking()
+        var runs = await db.Set<WorkflowRunDbModel>().AsNoTracking()
             .Include(r => r.NodeExecutions)
             .Where(r => runIds.Contains(r.Id)).ToDictionaryAsync(r => r.Id, ct);
 
@@ -95,8 +94,8 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
         {
             Scope = scope,
             MatchedCount = facts.Count,
-            AutoBuyThreshold = (decimal)gin.Value.AutoBuyThreshold,
-            MinimumRemainingCoins = (decimal)gin.Value.MinimumRemainingCoins
+            AutoBuyThreshold = (decimal)purchaseOptions.Value.AutoBuyThreshold,
+            MinimumRemainingCoins = (decimal)purchaseOptions.Value.MinimumRemainingCoins
         };
         // Ids must be unique here; ToDictionary throws on a duplicate.
         var factsById = facts.ToDictionary(f => f.Id);

@@ -14,10 +14,7 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services;
 /// The members the other parts of this class call and no built part holds: the constructor, the
 /// fact query, the group names, the scope check, the task read and the removal by links.
 /// </summary>
-public partial class PostParserTaskService<TDbContext>(
-    TDbContext db,
-    BTaskManager tasks,
-    IBOptions<SoulPlusOptions> purchaseOptions) : IPostParserTaskService where TDbContext : DbContext
+public partial class PostParserTaskService<TDbContext> : IPostParserTaskService where TDbContext : DbContext
 {
     private static readonly HashSet<string> StatusGroups =
         ["pending", "queued", "running", "paused", "attention", "failed", "completed"];
@@ -53,16 +50,8 @@ public partial class PostParserTaskService<TDbContext>(
         ORDER BY t.Id
         """;
 
-    private DbSet<PostParserTaskDbModel> ParserTasks => db.Set<PostParserTaskDbModel>();
-
     private Task<List<ParserPageFact>> ReadFacts(string? keyword, CancellationToken ct, int taskId = 0) =>
         QueryTaskFacts(keyword ?? "", taskId, ct);
-
-    private static T? ParseLightJson<T>(string? json)
-    {
-        try { return json == null ? default : JsonSerializer.Deserialize<T>(json, JsonSerializerOptions.Web); }
-        catch (JsonException) { return default; }
-    }
 
     private static PostParserTaskFilterScope ValidateFilterScope(PostParserTaskFilterScope scope)
     {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Galtevel.RenviRix.Business.Components.PostParser.Fetchers;
-using Galtevel.Modules.PostParser.Configs;
+using Galtevel.Modules.Workflow.Abstractions.Extensions;
 using Galtevel.Modules.Workflow.Abstractions.Models.Db;
 
 namespace Galtevel.RenviRix.Business.Components.PostParser.Workflow;
