@@ -1,8 +1,4 @@
 using System.Linq.Expressions;
-using System.Text.Json;
-using Bootstrap.Components.Configuration.Abstractions;
-using Galtevel.Abstractions.Components.Tasks;
-using Galtevel.Modules.ThirdParty.ThirdParties.SoulPlus;
 using Galtevel.RenviRix.Business.Components.PostParser.Extensions;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain;
@@ -11,8 +7,8 @@ using Microsoft.EntityFrameworkCore;
 namespace Galtevel.RenviRix.Business.Components.PostParser.Services;
 
 /// <summary>
-/// The members the other parts of this class call and no built part holds: the constructor, the
-/// fact query, the group names, the scope check, the task read and the removal by links.
+/// The members the other parts of this class call and no built part holds: the fact query, the
+/// group names, the scope check, the task read and the removal by links.
 /// </summary>
 public partial class PostParserTaskService<TDbContext> : IPostParserTaskService where TDbContext : DbContext
 {
