@@ -20,8 +20,7 @@ public static class PostParserPurchaseQuote
     public static PostParserEligibleQuote Create(PostContent content, decimal threshold, decimal reserve)
     {
         var eligible = Offers(content, null).Where(l => l.Price > 0 && l.Price <= threshold).ToList();
-        var total = eligible.Sum(l => l.Price!.Value);
-        if (content.Balance is null || total > content.Balance - reserve) eligible = [];
+        if (content.Balance is null || eligible.Sum(l => l.Price!.Value) > content.Balance - reserve) eligible = [];
         return new PostParserEligibleQuote(eligible.Select(l => l.Url).ToList(), eligible.Sum(l => l.Price!.Value),
             eligible.FirstOrDefault()?.CurrencyCode ?? "", eligible.FirstOrDefault()?.CurrencyName);
     }
