@@ -68,7 +68,7 @@ public sealed class GaltevelStartup
         Directory.CreateDirectory(dataDirectory);
         services.AddSingleton(new AppService(dataDirectory));
         services.AddSingleton(typeof(IBOptionsManager<>), typeof(DataDirectoryOptionsManager<>));
-        services.AddSingleton(typeof(IBOptions<>), typeof(DataDirectoryOptionsManager<>));
+        services.AddSingleton(typeof(IBOptions<>), typeof(DataDirectoryOptions<>));
         services.AddDbContext<GaltevelDbContext>(o =>
             o.UseSqlite($"Data Source={Path.Combine(dataDirectory, DatabaseFileName)}"));
         services.AddScoped<IResourceService, ResourceService>();
@@ -203,5 +203,11 @@ public sealed class GaltevelStartup
         public T Value => _inner.Value;
 
         public Task SaveAsync(T options) => _inner.SaveAsync(options);
+    }
+
+    /// <summary>Reads T through its one manager, so a save is seen by every reader.</summary>
+    private sealed class DataDirectoryOptions<T>(IBOptionsManager<T> manager) : IBOptions<T> where T : class, new()
+    {
+        public T Value => manager.Value;
     }
 }
