@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Galtevel.Abstractions.Components.FileSystem;
 using Galtevel.Infrastructures.Components.App;
 using Galtevel.Service.Models.View;
 
@@ -26,9 +27,9 @@ public class ResourceUsageService(AppService app)
             (_lastCpu, _lastSampledAt) = (cpu, now);
         }
 
-        var drive = new DriveInfo(app.AppDataDirectory);
+        var volume = StorageVolumes.Measure(app.AppDataDirectory);
         return new ResourceUsageViewModel(now, process.WorkingSet64, process.PrivateMemorySize64, cpuPercent,
             process.Threads.Count, Environment.ProcessorCount, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes,
-            app.AppDataDirectory, drive.TotalSize, drive.AvailableFreeSpace);
+            app.AppDataDirectory, volume.TotalBytes, volume.AvailableBytes);
     }
 }

@@ -22,7 +22,7 @@ public sealed class DownloadTaskRegistry(GaltevelDbContext db) : IDownloadTaskRe
             db.DownloadTasks.Add(task);
         }
 
-        if (task.ManagedDownloadId != binding.ManagedDownloadId || task.Id == 0)
+        if (task.ManagedDownloadId != binding.ManagedDownloadId)
         {
             task.ManagedDownloadId = binding.ManagedDownloadId;
             task.UpdatedAt = DateTime.UtcNow;
