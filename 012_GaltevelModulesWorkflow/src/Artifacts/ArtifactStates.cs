@@ -5,7 +5,6 @@ public sealed record ArtifactManifestEntry(string RelativePath, long Length, str
 public enum ArtifactLocationState
 {
     Available,
-    Committed,
     Unavailable,
     Missing,
     Corrupt,

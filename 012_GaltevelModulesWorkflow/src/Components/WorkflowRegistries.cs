@@ -8,8 +8,6 @@ public sealed class WorkflowTriggerRegistry(IEnumerable<IWorkflowTrigger> trigge
 {
     private readonly Dictionary<string, IWorkflowTrigger> _byKind = triggers.ToDictionary(t => t.Kind, t => t, StringComparer.Ordinal);
 
-    public IReadOnlyList<IWorkflowTrigger> All => _byKind.Values.ToList();
-
     public bool TryGet(string kind, [NotNullWhen(true)] out IWorkflowTrigger? trigger) => _byKind.TryGetValue(kind, out trigger);
 }
 

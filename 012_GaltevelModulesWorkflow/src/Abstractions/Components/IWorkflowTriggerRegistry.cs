@@ -4,6 +4,5 @@ namespace Galtevel.Modules.Workflow.Abstractions.Components;
 
 public interface IWorkflowTriggerRegistry
 {
-    IReadOnlyList<IWorkflowTrigger> All { get; }
     bool TryGet(string kind, [NotNullWhen(true)] out IWorkflowTrigger? trigger);
 }

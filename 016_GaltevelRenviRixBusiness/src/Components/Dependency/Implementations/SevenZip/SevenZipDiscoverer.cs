@@ -2,29 +2,16 @@ using System.ComponentModel;
 using System.Text.RegularExpressions;
 using CliWrap;
 using CliWrap.Buffered;
-using Galtevel.RenviRix.Business.Components.Dependency.Discovery;
 using Microsoft.Extensions.Logging;
 
 namespace Galtevel.RenviRix.Business.Components.Dependency.Implementations.SevenZip;
 
 /// <summary>
-/// Finds the 7-Zip console in the default directory, then on PATH, by running it and reading the
-/// version from its banner ("7-Zip 24.09 ...").
+/// Checks a directory for a working 7-Zip console by running it and reading the version from its
+/// banner ("7-Zip 24.09 ...").
 /// </summary>
-public sealed class SevenZipDiscoverer(ILoggerFactory loggerFactory) : IDiscoverer
+public sealed class SevenZipDiscoverer(ILoggerFactory loggerFactory)
 {
-    public async Task<(string Path, string Version)?> Discover(string defaultDirectory, CancellationToken ct)
-    {
-        foreach (var directory in new[] { defaultDirectory }
-                     .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-                     .Where(p => !string.IsNullOrWhiteSpace(p)).Distinct())
-        {
-            if (await TryDiscoverAt(directory.Trim('"'), ct) is { } found) return found;
-        }
-
-        return null;
-    }
-
     internal async Task<(string Path, string Version)?> TryDiscoverAt(string directory, CancellationToken ct)
     {
         var executable = Path.Combine(directory, OperatingSystem.IsWindows() ? "7z.exe" : "7zz");

@@ -1,4 +1,3 @@
-using Galtevel.RenviRix.Business.Components.Downloader.Abstractions.Models.Constants;
 using Galtevel.RenviRix.Models.Constants;
 
 namespace Galtevel.RenviRix.Business.Components.Downloader.Abstractions.Components;
@@ -7,5 +6,4 @@ namespace Galtevel.RenviRix.Business.Components.Downloader.Abstractions.Componen
 public interface IDownloader
 {
     ThirdPartyId ThirdPartyId { get; }
-    DownloaderStatus Status { get; }
 }
