@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Galtevel.RenviRix.Business.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(GaltevelDbContext))]
-    [Migration("20261124085125_IndexThroughputOwnerLookups")]
     public partial class IndexThroughputOwnerLookups : Migration
     {
     }
