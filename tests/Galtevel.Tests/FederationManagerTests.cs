@@ -49,7 +49,7 @@ public sealed class FederationManagerTests : IDisposable
 
     public FederationManagerTests()
     {
-        _device = _deviceRoot.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<IStartupFilter, RemoteCaller>()));
+        _device = _deviceRoot.WithWebHostBuilder(b => b.UseUrls("http://127.0.0.1:0").ConfigureServices(s => s.AddSingleton<IStartupFilter, RemoteCaller>()));
         _device.UseKestrel(0);
         _device.StartServer();
         _deviceClient = _device.CreateClient();
