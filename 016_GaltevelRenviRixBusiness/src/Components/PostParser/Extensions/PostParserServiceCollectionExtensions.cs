@@ -1,5 +1,4 @@
 using Bootstrap.Components.Orm;
-using Galtevel.Abstractions.Components.Tasks;
 using Galtevel.Modules.AI.Components;
 using Galtevel.Modules.PostParser.Services;
 using Galtevel.Modules.ThirdParty.ThirdParties.SoulPlus;
@@ -8,17 +7,17 @@ using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Galtevel.RenviRix.Business.Components.PostParser.Services;
 using Galtevel.RenviRix.Business.Components.PostParser.Workflow;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Galtevel.RenviRix.Business.Components.PostParser.Extensions;
 
 public static class PostParserServiceCollectionExtensions
 {
-    /// <summary>The parser tasks, the background parser started with the program, the forum client and its site rules.</summary>
+    /// <summary>
+    /// The parser tasks, the background parser started with the program, the forum client and its site rules.
+    /// The task manager and the HTTP client factory come from the start, which registers them first.
+    /// </summary>
     public static IServiceCollection AddPostParser(this IServiceCollection services)
     {
-        services.TryAddSingleton<BTaskManager>();
-        services.AddHttpClient();
         services.AddSingleton<SoulPlusClient>();
         services.AddSingleton<AiChatClientFactory>();
         services.AddSingleton<PostParserTaskExecutionGate>();

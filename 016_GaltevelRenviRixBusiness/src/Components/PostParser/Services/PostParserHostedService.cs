@@ -178,17 +178,14 @@ public class PostParserHostedService(
                     if (incomplete) info.Warnings.Add(PostExtractionPlanValidator.IncompletePlanWarning);
                 }
 
-                // The site rules may keep a block the analysis called optional.
-                content = PostContentReadinessPolicy.Apply(content, new PostContentReadinessAssessment
-                {
-                    Fingerprint = PostContentReadinessPolicy.Fingerprint(content),
-                    PolicyVersion = PostContentReadinessPolicy.Version,
-                    Decisions = (info.ContentReadiness?.Decisions ?? []).Select(d =>
+                // The site rules may keep a block the analysis called optional; the readiness
+                // policy then checks the decisions against this content.
+                content = PostContentReadinessPolicy.Apply(content, PostContentReadinessPolicy.FromAnalysis(content,
+                    info.ContentReadiness?.Decisions?.Select(d =>
                         d.Relevance == "optional" && content.Locks.FirstOrDefault(l => l.BlockId == d.BlockId) is { } block &&
                         decisionValidators.Any(v => v.Source == content.SourceHint && !v.CanIgnore(block, d))
                             ? d with { Relevance = "required" }
-                            : d).ToList()
-                });
+                            : d)));
                 info = info with { Resources = resources, ContentReadiness = content.Readiness! };
                 task.Title = info.Title ?? post.Title;
                 task.Results = JsonSerializer.Serialize(

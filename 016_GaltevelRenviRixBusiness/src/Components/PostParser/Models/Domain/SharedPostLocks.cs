@@ -1,4 +1,3 @@
-global using SharedContentLock = Galtevel.Modules.PostParser.Models.Domain.PostContentLock;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -8,6 +7,17 @@ using Galtevel.Modules.PostParser.Models.Domain;
 using Galtevel.Modules.PostParser.Services;
 
 namespace Galtevel.RenviRix.Business.Components.PostParser.Models.Domain;
+
+public record SharedContentLock(string Url, decimal? Price, bool IsBought)
+{
+    public string? Id { get; init; }
+    public string? Floor { get; init; }
+    public string? BlockId { get; init; }
+    public string? PurchaseTargetId { get; init; }
+    public string? ContextText { get; init; }
+    public string? CurrencyCode { get; init; }
+    public string? CurrencyName { get; init; }
+}
 
 public static class PostParserAttentionReasons
 {
