@@ -25,12 +25,19 @@ public class PostParserWorkflowService<TDbContext>(
         var task = await db.Set<PostParserTaskDbModel>().SingleAsync(
             t => t.Id == taskId && t.Revision == revision && t.WorkflowRunId == workflowRunId, ct);
         var purchaser = purchasers.First(p => SharedContentPurchasePolicy.HashAccountKey(p.AccountKey) == accountKeyHash);
+        var content = JsonSerializer.Deserialize<PostContent>(task.ContentSnapshotJson!, JsonSerializerOptions.Web)!;
+        // Only unbought, priced locks of this snapshot are bought, and only within the confirmed cost.
+        var prices = lockUrls.Select(url => content.Locks.FirstOrDefault(l => l.Url == url && !l.IsBought)?.Price).ToList();
+        if (prices.Any(p => p is not > 0) || prices.Sum(p => p!.Value) > maxTotalCost)
+        {
+            throw new InvalidOperationException("The locks to buy are not the confirmed quote's.");
+        }
+
         foreach (var url in lockUrls)
         {
             await purchaser.BuyAsync(url, ct);
         }
 
-        var content = JsonSerializer.Deserialize<PostContent>(task.ContentSnapshotJson!, JsonSerializerOptions.Web)!;
         content = content with
         {
             Locks = content.Locks.Select(l => lockUrls.Contains(l.Url) ? l with { IsBought = true } : l).ToList()
