@@ -41,7 +41,7 @@ public static class SoulPlusPostParser
         TryCanonicalSnapshotFingerprint(url, title, mainHtml, comments, null, out var fingerprint, out var locks);
         return new SoulPlusPost
         {
-            Url = url, Title = title == "" ? null : title, MainHtml = mainHtml, Comments = comments,
+            Title = title == "" ? null : title, MainHtml = mainHtml, Comments = comments,
             Locks = locks, Balance = balance, EvidenceFingerprint = fingerprint
         };
     }

@@ -3,7 +3,6 @@ namespace Galtevel.Modules.ThirdParty.ThirdParties.SoulPlus.Models;
 /// <summary>The first page of a forum thread: its title, the main post, the replies and the locked blocks.</summary>
 public record SoulPlusPost
 {
-    public string Url { get; init; } = "";
     public string? Title { get; init; }
     public string MainHtml { get; init; } = "";
     public List<SoulPlusPostComment> Comments { get; init; } = [];
