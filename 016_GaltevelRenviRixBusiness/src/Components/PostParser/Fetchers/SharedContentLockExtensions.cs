@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain;
+using Galtevel.Modules.PostParser.Models.Domain;
 
 namespace Galtevel.RenviRix.Business.Components.PostParser.Fetchers;
 
@@ -11,10 +11,10 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Fetchers;
 public static class SharedContentLockExtensions
 {
     /// <summary>Unbought locks with a non-empty URL, preserving lock order.</summary>
-    public static IEnumerable<SharedContentLock> Unbought(this IEnumerable<SharedContentLock> locks) =>
+    public static IEnumerable<PostContentLock> Unbought(this IEnumerable<PostContentLock> locks) =>
         locks.Where(l => !l.IsBought && !string.IsNullOrEmpty(l.Url));
 
     /// <summary>True when the block's price is known and at most <paramref name="limit"/>.</summary>
-    public static bool IsWithin(this SharedContentLock lockedContent, decimal limit) =>
+    public static bool IsWithin(this PostContentLock lockedContent, decimal limit) =>
         lockedContent.Price is { } p && p <= limit;
 }
