@@ -56,7 +56,7 @@ public sealed class ResourceFilesTests : IDisposable
     {
         var listing = await Json($"/management/library/resources/{_id}/browser-files");
         var key = listing["items"]!.First(i => i["displayName"]!.Value<string>() == "a.mp4")["key"]!.Value<string>();
-        var played = await _client.GetByteArrayAsync($"/management/library/resources/{_id}/media?key={Uri.EscapeDataString(key!)}");
+        var played = await _client.GetByteArrayAsync($"/management/library/resources/{_id}/media?key={Uri.EscapeDataString(key!)}&origin=Filename");
         Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "a.mp4")), played);
 
         var outside = Path.Combine(_factory.Root, "other.mp4");
