@@ -35,7 +35,7 @@ public sealed class AcquisitionLeadController(GaltevelDbContext db, IResourceSer
             LeadKind = AcquisitionLeadKind.Torrent,
             LeadValue = path,
             Status = AcquisitionStatus.Pending,
-            TargetDirectory = resource.HasLocalPath && Directory.Exists(resource.Path) ? resource.Path : null,
+            TargetDirectory = Directory.Exists(resource.Path) ? resource.Path : null,
             CreatedAt = now,
             UpdatedAt = now
         };

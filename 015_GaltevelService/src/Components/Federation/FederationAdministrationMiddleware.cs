@@ -6,7 +6,8 @@ namespace Galtevel.Service.Components.Federation;
 
 /// <summary>
 /// Lets the owner's federation administration routes ([FederationEndpoint(Management)]) answer only
-/// this machine's own UI: an unrestricted caller from the service's own origin.
+/// this machine's own UI: a caller from the service's own origin. RemoteAccessMiddleware, which runs
+/// before it, has already refused these routes to every restricted caller.
 /// </summary>
 public sealed class FederationAdministrationMiddleware(RequestDelegate next)
 {
@@ -24,8 +25,7 @@ public sealed class FederationAdministrationMiddleware(RequestDelegate next)
 
     public Task InvokeAsync(HttpContext context)
     {
-        if (context.GetKind() == FederationEndpointKind.Management &&
-            (context.GetRemoteAccessContext()?.IsUnrestricted != true || !IsOwnOrigin(context)))
+        if (context.GetKind() == FederationEndpointKind.Management && !IsOwnOrigin(context))
         {
             context.Response.StatusCode = StatusCodes.Status403Forbidden;
             return Task.CompletedTask;

@@ -4,6 +4,7 @@ using Galtevel.Modules.RemoteAccess.Abstractions.Models;
 using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.RenviRix.Business;
 using Galtevel.Service.Components.Federation.MetadataReplicas;
+using Galtevel.Service.Components.RemoteAccess;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
@@ -82,13 +83,8 @@ public static class ManagedSummaryEdits
     /// <summary>The summary-edit contract this server speaks; a manager must send exactly this.</summary>
     public const string ServerVersion = "1";
 
-    /// <summary>
-    /// Set to true in HttpContext.Items by the remote-access authentication once the caller is
-    /// verified as a paired managing device.
-    /// </summary>
-    public static readonly object PairedManagerKey = new();
-
-    public static bool IsPairedManager(HttpContext context) => context.Items[PairedManagerKey] is true;
+    /// <summary>True when the remote-access authentication verified the caller as a paired managing device.</summary>
+    public static bool IsPairedManager(HttpContext context) => context.GetRemoteAccessContext()?.Device?.Manager == true;
 
     /// <summary>A summary edit passes only as a paired managing device's signed request.</summary>
     public static bool HasEditProof(HttpContext context) => IsPairedManager(context);

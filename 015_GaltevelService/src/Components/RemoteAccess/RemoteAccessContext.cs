@@ -117,7 +117,6 @@ public sealed class RemoteAccessMiddleware(RequestDelegate next)
     private static void Pair(HttpContext context, PairedDevice device)
     {
         context.SetRemoteAccessContext(context.GetRemoteAccessContext()! with { Device = device });
-        if (device.Manager) context.Items[ManagedSummaryEdits.PairedManagerKey] = true;
     }
 
     private static async Task RefuseAsync(HttpContext context, int status, string reason)
