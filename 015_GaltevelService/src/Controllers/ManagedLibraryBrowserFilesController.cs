@@ -61,7 +61,7 @@ public sealed class ManagedLibraryBrowserFilesController(
     [HttpGet("media")]
     [RemoteAccessible(true, PathParameters = ["key"])]
     [SwaggerOperation(OperationId = "PlayManagedResourceBrowserFile")]
-    public async Task<IActionResult> Media(int id, string key, DataOrigin origin = DataOrigin.Chapter)
+    public async Task<IActionResult> Media(int id, string key, DataOrigin origin = DataOrigin.Filename)
     {
         // Rejects malformed keys before any resource lookup or file listing.
         if (!ManagedLibraryBrowserFiles.BrowserFile(key)) return BadRequest(new { error = "InvalidBrowserFile" });
