@@ -2,11 +2,7 @@ using System.Buffers.Text;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -15,43 +11,10 @@ namespace Galtevel.Tests;
 /// <summary>The access gate, the remote access rules and MCP, each over the program's own pipeline.</summary>
 public sealed class AccessTests
 {
-    private const string DeviceKey = "AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8";
-
-    /// <summary>
-    /// Gives a request carrying X-Test-Remote-Address that remote address, as a call from another
-    /// machine would have; other requests keep the test server's none (loopback).
-    /// </summary>
-    private sealed class RemoteCaller : IStartupFilter
-    {
-        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
-        {
-            app.Use((context, nextMiddleware) =>
-            {
-                if (context.Request.Headers.TryGetValue("X-Test-Remote-Address", out var address))
-                    context.Connection.RemoteIpAddress = IPAddress.Parse(address!);
-                return nextMiddleware(context);
-            });
-            next(app);
-        };
-    }
-
-    private static WebApplicationFactory<Galtevel.App.Program> WithRemoteCallers(GaltevelAppFactory factory) =>
-        factory.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<IStartupFilter, RemoteCaller>()));
-
-    private static HttpClient Remote(WebApplicationFactory<Galtevel.App.Program> factory)
-    {
-        var client = factory.CreateClient();
-        // A documentation-range address: never called, only seen as the caller's.
-        client.DefaultRequestHeaders.Add("X-Test-Remote-Address", "192.0.2.10");
-        return client;
-    }
-
     private static HttpClient PairedRemote(GaltevelAppFactory factory)
     {
-        Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "remote-access"));
-        File.WriteAllText(Path.Combine(factory.DataDirectory, "remote-access", "devices.json"),
-            $$"""[{ "id": "phone", "name": "Phone", "key": "{{DeviceKey}}" }]""");
-        return Remote(WithRemoteCallers(factory));
+        factory.PairDevice("phone");
+        return factory.WithRemoteCallers().CreateRemoteClient();
     }
 
     /// <summary>Signs a request as the README says a paired device does.</summary>
@@ -70,12 +33,12 @@ public sealed class AccessTests
     public async Task Loopback_answers_and_a_remote_caller_reaches_only_remote_accessible_routes()
     {
         using var factory = new GaltevelAppFactory();
-        var app = WithRemoteCallers(factory);
+        var app = factory.WithRemoteCallers();
         using var local = app.CreateClient();
         Assert.Equal(HttpStatusCode.OK, (await local.GetAsync("/app/profiles")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await local.PostAsync("/hub/ui/negotiate?negotiateVersion=1", null)).StatusCode);
 
-        using var remote = Remote(app);
+        using var remote = app.CreateRemoteClient();
         var refused = await remote.GetAsync("/app/profiles");
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Equal("NotRemoteAccessible", refused.Headers.GetValues("X-Galtevel-Remote-Access").Single());
@@ -109,7 +72,7 @@ public sealed class AccessTests
         using var factory = new GaltevelAppFactory();
         using var remote = PairedRemote(factory);
 
-        var passed = await remote.SendAsync(Signed(HttpMethod.Get, "/changelog/range?from=1.8.0&to=1.9.1", DeviceKey));
+        var passed = await remote.SendAsync(Signed(HttpMethod.Get, "/changelog/range?from=1.8.0&to=1.9.1", GaltevelAppFactory.DeviceKey));
         Assert.Equal(HttpStatusCode.OK, passed.StatusCode);
         var forged = await remote.SendAsync(Signed(HttpMethod.Get, "/changelog/releases", Convert.ToBase64String(new byte[32]).TrimEnd('=')));
         Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
@@ -129,7 +92,7 @@ public sealed class AccessTests
             var message = new JObject { ["jsonrpc"] = "2.0", ["method"] = method };
             if (parameters is not null) message["params"] = JObject.FromObject(parameters);
             if (!notification) message["id"] = ++id;
-            var request = Signed(HttpMethod.Post, "/mcp?lang=zh", DeviceKey, message.ToString());
+            var request = Signed(HttpMethod.Post, "/mcp?lang=zh", GaltevelAppFactory.DeviceKey, message.ToString());
             request.Headers.Accept.ParseAdd("application/json");
             request.Headers.Accept.ParseAdd("text/event-stream");
             if (session is not null) request.Headers.Add("Mcp-Session-Id", session);

@@ -24,8 +24,8 @@ public sealed class ChangelogTests
         Assert.Contains("workspaces", one["text"]!.Value<string>());
 
         var unknown = await client.GetAsync("/changelog/content?version=0.0.1");
-        Assert.Equal(404, JObject.Parse(await unknown.Content.ReadAsStringAsync())["code"]!.Value<int>());
+        Assert.Equal(404, (await unknown.Json())["code"]!.Value<int>());
         var reversed = await client.GetAsync("/changelog/range?from=1.9.1&to=1.8.0");
-        Assert.Equal(400, JObject.Parse(await reversed.Content.ReadAsStringAsync())["code"]!.Value<int>());
+        Assert.Equal(400, (await reversed.Json())["code"]!.Value<int>());
     }
 }

@@ -1,8 +1,7 @@
-using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using Galtevel.Modules.Bittorrent.Abstractions;
 using Galtevel.Modules.Bittorrent.Models;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -38,8 +37,7 @@ public sealed class DownloadCenterTests : IDisposable
         Assert.Equal(_server.Files["a.bin"], File.ReadAllBytes(Path.Combine(output, "a.bin")));
         var b = await SettledCopy(client, tasks[1]);
         Assert.Equal("Failed", b["status"]!.Value<string>());
-        var refusal = await client.PostAsync($"/download-center/cloud/{tasks[0]}/owned-copy/retry", null);
-        Assert.Equal(400, JObject.Parse(await refusal.Content.ReadAsStringAsync())["code"]!.Value<int>());
+        Assert.Equal(400, (await client.PostJson($"/download-center/cloud/{tasks[0]}/owned-copy/retry"))["code"]!.Value<int>());
 
         _server.Missing = null;
         Assert.Equal("Pending", (await Post(client, $"/download-center/cloud/{tasks[1]}/owned-copy/retry", null))["status"]!.Value<string>());
@@ -51,31 +49,23 @@ public sealed class DownloadCenterTests : IDisposable
     [Fact]
     public async Task Resumes_a_persisted_http_download_after_a_restart()
     {
-        var root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
-        try
+        using var root = new TempRoot();
+        _server.Stall = true;
+        int taskId;
+        using (var first = new GaltevelAppFactory(root.Folder))
+        using (var client = first.CreateClient())
         {
-            _server.Stall = true;
-            int taskId;
-            using (var first = new GaltevelAppFactory(root))
-            using (var client = first.CreateClient())
-            {
-                var submission = await Post(client, "/download-center/cloud/tasks", new[] { _server.Url("a.bin") });
-                taskId = submission["tasks"]![0]!["taskId"]!.Value<int>();
-                await _server.Stalled.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            }
+            var submission = await Post(client, "/download-center/cloud/tasks", new[] { _server.Url("a.bin") });
+            taskId = submission["tasks"]![0]!["taskId"]!.Value<int>();
+            await _server.Stalled.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
 
-            _server.Stall = false;
-            using var second = new GaltevelAppFactory(root);
-            using var again = second.CreateClient();
-            var copy = await SettledCopy(again, taskId);
-            Assert.Equal("Ready", copy["status"]!.Value<string>());
-            Assert.Equal(_server.Files["a.bin"], File.ReadAllBytes(copy["path"]!.Value<string>()!));
-        }
-        finally
-        {
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            Directory.Delete(root, true);
-        }
+        _server.Stall = false;
+        using var second = new GaltevelAppFactory(root.Folder);
+        using var again = second.CreateClient();
+        var copy = await SettledCopy(again, taskId);
+        Assert.Equal("Ready", copy["status"]!.Value<string>());
+        Assert.Equal(_server.Files["a.bin"], File.ReadAllBytes(copy["path"]!.Value<string>()!));
     }
 
     [Fact]
@@ -97,44 +87,26 @@ public sealed class DownloadCenterTests : IDisposable
 
     private static async Task<JToken> Post(HttpClient client, string url, string[]? links)
     {
-        var response = links == null ? await client.PostAsync(url, null) : await client.PostAsJsonAsync(url, new { links });
-        var body = JObject.Parse(await response.Content.ReadAsStringAsync());
+        var body = await client.PostJson(url, links == null ? null : new { links });
         Assert.True(body["code"]!.Value<int>() == 0, body.ToString());
         return body["data"]!;
     }
 
-    private static async Task<JToken> SettledCopy(HttpClient client, int taskId)
+    private static Task<JToken> SettledCopy(HttpClient client, int taskId) => TestHelpers.Eventually(async () =>
     {
-        for (var i = 0; i < 150; i++)
-        {
-            var copy = JObject.Parse(await client.GetStringAsync($"/download-center/cloud/{taskId}/owned-copy"))["data"]!;
-            if (copy["status"]!.Value<string>() != "Pending")
-                return copy;
-            await Task.Delay(200);
-        }
-
-        throw new TimeoutException("The owned copy did not settle.");
-    }
+        var copy = JObject.Parse(await client.GetStringAsync($"/download-center/cloud/{taskId}/owned-copy"))["data"]!;
+        return copy["status"]!.Value<string>() != "Pending" ? copy : null;
+    }, "The owned copy did not settle.");
 
     /// <summary>
-    /// Serves a.bin and b.bin on 127.0.0.1 with ranges. Missing answers 404 to GETs of that file;
-    /// Stall sends half of a file and then holds the connection until the client goes away.
+    /// Serves a.bin and b.bin with ranges. Missing answers 404 to GETs of that file; Stall sends half
+    /// of a file and then holds the connection until the client goes away or Stall is cleared.
     /// </summary>
     private sealed class FileServer : IDisposable
     {
-        private readonly HttpListener _listener = new();
-        private readonly int _port;
+        private readonly LoopbackServer _server;
 
-        public FileServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
-            _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
+        public FileServer() => _server = new LoopbackServer(app => app.Run(ServeAsync));
 
         public Dictionary<string, byte[]> Files { get; } = new()
         {
@@ -146,64 +118,43 @@ public sealed class DownloadCenterTests : IDisposable
         public volatile bool Stall;
         public TaskCompletionSource Stalled { get; } = new();
 
-        public string Url(string name) => $"http://127.0.0.1:{_port}/{name}";
+        public string Url(string name) => $"{_server.Origin}/{name}";
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _server.Dispose();
 
-        private async Task ServeAsync()
+        private async Task ServeAsync(HttpContext context)
         {
-            while (_listener.IsListening)
+            var (request, response) = (context.Request, context.Response);
+            var name = request.Path.Value!.TrimStart('/');
+            var get = HttpMethods.IsGet(request.Method);
+            if (!Files.TryGetValue(name, out var bytes) || (get && Missing == name))
             {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => HandleAsync(context));
+                response.StatusCode = 404;
+                return;
             }
-        }
 
-        private async Task HandleAsync(HttpListenerContext context)
-        {
-            var response = context.Response;
-            try
+            response.Headers.AcceptRanges = "bytes";
+            var range = request.Headers.Range.ToString();
+            var from = range.Length > 0 ? int.Parse(range[6..].TrimEnd('-')) : 0;
+            if (from > 0)
             {
-                var name = context.Request.Url!.AbsolutePath.TrimStart('/');
-                if (!Files.TryGetValue(name, out var bytes) || (context.Request.HttpMethod == "GET" && Missing == name))
-                {
-                    response.StatusCode = 404;
-                    response.Close();
-                    return;
-                }
-
-                response.Headers["Accept-Ranges"] = "bytes";
-                var from = context.Request.Headers["Range"] is { } range ? int.Parse(range[6..].TrimEnd('-')) : 0;
-                if (from > 0)
-                {
-                    response.StatusCode = 206;
-                    response.Headers["Content-Range"] = $"bytes {from}-{bytes.Length - 1}/{bytes.Length}";
-                }
-
-                response.ContentLength64 = bytes.Length - from;
-                if (context.Request.HttpMethod == "GET")
-                {
-                    if (Stall)
-                    {
-                        await response.OutputStream.WriteAsync(bytes.AsMemory(from, (bytes.Length - from) / 2));
-                        await response.OutputStream.FlushAsync();
-                        Stalled.TrySetResult();
-                        while (Stall) await Task.Delay(50);
-                        response.Abort();
-                        return;
-                    }
-
-                    await response.OutputStream.WriteAsync(bytes.AsMemory(from));
-                }
-
-                response.Close();
+                response.StatusCode = 206;
+                response.Headers.ContentRange = $"bytes {from}-{bytes.Length - 1}/{bytes.Length}";
             }
-            catch (Exception)
+
+            response.ContentLength = bytes.Length - from;
+            if (!get) return;
+            if (Stall)
             {
-                response.Abort();
+                await response.Body.WriteAsync(bytes.AsMemory(from, (bytes.Length - from) / 2));
+                await response.Body.FlushAsync();
+                Stalled.TrySetResult();
+                while (Stall && !context.RequestAborted.IsCancellationRequested) await Task.Delay(50);
+                context.Abort();
+                return;
             }
+
+            await response.Body.WriteAsync(bytes.AsMemory(from));
         }
     }
 }

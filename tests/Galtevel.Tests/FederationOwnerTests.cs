@@ -1,8 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using Galtevel.Abstractions.Models.Db;
-using Galtevel.RenviRix.Business;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -18,11 +15,7 @@ public sealed class FederationOwnerTests : IDisposable
     {
         _client = _factory.CreateClient();
         _library = Path.Combine(_factory.Root, "library");
-        using var scope = _factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
-        foreach (var folder in new[] { "x/A", "y/B", "z/C" })
-            db.Resources.Add(new ResourceDbModel { Path = Path.Combine(_library, folder), CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
-        db.SaveChanges();
+        _factory.SeedResources(Path.Combine(_library, "x/A"), Path.Combine(_library, "y/B"), Path.Combine(_library, "z/C"));
     }
 
     public void Dispose()
@@ -31,34 +24,32 @@ public sealed class FederationOwnerTests : IDisposable
         _factory.Dispose();
     }
 
-    private async Task<JObject> Json(HttpResponseMessage response) => JObject.Parse(await response.Content.ReadAsStringAsync());
-
     [Fact]
     public async Task Reads_and_renames_the_device()
     {
-        var current = await Json(await _client.GetAsync("/management/device-name"));
+        var current = await _client.GetJson("/management/device-name");
         var epoch = current["libraryEpoch"]!.Value<string>();
         var name = current["name"]!.Value<string>();
 
         var renamed = await _client.PutAsJsonAsync("/management/device-name", new { name = "Living room", expectedName = name, libraryEpoch = epoch });
-        Assert.Equal("Living room", (await Json(renamed))["name"]!.Value<string>());
-        Assert.Equal("Living room", (await Json(await _client.GetAsync("/management/device-name")))["name"]!.Value<string>());
+        Assert.Equal("Living room", (await renamed.Json())["name"]!.Value<string>());
+        Assert.Equal("Living room", (await _client.GetJson("/management/device-name"))["name"]!.Value<string>());
 
         var stale = await _client.PutAsJsonAsync("/management/device-name", new { name = "Den", expectedName = name, libraryEpoch = epoch });
         Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
-        Assert.Equal("DeviceNameChanged", (await Json(stale))["error"]!.Value<string>());
+        Assert.Equal("DeviceNameChanged", (await stale.Json())["error"]!.Value<string>());
         var empty = await _client.PutAsJsonAsync("/management/device-name", new { name = " ", expectedName = "Living room", libraryEpoch = epoch });
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
         var noExpected = await _client.PutAsJsonAsync("/management/device-name", new { name = "Den", expectedName = "", libraryEpoch = epoch });
-        Assert.Equal("InvalidDeviceName", (await Json(noExpected))["error"]!.Value<string>());
-        Assert.Equal("Living room", (await Json(await _client.GetAsync("/management/device-name")))["name"]!.Value<string>());
+        Assert.Equal("InvalidDeviceName", (await noExpected.Json())["error"]!.Value<string>());
+        Assert.Equal("Living room", (await _client.GetJson("/management/device-name"))["name"]!.Value<string>());
     }
 
     [Fact]
     public async Task Reads_the_library_info()
     {
-        var device = await Json(await _client.GetAsync("/management/device-name"));
-        var info = await Json(await _client.GetAsync("/management/library/info"));
+        var device = await _client.GetJson("/management/device-name");
+        var info = await _client.GetJson("/management/library/info");
         Assert.Equal(device["libraryEpoch"], info["libraryEpoch"]);
         Assert.Equal(device["name"], info["name"]);
         Assert.Equal(3, info["resourceCount"]!.Value<long>());
@@ -71,30 +62,30 @@ public sealed class FederationOwnerTests : IDisposable
     public async Task Walks_the_mapping_tree_with_a_cursor()
     {
         var url = "/management/library/path-mapping-tree";
-        var top = await Json(await _client.GetAsync($"{url}?parent={Uri.EscapeDataString(_factory.Root)}"));
+        var top = await _client.GetJson($"{url}?parent={Uri.EscapeDataString(_factory.Root)}");
         var node = Assert.Single(top["nodes"]!);
         Assert.Equal(_library, node["serverPath"]!.Value<string>());
         Assert.Equal(3, node["resourceCount"]!.Value<long>());
         Assert.True(node["hasChildren"]!.Value<bool>());
 
-        var first = await Json(await _client.GetAsync($"{url}?parent={Uri.EscapeDataString(_library)}&limit=2"));
+        var first = await _client.GetJson($"{url}?parent={Uri.EscapeDataString(_library)}&limit=2");
         Assert.Equal(["x", "y"], first["nodes"]!.Select(n => n["name"]!.Value<string>()));
         var cursor = first["nextCursor"]!.Value<string>();
-        var second = await Json(await _client.GetAsync($"{url}?parent={Uri.EscapeDataString(_library)}&limit=2&cursor={cursor}"));
+        var second = await _client.GetJson($"{url}?parent={Uri.EscapeDataString(_library)}&limit=2&cursor={cursor}");
         Assert.Equal("z", Assert.Single(second["nodes"]!)["name"]!.Value<string>());
         Assert.False(second["nodes"]![0]!["hasChildren"]!.Value<bool>());
         Assert.Equal(JTokenType.Null, second["nextCursor"]!.Type);
 
         var badCursor = await _client.GetAsync($"{url}?parent={Uri.EscapeDataString(_library)}&cursor=not-a-cursor");
         Assert.Equal(HttpStatusCode.Conflict, badCursor.StatusCode);
-        Assert.Equal("MappingTreeExpired", (await Json(badCursor))["code"]!.Value<string>());
+        Assert.Equal("MappingTreeExpired", (await badCursor.Json())["code"]!.Value<string>());
         Assert.Equal((HttpStatusCode)422, (await _client.GetAsync($"{url}?limit=0")).StatusCode);
     }
 
     [Fact]
     public async Task Pages_metadata_and_carries_a_change_in_the_next_page()
     {
-        var head = await Json(await _client.GetAsync("/management/library/metadata/head"));
+        var head = await _client.GetJson("/management/library/metadata/head");
         Assert.Equal(3, head["start"]!["sequence"]!.Value<long>());
         var checkpoint = new JObject { ["generation"] = null, ["sequence"] = 0, ["cursor"] = null, ["complete"] = false };
 
@@ -106,13 +97,11 @@ public sealed class FederationOwnerTests : IDisposable
         Assert.EndsWith("C", JObject.Parse(last["resourceJson"]!.Value<string>()!)["path"]!.Value<string>());
         Assert.True(second["next"]!["complete"]!.Value<bool>());
 
-        using (var scope = _factory.Services.CreateScope())
+        _factory.Db(db =>
         {
-            var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
-            var resource = db.Resources.OrderBy(r => r.Id).First();
-            resource.PlayedAt = DateTime.UtcNow;
-            db.SaveChanges();
-        }
+            db.Resources.OrderBy(r => r.Id).First().PlayedAt = DateTime.UtcNow;
+            return db.SaveChanges();
+        });
 
         var third = await Page((JObject)second["next"]!, 2);
         var changed = Assert.Single(third["upserts"]!);
@@ -126,6 +115,6 @@ public sealed class FederationOwnerTests : IDisposable
         var response = await _client.PostAsync("/management/library/metadata/page",
             new StringContent(new JObject { ["checkpoint"] = checkpoint, ["pageSize"] = pageSize }.ToString(), System.Text.Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return await Json(response);
+        return await response.Json();
     }
 }

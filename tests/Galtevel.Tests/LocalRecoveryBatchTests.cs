@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using Galtevel.RenviRix.Business;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -10,25 +7,19 @@ public sealed class LocalRecoveryBatchTests
 {
     private const string Route = "/acquisition/tasks/local-recovery-batches";
 
-    private static async Task<JObject> Post(HttpClient client, string path, object body) =>
-        JObject.Parse(await (await client.PostAsJsonAsync(Route + path, body)).Content.ReadAsStringAsync());
+    private static Task<JObject> Post(HttpClient client, string path, object body) => client.PostJson(Route + path, body);
 
-    private static async Task<JObject> Poll(HttpClient client, string id, string status)
+    private static Task<JObject> Poll(HttpClient client, string id, string status) => TestHelpers.Eventually(async () =>
     {
-        for (var i = 0; i < 200; i++)
-        {
-            var batch = JObject.Parse(await client.GetStringAsync($"{Route}/{id}"));
-            if (batch["data"]!["status"]!.Value<string>() == status) return batch;
-            await Task.Delay(50);
-        }
-
-        throw new TimeoutException(status);
-    }
+        var batch = JObject.Parse(await client.GetStringAsync($"{Route}/{id}"));
+        return batch["data"]!["status"]!.Value<string>() == status ? batch : null;
+    }, status);
 
     [Fact]
     public async Task Previews_sizes_applies_and_controls_batches_that_survive_a_restart()
     {
-        var root = Directory.CreateTempSubdirectory("galtevel-tests-").FullName;
+        using var temp = new TempRoot();
+        var root = temp.Folder;
         var factory = new GaltevelAppFactory(root);
         var client = factory.CreateClient();
         var folders = Enumerable.Range(0, 300).Select(i => Path.Combine(root, "downloads", $"work {i:000}")).ToList();
@@ -64,11 +55,7 @@ public sealed class LocalRecoveryBatchTests
         {
             Assert.Equal("completed", (await Poll(again, id, "completed"))["data"]!["status"]!.Value<string>());
             Assert.Equal("cancelled", JObject.Parse(await again.GetStringAsync($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
-            using var scope = restarted.Services.CreateScope();
-            Assert.True(scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().AcquisitionTasks.Count() >= 150);
+            Assert.True(restarted.Db(db => db.AcquisitionTasks.Count()) >= 150);
         }
-
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(root, true);
     }
 }

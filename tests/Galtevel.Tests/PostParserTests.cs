@@ -1,13 +1,9 @@
 using System.Net.Http.Json;
 using Galtevel.Abstractions.Models.Domain.Constants;
-using Galtevel.RenviRix.Business;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Db;
 using Galtevel.RenviRix.Business.Components.PostParser.Models.Domain.Constants;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -17,7 +13,7 @@ namespace Galtevel.Tests;
 /// Two parser tasks for posts of a forum served on 127.0.0.1, beside an OpenAI-compatible
 /// chat-completions endpoint that answers with the download information.
 /// </summary>
-public sealed class PostParserTests : IAsyncLifetime
+public sealed class PostParserTests : IDisposable
 {
     private const string Page = """
         <html><head><title>Forum</title></head><body><span id="sp_balance">50</span>
@@ -31,48 +27,50 @@ public sealed class PostParserTests : IAsyncLifetime
 
     private readonly GaltevelAppFactory _factory = new();
     private readonly List<string> _prompts = [];
-    private WebApplication _outside = null!;
-    private HttpClient _client = null!;
-    private string _link1 = "", _link2 = "";
+    private readonly LoopbackServer _outside;
+    private readonly HttpClient _client;
+    private readonly string _link1, _link2;
 
-    public async Task InitializeAsync()
+    public PostParserTests()
     {
-        _outside = WebApplication.CreateBuilder().Build();
-        _outside.Urls.Add("http://127.0.0.1:0");
-        _outside.MapGet("/read.php", () => Results.Content(Page, "text/html"));
-        _outside.MapPost("/v1/chat/completions", async (HttpRequest request) =>
+        _outside = new LoopbackServer(app =>
         {
-            lock (_prompts) _prompts.Add(new StreamReader(request.Body).ReadToEndAsync().Result);
-            return Results.Json(new
+            app.MapGet("/read.php", () => Results.Content(Page, "text/html"));
+            app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
             {
-                id = "c1", @object = "chat.completion", created = 1, model = "test",
-                choices = new[] { new { index = 0, message = new { role = "assistant", content = Answer }, finish_reason = "stop" } },
-                usage = new { prompt_tokens = 1, completion_tokens = 1, total_tokens = 2 }
+                var prompt = await new StreamReader(request.Body).ReadToEndAsync();
+                lock (_prompts) _prompts.Add(prompt);
+                return Results.Json(new
+                {
+                    id = "c1", @object = "chat.completion", created = 1, model = "test",
+                    choices = new[] { new { index = 0, message = new { role = "assistant", content = Answer }, finish_reason = "stop" } },
+                    usage = new { prompt_tokens = 1, completion_tokens = 1, total_tokens = 2 }
+                });
             });
         });
-        await _outside.StartAsync();
-        var address = _outside.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var address = _outside.Origin;
         var options = Directory.CreateDirectory(Path.Combine(_factory.DataDirectory, "options")).FullName;
         File.WriteAllText(Path.Combine(options, "SoulPlusOptions.json"), $$"""{"BaseUrl":"{{address}}"}""");
         File.WriteAllText(Path.Combine(options, "AiOptions.json"), $$"""{"Endpoint":"{{address}}/v1","Model":"test","ApiKey":"k"}""");
         _link1 = $"{address}/read.php?tid-1.html";
         _link2 = $"{address}/read.php?tid-2.html";
         _client = _factory.CreateClient();
-        using var scope = _factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
-        foreach (var link in new[] { _link1, _link2 })
-            db.PostParserTasks.Add(new PostParserTaskDbModel { Source = PostParserSource.SoulPlus, Link = link, CreatedAt = DateTime.Now });
-        db.SaveChanges();
+        _factory.Db(db =>
+        {
+            foreach (var link in new[] { _link1, _link2 })
+                db.PostParserTasks.Add(new PostParserTaskDbModel { Source = PostParserSource.SoulPlus, Link = link, CreatedAt = DateTime.Now });
+            return db.SaveChanges();
+        });
     }
 
-    public async Task DisposeAsync()
+    public void Dispose()
     {
         _client.Dispose();
         _factory.Dispose();
-        await _outside.DisposeAsync();
+        _outside.Dispose();
     }
 
-    private async Task<JObject> Json(string url) => JObject.Parse(await (await _client.GetAsync(url)).Content.ReadAsStringAsync());
+    private Task<JObject> Json(string url) => _client.GetJson(url);
 
     private Task<HttpResponseMessage> Post(string url, object? body = null) =>
         _client.PostAsync(url, body == null ? null : JsonContent.Create(body));
@@ -93,14 +91,8 @@ public sealed class PostParserTests : IAsyncLifetime
     public async Task Parses_a_task_with_the_llm_then_pauses_and_stops()
     {
         (await Post("/post-parser/start")).EnsureSuccessStatusCode();
-        JToken? parsed = null;
-        for (var i = 0; i < 100 && parsed == null; i++)
-        {
-            await Task.Delay(200);
-            parsed = (await Json("/post-parser/tasks"))["data"]!.FirstOrDefault(t => t["parsingState"]!.Value<string>() == "complete");
-        }
-
-        Assert.NotNull(parsed);
+        var parsed = await TestHelpers.Eventually(async () =>
+            (await Json("/post-parser/tasks"))["data"]!.FirstOrDefault(t => t["parsingState"]!.Value<string>() == "complete"), "No task was parsed.");
         Assert.Equal("Sample game", parsed["title"]!.Value<string>());
         Assert.Contains("purchaseRequired", parsed["attentionReasons"]!.Values<string>());
         Assert.Contains("https://pan.example/s/abc", parsed["results"]!["DownloadInfo"]!.Value<string>());

@@ -1,8 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using Galtevel.Abstractions.Models.Db;
-using Galtevel.RenviRix.Business;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -21,12 +18,7 @@ public sealed class ResourceFilesTests : IDisposable
         _folder = Directory.CreateDirectory(Path.Combine(_factory.Root, "library", "Resource A")).FullName;
         foreach (var name in new[] { "a.mp4", "b.mp3", "c.txt", "d.jpg", "e.bin" })
             File.WriteAllText(Path.Combine(_folder, name), $"content of {name}");
-        using var scope = _factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
-        var row = new ResourceDbModel { Path = _folder, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
-        db.Resources.Add(row);
-        db.SaveChanges();
-        _id = row.Id;
+        _id = _factory.SeedResources(_folder).Single();
     }
 
     public void Dispose()
@@ -35,15 +27,13 @@ public sealed class ResourceFilesTests : IDisposable
         _factory.Dispose();
     }
 
-    private async Task<JObject> Json(string url) => JObject.Parse(await (await _client.GetAsync(url)).Content.ReadAsStringAsync());
-
     [Fact]
     public async Task Lists_browser_files_in_pages()
     {
-        var first = await Json($"/management/library/resources/{_id}/browser-files?pageSize=3");
+        var first = await _client.GetJson($"/management/library/resources/{_id}/browser-files?pageSize=3");
         Assert.Equal(3, first["items"]!.Count());
         Assert.True(first["hasMore"]!.Value<bool>());
-        var second = await Json($"/management/library/resources/{_id}/browser-files?offset=3&pageSize=3");
+        var second = await _client.GetJson($"/management/library/resources/{_id}/browser-files?offset=3&pageSize=3");
         var names = first["items"]!.Concat(second["items"]!).Select(i => i["displayName"]!.Value<string>()).Order();
         Assert.Equal(["a.mp4", "b.mp3", "c.txt", "d.jpg"], names);
         Assert.False(second["hasMore"]!.Value<bool>());
@@ -54,7 +44,7 @@ public sealed class ResourceFilesTests : IDisposable
     [Fact]
     public async Task Plays_a_listed_file_and_refuses_one_not_listed()
     {
-        var listing = await Json($"/management/library/resources/{_id}/browser-files");
+        var listing = await _client.GetJson($"/management/library/resources/{_id}/browser-files");
         var key = listing["items"]!.First(i => i["displayName"]!.Value<string>() == "a.mp4")["key"]!.Value<string>();
         var played = await _client.GetByteArrayAsync($"/management/library/resources/{_id}/media?key={Uri.EscapeDataString(key!)}");
         Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "a.mp4")), played);
@@ -69,11 +59,11 @@ public sealed class ResourceFilesTests : IDisposable
     public async Task Native_fallback_allows_an_unconfigured_file_of_the_resource()
     {
         var inside = Uri.EscapeDataString(Path.Combine(_folder, "e.bin"));
-        var fallback = await Json($"/management/library/resources/{_id}/native-fallback?key={inside}&origin=Filename");
+        var fallback = await _client.GetJson($"/management/library/resources/{_id}/native-fallback?key={inside}&origin=Filename");
         Assert.False(fallback["result"]!.Value<bool>()); // not a media or text file
         var media = Uri.EscapeDataString(Path.Combine(_folder, "b.mp3"));
-        Assert.True((await Json($"/management/library/resources/{_id}/native-fallback?key={media}&origin=Filename"))["result"]!.Value<bool>());
-        Assert.False((await Json($"/management/library/resources/{_id}/native-fallback?key={media}"))["result"]!.Value<bool>());
+        Assert.True((await _client.GetJson($"/management/library/resources/{_id}/native-fallback?key={media}&origin=Filename"))["result"]!.Value<bool>());
+        Assert.False((await _client.GetJson($"/management/library/resources/{_id}/native-fallback?key={media}"))["result"]!.Value<bool>());
     }
 
     [Fact]
@@ -95,10 +85,9 @@ public sealed class ResourceFilesTests : IDisposable
         var torrent = "d4:infod4:name5:a.mp4ee"u8.ToArray();
         var response = await _client.PostAsJsonAsync($"/management/library/resources/{_id}/torrent",
             new { fileName = "a.torrent", base64 = Convert.ToBase64String(torrent) });
-        var taskId = JObject.Parse(await response.Content.ReadAsStringAsync())["data"]!.Value<int>();
+        var taskId = (await response.Json())["data"]!.Value<int>();
 
-        using var scope = _factory.Services.CreateScope();
-        var task = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>().AcquisitionTasks.Single(t => t.Id == taskId);
+        var task = _factory.Db(db => db.AcquisitionTasks.Single(t => t.Id == taskId));
         Assert.Equal(_id, task.ResourceId);
         Assert.Equal(torrent, File.ReadAllBytes(task.LeadValue!));
         Assert.Equal(_folder, task.TargetDirectory);

@@ -1,9 +1,6 @@
-using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
-using Galtevel.RenviRix.Business;
-using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -11,33 +8,17 @@ namespace Galtevel.Tests;
 
 public sealed class SourceAvailabilityTests : IDisposable
 {
-    private readonly HttpListener _server = new();
-    private readonly string _origin;
-
-    /// <summary>A 127.0.0.1 server that refuses HEAD, serves /up, sends /old there and answers 404 to anything else.</summary>
-    public SourceAvailabilityTests()
+    /// <summary>A server that refuses HEAD, serves /up, sends /old there and answers 404 to anything else.</summary>
+    private readonly LoopbackServer _server = new(app => app.Run(context =>
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _origin = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _server.Prefixes.Add(_origin);
-        _server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_server.IsListening)
-            {
-                var context = await _server.GetContextAsync();
-                var path = context.Request.Url!.AbsolutePath;
-                context.Response.StatusCode = context.Request.HttpMethod == "HEAD" ? 405
-                    : path == "/up" ? 200 : path == "/old" ? 302 : 404;
-                if (path == "/old") context.Response.RedirectLocation = "/up";
-                context.Response.Close();
-            }
-        });
-    }
+        var path = context.Request.Path.Value;
+        context.Response.StatusCode = HttpMethods.IsHead(context.Request.Method) ? 405
+            : path == "/up" ? 200 : path == "/old" ? 302 : 404;
+        if (path == "/old") context.Response.Headers.Location = "/up";
+        return Task.CompletedTask;
+    }));
 
-    public void Dispose() => _server.Close();
+    public void Dispose() => _server.Dispose();
 
     [Fact]
     public async Task Previews_reads_and_applies_a_batch_of_source_checks()
@@ -45,24 +26,22 @@ public sealed class SourceAvailabilityTests : IDisposable
         using var factory = new GaltevelAppFactory();
         using var client = factory.CreateClient();
         var sources = new JArray(
-            new JObject { ["id"] = "a", ["url"] = _origin + "old", ["kind"] = "http" },
-            new JObject { ["id"] = "b", ["url"] = _origin + "gone", ["manualAvailabilityOverride"] = new JObject
+            new JObject { ["id"] = "a", ["url"] = _server.Origin + "/old", ["kind"] = "http" },
+            new JObject { ["id"] = "b", ["url"] = _server.Origin + "/gone", ["manualAvailabilityOverride"] = new JObject
                 { ["taskId"] = 1, ["sourceFingerprint"] = "x", ["resolvedSourceFingerprint"] = "x", ["confirmedAt"] = "2026-01-01T00:00:00Z" } },
             new JObject { ["id"] = "c", ["url"] = "ftp://127.0.0.1/a.bin" });
-        int id;
-        using (var scope = factory.Services.CreateScope())
+        var id = factory.Db(db =>
         {
-            var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
             var task = new AcquisitionTaskDbModel { Title = "t", SourceRefsJson = sources.ToString(), CreatedAt = DateTime.UtcNow };
             db.AcquisitionTasks.Add(task);
-            await db.SaveChangesAsync();
-            id = task.Id;
-        }
+            db.SaveChanges();
+            return task.Id;
+        });
 
         string[] expected = ["available", "unavailable", "unsupported"];
         var rows = (await Send(client, $"source-availability/acquisitions/{id}"))["data"]!;
         Assert.Equal(expected, rows.Select(r => r["status"]!.Value<string>()));
-        Assert.Equal(_origin + "up", rows[0]!["resolvedUrl"]!.Value<string>());
+        Assert.Equal(_server.Origin + "/up", rows[0]!["resolvedUrl"]!.Value<string>());
         Assert.Equal("UnsupportedSourceAvailabilityProbe", rows[2]!["probe"]!.Value<string>());
 
         var batch = (await Send(client, "source-availability/acquisitions/preview", new { acquisitionIds = new[] { id } }))["data"]!;
@@ -81,9 +60,6 @@ public sealed class SourceAvailabilityTests : IDisposable
         Assert.Equal(404, (await Send(client, "source-availability/acquisitions/preview", new { acquisitionIds = new[] { id + 1 } }))["code"]!.Value<int>());
     }
 
-    private static async Task<JObject> Send(HttpClient client, string url, object? body = null)
-    {
-        var response = body == null ? await client.GetAsync(url) : await client.PostAsJsonAsync(url, body);
-        return JObject.Parse(await response.Content.ReadAsStringAsync());
-    }
+    private static Task<JObject> Send(HttpClient client, string url, object? body = null) =>
+        body == null ? client.GetJson(url) : client.PostJson(url, body);
 }

@@ -12,7 +12,7 @@ public sealed class WorkspaceTests
     {
         using var factory = new GaltevelAppFactory();
         using var client = factory.CreateClient();
-        static async Task<JObject> Read(HttpResponseMessage r) => JObject.Parse(await r.Content.ReadAsStringAsync());
+        static Task<JObject> Read(HttpResponseMessage r) => r.Json();
 
         var a = await Read(await client.PostAsJsonAsync("/app/profiles", new { name = "A", directory = Path.Combine(factory.Root, "a"), create = true }));
         var b = await Read(await client.PostAsJsonAsync("/app/profiles", new { name = "B", directory = Path.Combine(factory.Root, "b"), create = true }));
