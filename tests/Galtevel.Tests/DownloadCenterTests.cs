@@ -69,7 +69,7 @@ public sealed class DownloadCenterTests : IDisposable
     }
 
     [Fact]
-    public async Task Bt_stand_in_completes_a_torrent_already_present_and_fails_one_to_fetch()
+    public async Task Bt_manager_completes_a_torrent_job_and_reports_a_failed_one()
     {
         using var factory = new GaltevelAppFactory();
         var bt = factory.Services.GetRequiredService<IBtDownloadManager>();

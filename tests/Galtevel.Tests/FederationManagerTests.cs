@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
 using Galtevel.Modules.Acquisition.Abstractions.Models.Domain.Constants;
 using Galtevel.Modules.RemoteAccess.Abstractions.Services;
@@ -32,7 +33,8 @@ public sealed class FederationManagerTests : IDisposable
     public FederationManagerTests()
     {
         _device = _deviceRoot.WithRemoteCallers();
-        _device.UseKestrel(0);
+        // UseKestrel(0) leaves Kestrel on its default localhost:5000 here, which another run may hold.
+        _device.UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
         _device.StartServer();
         _deviceClient = _device.CreateClient();
         _library = Path.Combine(_deviceRoot.Root, "library");
@@ -115,8 +117,7 @@ public sealed class FederationManagerTests : IDisposable
         Assert.Equal(["local", "managed"], sources.Select(s => s["kind"]!.Value<string>()));
         Assert.Equal(_serverId, sources[1]!["deviceId"]!.Value<string>());
 
-        var preview = await _client.PostAsync($"/resource-profile/sources/{_serverId}/preview",
-            new StringContent("""{ "keyword": "b" }""", System.Text.Encoding.UTF8, "application/json"));
+        var preview = await _client.PostAsJsonAsync($"/resource-profile/sources/{_serverId}/preview", new { keyword = "b" });
         Assert.Equal(HttpStatusCode.OK, preview.StatusCode);
         var page = await preview.Json();
         Assert.Equal(1, page["totalCount"]!.Value<int>());
@@ -142,7 +143,7 @@ public sealed class FederationManagerTests : IDisposable
         _device.Db(db =>
         {
             db.Resources.Single(r => r.Id == first).PlayedAt = DateTime.UtcNow;
-            return db.SaveChanges();
+            db.SaveChanges();
         });
         Assert.NotEqual(JTokenType.Null, (await Synced(first))["playedAt"]!.Type);
     }
@@ -155,8 +156,7 @@ public sealed class FederationManagerTests : IDisposable
         await SyncReplica();
         _device.Dispose();
 
-        Task<HttpResponseMessage> Read(object request) => _client.PostAsync($"/federation/local/servers/{_serverId}/library",
-            new StringContent(JObject.FromObject(request).ToString(), System.Text.Encoding.UTF8, "application/json"));
+        Task<HttpResponseMessage> Read(object request) => _client.PostAsJsonAsync($"/federation/local/servers/{_serverId}/library", request);
         var search = await Read(new { libraryEpoch = epoch, operation = "resourceSearch", body = new { pageSize = 1 } });
         Assert.Equal(HttpStatusCode.OK, search.StatusCode);
         var page = (await search.Json())["data"]!;

@@ -100,7 +100,7 @@ public sealed class FederationOwnerTests : IDisposable
         _factory.Db(db =>
         {
             db.Resources.OrderBy(r => r.Id).First().PlayedAt = DateTime.UtcNow;
-            return db.SaveChanges();
+            db.SaveChanges();
         });
 
         var third = await Page((JObject)second["next"]!, 2);

@@ -150,6 +150,9 @@ public static class TestHelpers
         return work(scope.ServiceProvider.GetRequiredService<GaltevelDbContext>());
     }
 
+    public static void Db(this WebApplicationFactory<Galtevel.App.Program> app, Action<GaltevelDbContext> work) =>
+        app.Db(db => { work(db); return 0; });
+
     /// <summary>One resource row a folder; their ids in the same order.</summary>
     public static int[] SeedResources(this WebApplicationFactory<Galtevel.App.Program> app, params string[] folders) => app.Db(db =>
     {

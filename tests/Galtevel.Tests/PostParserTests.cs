@@ -59,7 +59,7 @@ public sealed class PostParserTests : IDisposable
         {
             foreach (var link in new[] { _link1, _link2 })
                 db.PostParserTasks.Add(new PostParserTaskDbModel { Source = PostParserSource.SoulPlus, Link = link, CreatedAt = DateTime.Now });
-            return db.SaveChanges();
+            db.SaveChanges();
         });
     }
 
@@ -70,19 +70,17 @@ public sealed class PostParserTests : IDisposable
         _outside.Dispose();
     }
 
-    private Task<JObject> Json(string url) => _client.GetJson(url);
-
     private Task<HttpResponseMessage> Post(string url, object? body = null) =>
         _client.PostAsync(url, body == null ? null : JsonContent.Create(body));
 
     [Fact]
     public async Task Lists_and_groups_tasks()
     {
-        var tasks = await Json("/post-parser/tasks");
+        var tasks = await _client.GetJson("/post-parser/tasks");
         Assert.Equal([_link1, _link2], tasks["data"]!.Select(t => t["link"]!.Value<string>()));
         Assert.All(tasks["data"]!, t => Assert.Equal("pending", t["group"]!.Value<string>()));
-        Assert.Single((await Json("/post-parser/tasks?keyword=tid-2"))["data"]!);
-        var grouped = (JObject)(await Json("/post-parser/tasks/grouped-by-link"))["data"]!;
+        Assert.Single((await _client.GetJson("/post-parser/tasks?keyword=tid-2"))["data"]!);
+        var grouped = (JObject)(await _client.GetJson("/post-parser/tasks/grouped-by-link"))["data"]!;
         Assert.Equal([_link1, _link2], grouped.Properties().Select(p => p.Name));
         Assert.Single(grouped[_link1]!);
     }
@@ -92,18 +90,18 @@ public sealed class PostParserTests : IDisposable
     {
         (await Post("/post-parser/start")).EnsureSuccessStatusCode();
         var parsed = await TestHelpers.Eventually(async () =>
-            (await Json("/post-parser/tasks"))["data"]!.FirstOrDefault(t => t["parsingState"]!.Value<string>() == "complete"), "No task was parsed.");
+            (await _client.GetJson("/post-parser/tasks"))["data"]!.FirstOrDefault(t => t["parsingState"]!.Value<string>() == "complete"), "No task was parsed.");
         Assert.Equal("Sample game", parsed["title"]!.Value<string>());
         Assert.Contains("purchaseRequired", parsed["attentionReasons"]!.Values<string>());
         Assert.Contains("https://pan.example/s/abc", parsed["results"]!["DownloadInfo"]!.Value<string>());
         lock (_prompts) Assert.Contains(_prompts, p => p.Contains("pan.example") && p.Contains("SoulPlus"));
 
         (await Post("/post-parser/pause")).EnsureSuccessStatusCode();
-        var status = (await Json("/post-parser/status"))["data"]!;
+        var status = (await _client.GetJson("/post-parser/status"))["data"]!;
         Assert.Equal((int)BTaskStatus.Paused, status["status"]!.Value<int>());
         Assert.Contains(status["log"]!, l => l.Value<string>()!.Contains("Parsed task"));
         (await Post("/post-parser/stop")).EnsureSuccessStatusCode();
-        Assert.Equal((int)BTaskStatus.Cancelled, (await Json("/post-parser/status"))["data"]!["status"]!.Value<int>());
+        Assert.Equal((int)BTaskStatus.Cancelled, (await _client.GetJson("/post-parser/status"))["data"]!["status"]!.Value<int>());
     }
 
     [Fact]
@@ -111,8 +109,8 @@ public sealed class PostParserTests : IDisposable
     {
         (await Post("/post-parser/tasks/delete-by-links", new { source = 1, links = Array.Empty<string>() })).EnsureSuccessStatusCode();
         (await Post("/post-parser/tasks/delete-by-links", new { source = 2, links = new[] { _link1 } })).EnsureSuccessStatusCode();
-        Assert.Equal(2, (await Json("/post-parser/tasks"))["data"]!.Count());
+        Assert.Equal(2, (await _client.GetJson("/post-parser/tasks"))["data"]!.Count());
         (await Post("/post-parser/tasks/delete-by-links", new { source = 1, links = new[] { _link1 } })).EnsureSuccessStatusCode();
-        Assert.Equal([_link2], (await Json("/post-parser/tasks"))["data"]!.Select(t => t["link"]!.Value<string>()));
+        Assert.Equal([_link2], (await _client.GetJson("/post-parser/tasks"))["data"]!.Select(t => t["link"]!.Value<string>()));
     }
 }
