@@ -10,17 +10,16 @@ public sealed class ChangelogTests
     {
         using var factory = new GaltevelAppFactory();
         using var client = factory.CreateClient();
-        async Task<JObject> Get(string url) => JObject.Parse(await client.GetStringAsync(url));
 
-        var index = (await Get("/changelog/releases"))["data"]!;
+        var index = (await client.GetJson("/changelog/releases"))["data"]!;
         Assert.Equal("1.9.1", index["latestVersion"]!.Value<string>());
         Assert.Equal(3, index["releases"]!.Count());
         Assert.Contains("1.10.0-preview.1", index["previewVersions"]!.Values<string>());
 
-        var range = (await Get("/changelog/range?from=1.8.0&to=1.9.1"))["data"]!;
+        var range = (await client.GetJson("/changelog/range?from=1.8.0&to=1.9.1"))["data"]!;
         Assert.Equal(["1.9.0", "1.9.1"], range["entries"]!.Select(e => e["version"]!.Value<string>()));
 
-        var one = (await Get("/changelog/content?version=1.9.0"))["data"]!;
+        var one = (await client.GetJson("/changelog/content?version=1.9.0"))["data"]!;
         Assert.Contains("workspaces", one["text"]!.Value<string>());
 
         var unknown = await client.GetAsync("/changelog/content?version=0.0.1");

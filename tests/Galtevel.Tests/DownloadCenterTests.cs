@@ -94,7 +94,7 @@ public sealed class DownloadCenterTests : IDisposable
 
     private static Task<JToken> SettledCopy(HttpClient client, int taskId) => TestHelpers.Eventually(async () =>
     {
-        var copy = JObject.Parse(await client.GetStringAsync($"/download-center/cloud/{taskId}/owned-copy"))["data"]!;
+        var copy = (await client.GetJson($"/download-center/cloud/{taskId}/owned-copy"))["data"]!;
         return copy["status"]!.Value<string>() != "Pending" ? copy : null;
     }, "The owned copy did not settle.");
 

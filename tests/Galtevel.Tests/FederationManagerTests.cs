@@ -40,7 +40,7 @@ public sealed class FederationManagerTests : IDisposable
         _library = Path.Combine(_deviceRoot.Root, "library");
         _device.SeedResources(Path.Combine(_library, "x/A"), Path.Combine(_library, "y/B"));
         _deviceRoot.PairDevice("manager", manager: true);
-        _serverId = JObject.Parse(_deviceClient.GetStringAsync("/management/library/info").Result)["serverId"]!.Value<string>()!;
+        _serverId = _deviceClient.GetJson("/management/library/info").Result["serverId"]!.Value<string>()!;
 
         _manager = new GaltevelAppFactory();
         Directory.CreateDirectory(Path.Combine(_manager.DataDirectory, "remote-access"));
@@ -58,8 +58,7 @@ public sealed class FederationManagerTests : IDisposable
         _deviceRoot.Dispose();
     }
 
-    private async Task<string> Epoch() =>
-        JObject.Parse(await _deviceClient.GetStringAsync("/management/library/info"))["libraryEpoch"]!.Value<string>()!;
+    private async Task<string> Epoch() => (await _deviceClient.GetJson("/management/library/info"))["libraryEpoch"]!.Value<string>()!;
 
     /// <summary>One run of what the manager's MetadataSync task does every 15 seconds.</summary>
     private async Task SyncReplica()

@@ -130,7 +130,8 @@ public static class TestHelpers
     public static async Task<JObject> Json(this HttpResponseMessage response) =>
         JObject.Parse(await response.Content.ReadAsStringAsync());
 
-    public static async Task<JObject> GetJson(this HttpClient client, string url) => await (await client.GetAsync(url)).Json();
+    /// <summary>The answer of a GET, which must succeed.</summary>
+    public static async Task<JObject> GetJson(this HttpClient client, string url) => JObject.Parse(await client.GetStringAsync(url));
 
     public static async Task<JObject> PostJson(this HttpClient client, string url, object? body = null) =>
         await (await (body == null ? client.PostAsync(url, null) : client.PostAsJsonAsync(url, body))).Json();

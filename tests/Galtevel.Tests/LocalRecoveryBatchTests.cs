@@ -11,7 +11,7 @@ public sealed class LocalRecoveryBatchTests
 
     private static Task<JObject> Poll(HttpClient client, string id, string status) => TestHelpers.Eventually(async () =>
     {
-        var batch = JObject.Parse(await client.GetStringAsync($"{Route}/{id}"));
+        var batch = await client.GetJson($"{Route}/{id}");
         return batch["data"]!["status"]!.Value<string>() == status ? batch : null;
     }, status);
 
@@ -45,7 +45,7 @@ public sealed class LocalRecoveryBatchTests
 
         var second = (await Post(client, "/apply", new { directories = folders.Skip(150) }))["data"]!["id"]!.Value<string>()!;
         Assert.Equal("cancelled", (await Post(client, $"/{second}/cancel", new { }))["data"]!["status"]!.Value<string>());
-        var list = JObject.Parse(await client.GetStringAsync(Route));
+        var list = await client.GetJson(Route);
         Assert.Equal(2, list["data"]!.Count());
 
         client.Dispose();
@@ -54,7 +54,7 @@ public sealed class LocalRecoveryBatchTests
         using (var again = restarted.CreateClient())
         {
             Assert.Equal("completed", (await Poll(again, id, "completed"))["data"]!["status"]!.Value<string>());
-            Assert.Equal("cancelled", JObject.Parse(await again.GetStringAsync($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
+            Assert.Equal("cancelled", (await again.GetJson($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
             Assert.True(restarted.Db(db => db.AcquisitionTasks.Count()) >= 150);
         }
     }

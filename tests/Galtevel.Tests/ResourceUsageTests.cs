@@ -11,8 +11,8 @@ public sealed class ResourceUsageTests
         using var factory = new GaltevelAppFactory();
         using var client = factory.CreateClient();
 
-        var first = JObject.Parse(await client.GetStringAsync("/app/resource-usage"))["data"]!;
-        var second = JObject.Parse(await client.GetStringAsync("/app/resource-usage"))["data"]!;
+        var first = (await client.GetJson("/app/resource-usage"))["data"]!;
+        var second = (await client.GetJson("/app/resource-usage"))["data"]!;
         foreach (var name in new[] { "workingSetBytes", "privateBytes", "threadCount", "diskTotalBytes", "diskFreeBytes" })
             Assert.True(second[name]!.Value<long>() > 0, name);
         Assert.True(first["cpuPercent"]!.Value<double>() > 0);
