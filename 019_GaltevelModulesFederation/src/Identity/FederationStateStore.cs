@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Galtevel.Infrastructures.Components.App;
 using Galtevel.Modules.Federation.Security;
 
 namespace Galtevel.Modules.Federation.Identity;
@@ -8,14 +7,14 @@ namespace Galtevel.Modules.Federation.Identity;
 /// Keeps this node's identity as JSON in the data directory, created on first use with new
 /// identifiers and the machine name. An environment variable, when set, fixes the display name.
 /// </summary>
-public sealed class FederationStateStore(AppService app) : INodeIdentityProvider
+public sealed class FederationStateStore(IFederationDataDirectory directory) : INodeIdentityProvider
 {
     public const string DisplayNameEnvironmentVariable = "GALTEVEL_DEVICE_NAME";
     public const int MaximumNameLength = 64;
     private readonly SemaphoreSlim _lock = new(1);
     private NodeIdentity? _identity;
 
-    private string FilePath => Path.Combine(app.AppDataDirectory, "federation", "node.json");
+    private string FilePath => Path.Combine(directory.Ensure(), "node.json");
 
     private static string? EnvironmentName =>
         Environment.GetEnvironmentVariable(DisplayNameEnvironmentVariable)?.Trim() is { Length: > 0 } name ? name : null;
@@ -78,7 +77,6 @@ public sealed class FederationStateStore(AppService app) : INodeIdentityProvider
     /// <summary>Writes a temporary file and moves it over the old one, so a crash never leaves half a file.</summary>
     private async Task SaveAsync(NodeIdentity identity, CancellationToken ct)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         var temporary = FilePath + ".tmp";
         await File.WriteAllBytesAsync(temporary, JsonSerializer.SerializeToUtf8Bytes(identity), ct);
         File.Move(temporary, FilePath, true);

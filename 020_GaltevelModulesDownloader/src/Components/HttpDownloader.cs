@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using Galtevel.Abstractions.Components.FileSystem;
 using Galtevel.Modules.Downloader.Abstractions;
 using Galtevel.Modules.Downloader.Models;
 using Microsoft.Extensions.Options;
@@ -115,7 +116,7 @@ public sealed class HttpDownloader(IHttpClientFactory clients) : IHttpDownloader
         var name = request.FileName ?? response.Content.Headers.ContentDisposition?.FileNameStar ??
             response.Content.Headers.ContentDisposition?.FileName?.Trim('"') ??
             Uri.UnescapeDataString(Path.GetFileName(new Uri(request.Url).AbsolutePath));
-        name = string.Concat(Path.GetFileName(name).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        name = FileNameSanitizer.Sanitize(Path.GetFileName(name));
         return string.IsNullOrWhiteSpace(name) ? "download" : name;
     }
 }

@@ -10,7 +10,7 @@ public static class AppDataLocator
     public const string EnvironmentVariable = "GALTEVEL_DATA_DIR";
 
     public static string? EnvironmentDirectory =>
-        Environment.GetEnvironmentVariable(EnvironmentVariable) is { Length: > 0 } value && !string.IsNullOrWhiteSpace(value)
+        Environment.GetEnvironmentVariable(EnvironmentVariable) is { } value && !string.IsNullOrWhiteSpace(value)
             ? value
             : null;
 

@@ -6,7 +6,7 @@ namespace Bootstrap.Components.Miscellaneous.ResponseBuilders;
 
 public static class BaseResponseBuilder
 {
-    public static BaseResponse Ok => new(0, null);
+    public static BaseResponse Ok => BaseResponse.Ok;
 
     public static BaseResponse BuildBadRequest(string message) => new(400, message);
 }
