@@ -52,7 +52,7 @@ public sealed partial class MetadataReplicaCoordinator
             _lastFailure.TryRemove(serverId, out _);
             if (activityId is { } id) await activity!.FinishAsync(id, "Completed", "Done", processed, status.ResourceCount, null, null, ct);
         }
-        catch (Exception e) when (e is FederationAccessException or HttpRequestException or ReplicaCheckpointConflictException or JsonException)
+        catch (Exception e) when (e is FederationAccessException or HttpRequestException or ReplicaCheckpointConflictException or JsonException or ReplicaBudgetExceededException)
         {
             var code = (e as FederationAccessException)?.ErrorCode ?? (e is HttpRequestException ? "ManagedSourceOffline" : "MetadataSyncFailed");
             _lastFailure[serverId] = (e.Message, DateTimeOffset.UtcNow);
