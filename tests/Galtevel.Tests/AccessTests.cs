@@ -1,8 +1,8 @@
 using System.Buffers.Text;
 using System.Net;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.AspNetCore.Identity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -46,24 +46,50 @@ public sealed class AccessTests
     }
 
     [Fact]
-    public async Task A_password_refuses_calls_and_hub_connections_without_a_session()
+    public async Task A_password_set_through_the_routes_gates_calls_and_hub_connections_until_unlocked()
     {
         using var factory = new GaltevelAppFactory();
-        // The hash as the README says to write it: ASP.NET Core Identity's v3 format, PBKDF2 with
-        // HMAC-SHA512, a 16-byte salt and a 32-byte key.
-        var salt = RandomNumberGenerator.GetBytes(16);
-        var key = Rfc2898DeriveBytes.Pbkdf2("secret", salt, 210_000, HashAlgorithmName.SHA512, 32);
-        var header = new byte[] { 1, 0, 0, 0, 2, 0, 3, 0x34, 0x50, 0, 0, 0, 16 };
-        var hash = Convert.ToBase64String([.. header, .. salt, .. key]);
-        Assert.NotEqual(PasswordVerificationResult.Failed, new PasswordHasher<object>().VerifyHashedPassword(new(), hash, "secret"));
-        Directory.CreateDirectory(Path.Combine(factory.DataDirectory, "access"));
-        File.WriteAllText(Path.Combine(factory.DataDirectory, "access", "password.hash"), hash);
-        using var client = factory.CreateClient();
+        using var owner = factory.CreateClient();
+        using var other = factory.CreateClient();
+        Assert.Equal(HttpStatusCode.OK, (await owner.PutAsJsonAsync("/access/password", new { replacement = "secret" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/changelog/releases")).StatusCode);
 
-        var refused = await client.GetAsync("/changelog/releases");
+        var refused = await other.GetAsync("/changelog/releases");
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         Assert.Equal("PasswordRequired", refused.Headers.GetValues("X-Galtevel-Access").Single());
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/hub/ui/negotiate?negotiateVersion=1", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.PostAsync("/hub/ui/negotiate?negotiateVersion=1", null)).StatusCode);
+        Assert.Equal("locked", (await other.GetJson("/access/session"))["data"]!.Value<string>());
+
+        Assert.Equal(HttpStatusCode.OK, (await other.PostAsJsonAsync("/access/session", new { password = "secret" })).StatusCode);
+        Assert.Equal("unlocked", (await other.GetJson("/access/session"))["data"]!.Value<string>());
+        Assert.Equal(HttpStatusCode.OK, (await other.GetAsync("/changelog/releases")).StatusCode);
+        await other.DeleteAsync("/access/session");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/changelog/releases")).StatusCode);
+
+        // A new password ends every session but the changer's; removing it opens the instance.
+        await other.PostAsJsonAsync("/access/session", new { password = "secret" });
+        Assert.Equal(HttpStatusCode.OK, (await owner.PutAsJsonAsync("/access/password", new { current = "secret", replacement = "other" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/changelog/releases")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await owner.PutAsJsonAsync("/access/password", new { current = "other", disable = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await other.GetAsync("/changelog/releases")).StatusCode);
+        Assert.Equal("open", (await other.GetJson("/access/session"))["data"]!.Value<string>());
+    }
+
+    [Fact]
+    public async Task A_wrong_password_and_an_empty_new_password_are_refused_with_their_codes()
+    {
+        using var factory = new GaltevelAppFactory();
+        using var client = factory.CreateClient();
+        var empty = await client.PutAsJsonAsync("/access/password", new { replacement = " " });
+        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+        Assert.Equal("InvalidNewPassword", (await empty.Json())["code"]!.Value<string>());
+
+        await client.PutAsJsonAsync("/access/password", new { replacement = "secret" });
+        var wrong = await client.PostAsJsonAsync("/access/session", new { password = "guess" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        Assert.Equal("InvalidPassword", (await wrong.Json())["code"]!.Value<string>());
+        var wrongCurrent = await client.PutAsJsonAsync("/access/password", new { current = "guess", replacement = "other" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrongCurrent.StatusCode);
     }
 
     [Fact]
