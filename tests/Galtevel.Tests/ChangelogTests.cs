@@ -26,5 +26,6 @@ public sealed class ChangelogTests
         Assert.Equal(404, (await unknown.Json())["code"]!.Value<int>());
         var reversed = await client.GetAsync("/changelog/range?from=1.9.1&to=1.8.0");
         Assert.Equal(400, (await reversed.Json())["code"]!.Value<int>());
+        Assert.Equal(400, (await (await client.GetAsync("/changelog/range?to=1.9.1")).Json())["code"]!.Value<int>());
     }
 }

@@ -24,6 +24,7 @@ public class ChangelogService
     /// <summary>Released versions in (from, to]; to defaults to the latest release.</summary>
     public async Task<ChangelogRangeViewModel> GetRangeAsync(string from, string? to, CancellationToken ct)
     {
+        if (string.IsNullOrWhiteSpace(from)) throw new ArgumentException("A start version is required.", nameof(from));
         var entries = await ReadAsync(ct);
         var releases = entries.Where(e => !IsPreview(e.Version)).OrderBy(e => e.Version, VersionComparer).ToList();
         to ??= releases.LastOrDefault()?.Version ?? from;
