@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Bootstrap.Components.Configuration.Abstractions;
 using Galtevel.Abstractions.Models.Domain.Constants;
@@ -43,7 +44,8 @@ public class PostParserHostedService(
         "\"availability\": {\"status\": \"available\"|\"expired\"|\"unknown\", \"evidence\": [string]}, " +
         "\"resources\": [{\"link\": string, \"code\": string|null, \"password\": string|null}], " +
         "\"contentReadiness\": {\"decisions\": [{\"blockId\": string, \"relevance\": \"required\"|\"optional\"|\"unknown\", " +
-        "\"purpose\": string, \"evidence\": [string], \"reason\": string}]}}. " +
+        "\"purpose\": \"purchaseProof\"|\"donation\"|\"unrelated\"|\"supplement\"|\"downloadCredentials\"|" +
+        "\"processingInstructions\"|\"unknown\", \"evidence\": [string], \"reason\": string}]}}. " +
         "isComplete is false when a download needs a locked block or a later page; give one decision per locked block.";
 
     private readonly List<string> _log = [];
@@ -151,7 +153,8 @@ public class PostParserHostedService(
                     Locks = post.Locks.Select(l => new PostContentLock
                     {
                         Url = l.Url, Price = l.Price, IsBought = l.IsBought, BlockId = l.BlockId, Floor = l.Floor,
-                        PurchaseTargetId = l.PurchaseTargetId, ContextText = l.ContextText, CurrencyCode = "SP",
+                        PurchaseTargetId = l.PurchaseTargetId, ContextText = l.ContextText,
+                        PriceText = l.Price?.ToString(CultureInfo.InvariantCulture), CurrencyCode = "SP",
                         CurrencyName = "SP币"
                     }).ToList(),
                     Balance = post.Balance,
