@@ -49,6 +49,7 @@ public sealed class SourceAvailabilityTests : IDisposable
         Assert.Equal(expected, read["rows"]!.Select(r => r["status"]!.Value<string>()));
 
         var applied = (await Send(client, "source-availability/acquisitions/apply", new { batchId = batch["id"]!.Value<string>() }))["data"]!;
+        Assert.Equal(404, (await Send(client, "source-availability/acquisitions/apply", new { batchId = $"../batches/{batch["id"]}" }))["code"]!.Value<int>());
         Assert.Equal([1, 1, 1], new[] { "confirmed", "cleared", "unchanged" }.Select(k => applied[k]!.Value<int>()));
         rows = (await Send(client, $"source-availability/acquisitions/{id}"))["data"]!;
         Assert.Equal(id, rows[0]!["override"]!["taskId"]!.Value<int>());

@@ -47,7 +47,7 @@ public sealed class SourceAvailabilityBatchService(GaltevelDbContext db,
     public Task<SourceAvailabilityBatchView> GetBatchAsync(string id, CancellationToken ct)
     {
         var path = Path.Combine(Folder, $"{id}.json");
-        if (!File.Exists(path)) throw new KeyNotFoundException($"No source availability batch {id}.");
+        if (!Guid.TryParseExact(id, "N", out _) || !File.Exists(path)) throw new KeyNotFoundException($"No source availability batch {id}.");
         return Task.FromResult(JsonSerializer.Deserialize<SourceAvailabilityBatchView>(File.ReadAllText(path))!);
     }
 
