@@ -38,6 +38,8 @@ public sealed class LocalRecoveryBatchTests
         var paused = await Post(client, $"/{id}/pause", new { });
         Assert.Equal("paused", paused["data"]!["status"]!.Value<string>());
         Assert.True(paused["data"]!["processed"]!.Value<int>() < 150);
+        var twin = (await Post(client, "/apply", new { directories = folders.Take(150) }))["data"]!["id"]!.Value<string>()!;
+        await Poll(client, twin, "completed");
         Assert.Equal(0, (await Post(client, $"/{id}/resume", new { }))["code"]!.Value<int>());
         var done = await Poll(client, id, "completed");
         Assert.All(done["data"]!["items"]!, i => Assert.Equal("adopted", i["status"]!.Value<string>()));
@@ -46,7 +48,7 @@ public sealed class LocalRecoveryBatchTests
         var second = (await Post(client, "/apply", new { directories = folders.Skip(150) }))["data"]!["id"]!.Value<string>()!;
         Assert.Equal("cancelled", (await Post(client, $"/{second}/cancel", new { }))["data"]!["status"]!.Value<string>());
         var list = await client.GetJson(Route);
-        Assert.Equal(2, list["data"]!.Count());
+        Assert.Equal(3, list["data"]!.Count());
 
         client.Dispose();
         factory.Dispose();
@@ -56,6 +58,7 @@ public sealed class LocalRecoveryBatchTests
             Assert.Equal("completed", (await Poll(again, id, "completed"))["data"]!["status"]!.Value<string>());
             Assert.Equal("cancelled", (await again.GetJson($"{Route}/{second}"))["data"]!["status"]!.Value<string>());
             Assert.True(restarted.Db(db => db.AcquisitionTasks.Count()) >= 150);
+            Assert.Equal(restarted.Db(db => db.AcquisitionTasks.Count()), restarted.Db(db => db.AcquisitionTasks.Select(t => t.LeadValue).Distinct().Count()));
         }
     }
 }

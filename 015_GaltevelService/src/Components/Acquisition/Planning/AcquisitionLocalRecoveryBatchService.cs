@@ -165,7 +165,8 @@ public sealed class AcquisitionLocalRecoveryBatchService(AppService app, IServic
             using var scope = scopes.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<GaltevelDbContext>();
             var now = DateTime.UtcNow;
-            var task = new AcquisitionTaskDbModel
+            var task = await db.AcquisitionTasks.FirstOrDefaultAsync(t => t.LeadKind == AcquisitionLeadKind.LocalFolder &&
+                t.DeletedAt == null && t.LeadValue == item.Directory, ct) ?? new AcquisitionTaskDbModel
             {
                 Title = item.Title,
                 LeadKind = AcquisitionLeadKind.LocalFolder,
@@ -176,7 +177,7 @@ public sealed class AcquisitionLocalRecoveryBatchService(AppService app, IServic
                 UpdatedAt = now,
                 CompletedAt = now
             };
-            db.AcquisitionTasks.Add(task);
+            if (task.Id == 0) db.AcquisitionTasks.Add(task);
             await db.SaveChangesAsync(ct);
             done = item with { Status = "adopted", AcquisitionTaskId = task.Id };
         }
