@@ -1,5 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
+using Galtevel.Modules.Acquisition.Abstractions.Models.Db;
+using Galtevel.Modules.Acquisition.Abstractions.Models.Domain.Constants;
+using Galtevel.Modules.Bittorrent.Abstractions;
+using Galtevel.Modules.Bittorrent.Models;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -80,16 +86,34 @@ public sealed class ResourceFilesTests : IDisposable
     }
 
     [Fact]
-    public async Task Uploads_a_torrent_as_a_pending_acquisition_of_the_resource()
+    public async Task Uploads_a_torrent_as_an_acquisition_the_bittorrent_manager_runs()
     {
-        var torrent = "d4:infod4:name5:a.mp4ee"u8.ToArray();
+        var files = Directory.CreateDirectory(Path.Combine(_folder, "torrent-data", "present")).FullName;
+        File.WriteAllText(Path.Combine(files, "a.mp4"), "12345");
+        File.WriteAllText(Path.Combine(files, "b.mp3"), "123");
+        var torrent = Torrent("present");
+        var task = await SettledUpload(torrent);
+        Assert.Equal((_id, _folder, AcquisitionStatus.Completed), (task.ResourceId, task.TargetDirectory, task.Status));
+        Assert.Equal(torrent, File.ReadAllBytes(task.LeadValue!));
+        var job = Assert.Single(await _factory.Services.GetRequiredService<IBtDownloadManager>().ListAsync());
+        Assert.Equal(BtDownloadStatus.Completed, job.Status);
+        Assert.Equal([Path.Combine(files, "a.mp4"), Path.Combine(files, "b.mp3")], job.Files);
+
+        var failed = await SettledUpload(Torrent("absent"));
+        Assert.Equal(AcquisitionStatus.Failed, failed.Status);
+        Assert.Contains("no BitTorrent engine", failed.Error);
+    }
+
+    /// <summary>A bencoded torrent of two files, a.mp4 (5 bytes) and b.mp3 (3 bytes), in a folder of that name.</summary>
+    private static byte[] Torrent(string name) => Encoding.UTF8.GetBytes(
+        $"d4:infod5:filesld6:lengthi5e4:pathl5:a.mp4eed6:lengthi3e4:pathl5:b.mp3eee4:name{name.Length}:{name}ee");
+
+    private async Task<AcquisitionTaskDbModel> SettledUpload(byte[] torrent)
+    {
         var response = await _client.PostAsJsonAsync($"/management/library/resources/{_id}/torrent",
             new { fileName = "a.torrent", base64 = Convert.ToBase64String(torrent) });
         var taskId = (await response.Json())["data"]!.Value<int>();
-
-        var task = _factory.Db(db => db.AcquisitionTasks.Single(t => t.Id == taskId));
-        Assert.Equal(_id, task.ResourceId);
-        Assert.Equal(torrent, File.ReadAllBytes(task.LeadValue!));
-        Assert.Equal(_folder, task.TargetDirectory);
+        return await TestHelpers.Eventually(() => Task.FromResult(_factory.Db(db => db.AcquisitionTasks.SingleOrDefault(t =>
+            t.Id == taskId && (t.Status == AcquisitionStatus.Completed || t.Status == AcquisitionStatus.Failed)))), "The acquisition did not settle.");
     }
 }
