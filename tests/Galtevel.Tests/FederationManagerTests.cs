@@ -17,8 +17,8 @@ namespace Galtevel.Tests;
 /// <summary>
 /// Two instances: a device listening on a real port of 127.0.0.1, and a manager paired to it as the
 /// README says (the device lists the manager in remote-access/devices.json, the manager lists the
-/// device in remote-access/managed-servers.json). All of them run on 127.0.0.1, so the device
-/// takes a request carrying a signature or the test remote header as one from another machine.
+/// device in remote-access/managed-servers.json). All of them run on 127.0.0.1, as on one machine;
+/// the device takes a request carrying the test remote header as one from another machine.
 /// </summary>
 public sealed class FederationManagerTests : IDisposable
 {
@@ -121,6 +121,12 @@ public sealed class FederationManagerTests : IDisposable
         var page = await preview.Json();
         Assert.Equal(1, page["totalCount"]!.Value<int>());
         Assert.Equal(Path.Combine(_library, "y", "B"), page["data"]![0]!["path"]!.Value<string>());
+
+        var properties = await _client.GetJson($"/resource-profile/sources/{_serverId}/properties");
+        Assert.Equal("FileName", Assert.Single(properties["data"]!)["name"]!.Value<string>());
+        var unknown = await _client.GetAsync($"/resource-profile/sources/{new string('0', 32)}/properties");
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        Assert.Equal("InvalidServer", (await unknown.Json())["error"]!.Value<string>());
     }
 
     [Fact]
@@ -161,6 +167,11 @@ public sealed class FederationManagerTests : IDisposable
         var page = (await search.Json())["data"]!;
         Assert.Equal(2, page["totalCount"]!.Value<int>());
         Assert.Equal(Path.Combine(_library, "y", "B"), Assert.Single(page["data"]!)["path"]!.Value<string>());
+        var byName = (await (await Read(new { libraryEpoch = epoch, operation = "resourceSearch", body = new { keyword = "a" } })).Json())["data"]!;
+        Assert.Equal(Path.Combine(_library, "x", "A"), Assert.Single(byName["data"]!)["path"]!.Value<string>());
+        Assert.Equal(HttpStatusCode.OK, (await Read(new { libraryEpoch = epoch, operation = "resourceDisplayOptions" })).StatusCode);
+        var properties = (await (await Read(new { libraryEpoch = epoch, operation = "properties" })).Json())["data"]!;
+        Assert.Equal("FileName", Assert.Single(properties)["name"]!.Value<string>());
 
         var one = (await (await Read(new { libraryEpoch = epoch, operation = "resourceGet", ids = new[] { first } })).Json())["data"]!;
         Assert.Equal(Path.Combine(_library, "x", "A"), Assert.Single(one)["path"]!.Value<string>());

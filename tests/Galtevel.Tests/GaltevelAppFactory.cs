@@ -29,7 +29,7 @@ public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Prog
     /// <summary>The key of the one device paired by <see cref="PairDevice"/>.</summary>
     public const string DeviceKey = "AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8";
 
-    /// <summary>A request carrying this header (or a signature) reaches a <see cref="WithRemoteCallers"/> app from another machine.</summary>
+    /// <summary>A request carrying this header reaches a <see cref="WithRemoteCallers"/> app from another machine.</summary>
     public const string RemoteHeader = "X-Test-Remote-Address";
 
     private readonly TempRoot? _ownedRoot;
@@ -58,7 +58,7 @@ public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Prog
     }
 
     /// <summary>
-    /// The program seeing a request that carries <see cref="RemoteHeader"/> or a signature as one from
+    /// The program seeing a request that carries <see cref="RemoteHeader"/> as one from
     /// another machine (a documentation-range address, never called); other requests stay loopback.
     /// </summary>
     public WebApplicationFactory<Galtevel.App.Program> WithRemoteCallers() =>
@@ -70,7 +70,7 @@ public sealed class GaltevelAppFactory : WebApplicationFactory<Galtevel.App.Prog
         {
             app.Use((context, nextMiddleware) =>
             {
-                if (context.Request.Headers.ContainsKey(RemoteHeader) || context.Request.Headers.ContainsKey("Authorization"))
+                if (context.Request.Headers.ContainsKey(RemoteHeader))
                     context.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.10");
                 return nextMiddleware(context);
             });

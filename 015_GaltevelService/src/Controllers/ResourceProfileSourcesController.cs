@@ -13,7 +13,7 @@ namespace Galtevel.Service.Controllers;
 
 [ApiController]
 [Route("resource-profile/sources")]
-public sealed class ResourceProfileSourcesController(SourceResourceProfileService sources) : ControllerBase
+public sealed class ResourceProfileSourcesController(SourceResourceProfileService sources) : FederationControllerBase
 {
     [HttpGet]
     [RemoteAccessible]

@@ -1,10 +1,12 @@
 using Bootstrap.Models.ResponseModels;
 using Galtevel.Modules.Federation.Identity;
 using Galtevel.Modules.Federation.Security;
+using Galtevel.Modules.Property.Extensions;
 using Galtevel.Modules.Property.Models.View;
 using Galtevel.Modules.RemoteAccess.Abstractions.Models;
 using Galtevel.Modules.RemoteAccess.Abstractions.Services;
 using Galtevel.RenviRix.Business;
+using Galtevel.Service.Components.Federation.MetadataReplicas;
 using Galtevel.Service.Models.Input;
 using Galtevel.Service.Models.View;
 using Microsoft.EntityFrameworkCore;
@@ -21,8 +23,8 @@ namespace Galtevel.Service.Components.Federation;
 public sealed class SourceResourceProfileService(GaltevelDbContext db, INodeIdentityProvider identities,
     IManagedServerService servers, ManagedLibraryService library)
 {
-    /// <summary>The properties this library's resources can be searched by; none are defined yet.</summary>
-    private static readonly PropertyViewModel[] Properties = [];
+    /// <summary>The properties this library's resources can be searched by: the built-in ones its metadata feed sends.</summary>
+    private static readonly PropertyViewModel[] Properties = [.. MetadataSourceFeed.Properties.Select(p => p.ToViewModel())];
 
     public async Task<IReadOnlyList<ResourceProfileSourceViewModel>> SourcesAsync(CancellationToken ct)
     {

@@ -33,8 +33,8 @@ public static class RemoteAccessHttpContextExtensions
 
 /// <summary>
 /// Sets the remote access context of every request and applies the remote access rules. A caller
-/// with no remote address (in-process) or a loopback one is this machine and unrestricted. Any
-/// other caller is remote: a signed request must come from a paired device, and a remote caller
+/// with no remote address (in-process) or a loopback one is this machine and unrestricted. A signed
+/// request, from any address, must come from a paired device. Any other caller is remote: it
 /// reaches only [RemoteAccessible] routes and the peer and pairing federation routes; a remote
 /// caller that is not paired must also name only servable paths in the route's PathParameters.
 /// Runs after routing, so the matched route's attributes are known.
@@ -52,7 +52,7 @@ public sealed class RemoteAccessMiddleware(RequestDelegate next)
         context.SetRemoteAccessContext(remote);
         // A tool call made over MCP carries its caller's device instead of a signature of its own.
         if (context.Items[InheritedDeviceKey] is PairedDevice inherited) Pair(context, inherited);
-        else if (!loopback)
+        else
         {
             var result = await AuthenticateAsync(context, authenticator);
             if (result.Outcome == DeviceAuthOutcome.Authenticated) Pair(context, result.Device!);
