@@ -30,7 +30,7 @@ public sealed class MetadataSourceFeed(GaltevelDbContext db, INodeIdentityProvid
     /// The catalog below is fixed in this program: raise its revision when what it holds changes,
     /// so each replica takes it, and the postings of its properties, again.
     /// </summary>
-    public const long CatalogRevision = 1;
+    private const long CatalogRevision = 1;
 
     /// <summary>The built-in properties this library's resources can be searched by.</summary>
     public static readonly Property[] Properties =
