@@ -122,6 +122,16 @@ public sealed class FederationManagerTests : IDisposable
         Assert.Equal(1, page["totalCount"]!.Value<int>());
         Assert.Equal(Path.Combine(_library, "y", "B"), page["data"]![0]!["path"]!.Value<string>());
 
+        // FileName (internal pool 1, id 15): Equals is 1, Contains 2; an Or group is 2.
+        async Task<string[]> Names(int combinator, params object[] filters) =>
+            [.. (await (await _client.PostAsJsonAsync($"/resource-profile/sources/{_serverId}/preview",
+                new { group = new { combinator, filters } })).Json())["data"]!.Select(r => r["displayName"]!.Value<string>()!).Order()];
+        Assert.Equal(["B"], await Names(1, new { propertyPool = 1, propertyId = 15, operation = 2, dbValue = "b" }));
+        Assert.Equal(["A"], await Names(1, new { propertyPool = 1, propertyId = 15, operation = 1, dbValue = " a " }));
+        Assert.Equal(["A", "B"], await Names(2, new { propertyPool = 1, propertyId = 15, operation = 1, dbValue = "A" },
+            new { propertyPool = 1, propertyId = 15, operation = 1, dbValue = "B" }));
+        Assert.Equal(["A", "B"], await Names(1, new { propertyPool = 1, propertyId = 15, operation = 1, dbValue = "B", disabled = true }));
+
         var properties = await _client.GetJson($"/resource-profile/sources/{_serverId}/properties");
         Assert.Equal("FileName", Assert.Single(properties["data"]!)["name"]!.Value<string>());
         var unknown = await _client.GetAsync($"/resource-profile/sources/{new string('0', 32)}/properties");

@@ -1,6 +1,8 @@
 using Bootstrap.Models.ResponseModels;
+using Galtevel.Abstractions.Models.Domain.Constants;
 using Galtevel.Modules.Federation.Identity;
 using Galtevel.Modules.Federation.Security;
+using Galtevel.Modules.Property;
 using Galtevel.Modules.Property.Extensions;
 using Galtevel.Modules.Property.Models.View;
 using Galtevel.Modules.RemoteAccess.Abstractions.Models;
@@ -94,7 +96,7 @@ public sealed class SourceResourceProfileService(GaltevelDbContext db, INodeIden
         }
     }
 
-    /// <summary>This library's resources whose file name holds the keyword, newest first, one page.</summary>
+    /// <summary>This library's resources whose file name holds the keyword and passes the filter group, newest first, one page.</summary>
     private async Task<SearchResponse<ResourceProfilePreviewResource>> PreviewAsync(ResourceSearchInputModel search, CancellationToken ct)
     {
         if (Filters(search.Group).FirstOrDefault(f => Property(f) is null) is { } unknown)
@@ -104,6 +106,7 @@ public sealed class SourceResourceProfileService(GaltevelDbContext db, INodeIden
         var resources = (await db.Resources.AsNoTracking().OrderByDescending(r => r.Id).Select(r => new { r.Id, r.Path }).ToListAsync(ct))
             .Select(r => new ResourceProfilePreviewResource(r.Id, r.Path, Path.GetFileName(r.Path.TrimEnd('/', '\\'))))
             .Where(r => string.IsNullOrEmpty(search.Keyword) || r.DisplayName.Contains(search.Keyword, StringComparison.OrdinalIgnoreCase))
+            .Where(r => Admits(search.Group, r.DisplayName))
             .ToList();
         return new(resources.Skip((page - 1) * size).Take(size), resources.Count, page, size);
     }
@@ -111,6 +114,20 @@ public sealed class SourceResourceProfileService(GaltevelDbContext db, INodeIden
     private static IEnumerable<ResourceSearchFilterInputModel> Filters(ResourceSearchFilterGroupInputModel? group) =>
         group is not { Disabled: false } ? [] :
             (group.Filters ?? []).Where(f => !f.Disabled).Concat((group.Groups ?? []).SelectMany(Filters));
+
+    /// <summary>
+    /// Whether the group admits a file name, by the rules a replica search applies: And needs every
+    /// enabled filter and child group, Or any; a group with nothing enabled places no constraint.
+    /// </summary>
+    private static bool Admits(ResourceSearchFilterGroupInputModel? group, string fileName)
+    {
+        if (group is not { Disabled: false }) return true;
+        var matches = (group.Filters ?? []).Where(f => !f.Disabled && f.DbValue != null)
+            .Select(f => PropertySystem.Property.GetSearchHandler((PropertyType)Property(f)!.Type)
+                .IsMatch(fileName, f.Operation.GetValueOrDefault(), f.DbValue))
+            .Concat((group.Groups ?? []).Where(g => !g.Disabled).Select(g => Admits(g, fileName))).ToList();
+        return matches.Count == 0 || (group.Combinator == SearchCombinator.Or ? matches.Contains(true) : !matches.Contains(false));
+    }
 
     private static PropertyViewModel? Property(ResourceSearchFilterInputModel filter) =>
         Properties.FirstOrDefault(p => p.Pool == filter.PropertyPool && p.Id == filter.PropertyId);
