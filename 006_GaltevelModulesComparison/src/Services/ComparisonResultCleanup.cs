@@ -120,6 +120,13 @@ public static class ComparisonResultCleanup
         // suggested as primary.
         await db.ComparisonResultGroupMembers.Where(m => m.GroupId == group.Id && first.Contains(m.ResourceId))
             .ExecuteUpdateAsync(m => m.SetProperty(x => x.IsSuggestedPrimary, x => x.ResourceId == firstPrimary), ct);
+        await db.ComparisonResultGroups.Where(g => g.Id == group.Id)
+            .ExecuteUpdateAsync(g => g.SetProperty(x => x.ResourceId, firstPrimary), ct);
+
+        // Members with no surviving pair belong to no cluster and are removed from the group.
+        var clustered = components.SelectMany(c => c).ToList();
+        await db.ComparisonResultGroupMembers.Where(m => m.GroupId == group.Id && !clustered.Contains(m.ResourceId))
+            .ExecuteDeleteAsync(ct);
 
         // 其余分量是独立分组，每个分量以稳定排序后的第一个成员为首选。
         foreach (var component in components.Where(c => c != first))
