@@ -46,32 +46,37 @@ public static class AcquisitionTaskExtensions
     public static AcquisitionTask NormalizeTimestampsToUtc(this AcquisitionTask task)
     {
         // SpecifyKind only relabels the value; the clock time stays the same, unlike the
-        // ToUniversalTime calls below.
+        // shift of Local values below.
         if (task.DeletedAt.HasValue)
             task.DeletedAt = DateTime.SpecifyKind(task.DeletedAt.Value, DateTimeKind.Utc);
 
-        // ToUniversalTime treats Unspecified or Local values as local time and shifts them: at
+        // Unspecified values are stored as UTC and only relabelled; Local values are shifted: at
         // UTC+08:00, 10:00 becomes 02:00. Utc values pass through unchanged.
-        task.CreatedAt = task.CreatedAt.ToUniversalTime();
-        task.UpdatedAt = task.UpdatedAt.ToUniversalTime();
+        task.CreatedAt = ToUtc(task.CreatedAt);
+        task.UpdatedAt = ToUtc(task.UpdatedAt);
         task.CompletedAt = task.CompletedAt is { } completedAt
-            ? completedAt.ToUniversalTime()
+            ? ToUtc(completedAt)
             : null;
 
         task.ExecutionStartedAt = task.ExecutionStartedAt is { } executionStartedAt
-            ? executionStartedAt.ToUniversalTime()
+            ? ToUtc(executionStartedAt)
             : null;
 
         task.ExecutionCompletedAt = task.ExecutionCompletedAt is { } executionCompletedAt
-            ? executionCompletedAt.ToUniversalTime()
+            ? ToUtc(executionCompletedAt)
             : null;
 
         task.WaitingSince = task.WaitingSince is { } waitingSince
-            ? waitingSince.ToUniversalTime()
+            ? ToUtc(waitingSince)
             : null;
 
         return task;
     }
+
+    private static DateTime ToUtc(DateTime value) =>
+        value.Kind == DateTimeKind.Unspecified
+            ? DateTime.SpecifyKind(value, DateTimeKind.Utc)
+            : value.ToUniversalTime();
 
     private static List<PurchaseRecord> DeserializePurchases(string? json)
     {
