@@ -113,7 +113,7 @@ public static class ArtifactStoragePolicies
         }
         // Windows strips trailing dots and spaces, so a name like "a. " would not map back to
         // itself on disk.
-        var safe = result.ToString().Trim().TrimEnd('.');
+        var safe = result.ToString().Trim().TrimEnd('.', ' ');
         if (safe is "" or "." or "..") safe = "Untitled";
         // A prefixed reserved name such as "_NUL" no longer matches the device-name pattern.
         return Reserved(safe) ? "_" + safe : safe;
