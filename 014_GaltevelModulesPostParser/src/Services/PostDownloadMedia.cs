@@ -170,7 +170,7 @@ public static class PostDownloadMedia
         return info with
         {
             Resources = resources,
-            Groups = info.Groups.Where(g => usedGroups.Contains(g.Id)).ToList(),
+            Groups = (info.Groups ?? []).Where(g => usedGroups.Contains(g.Id)).ToList(),
             CoverCandidates = result.CoverCandidates
         };
     }

@@ -31,7 +31,7 @@ internal static partial class PostDownloadScopePreservation
             .ToArray();
 
         var compositeTitle = BoundedTitle(original, clauses, 512);
-        var groups = info.Groups;
+        var groups = info.Groups ?? [];
         // The group is rewritten only when it is the sole group and owns every resource, with at
         // least one resource present.
         if (groups.Count == 1 && groups[0].Kind is "main" or "preview" or "supplement" &&
