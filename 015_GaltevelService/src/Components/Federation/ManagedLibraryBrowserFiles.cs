@@ -57,7 +57,7 @@ public static class ManagedLibraryBrowserFiles
         var files = isDirectory
             ? Directory.EnumerateFiles(path, "*", new EnumerationOptions
             {
-                RecurseSubdirectories = true, IgnoreInaccessible = false,
+                RecurseSubdirectories = true, IgnoreInaccessible = true,
                 AttributesToSkip = FileAttributes.ReparsePoint
             })
             : [path];
