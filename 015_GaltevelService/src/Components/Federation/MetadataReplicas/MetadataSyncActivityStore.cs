@@ -97,12 +97,12 @@ public sealed class MetadataSyncActivityStore
             await using var db = await OpenAsync(ct);
             await using var command = db.CreateCommand();
             command.CommandText =
-                "UPDATE activity SET updated=$now,state=$state,phase=$phase,processed=$processed," +
+                "UPDATE activity SET updated=$now,state=$state,phase=COALESCE($phase,phase),processed=$processed," +
                 "resources=$resources,error_code=$code,error=$error WHERE id=$id";
             command.Parameters.AddWithValue("$id", id);
             command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             command.Parameters.AddWithValue("$state", state);
-            command.Parameters.AddWithValue("$phase", phase);
+            command.Parameters.AddWithValue("$phase", phase ?? (object)DBNull.Value);
             command.Parameters.AddWithValue("$processed", processed);
             command.Parameters.AddWithValue("$resources", resources);
             command.Parameters.AddWithValue("$code", Limit(errorCode, 128));
