@@ -249,12 +249,12 @@ public sealed partial class ArtifactOperationStore : IArtifactOperationStore
             catch (Exception ex)
             {
                 // If commit and a best-effort cleanup race, the committed row is the truth.
-                var operation = await GetOperationAsync(claim.OperationId, ct);
+                var operation = await GetOperationAsync(claim.OperationId, CancellationToken.None);
                 // The lease token must match this claim, so a commit made by a different lease is
                 // not returned as this adoption's result.
                 if (operation?.State == ArtifactOperationState.Committed && operation.OutputArtifactId is not null &&
                     operation.LeaseToken == claim.Lease.Token &&
-                    await ResolveByIdAsync(operation.OutputArtifactId, ct) is { } committed)
+                    await ResolveByIdAsync(operation.OutputArtifactId, CancellationToken.None) is { } committed)
                     return committed;
                 // CancellationToken.None lets the failure be recorded even when ct has been
                 // cancelled. The original exception is then rethrown.
