@@ -80,7 +80,7 @@ namespace Galtevel.RenviRix.Business.Components.BiliBiliCollector
                 // Each "key=value" pair becomes a cookie for every bilibili.com subdomain; a pair
                 // without a value makes parts[1] throw, and that pair is logged and skipped while
                 // the rest are still added.
-                cookie.Split(';', StringSplitOptions.RemoveEmptyEntries).ForEach(t =>
+                cookie?.Split(';', StringSplitOptions.RemoveEmptyEntries).ForEach(t =>
                 {
                     try
                     {
@@ -496,7 +496,7 @@ namespace Galtevel.RenviRix.Business.Components.BiliBiliCollector
                 // collected without an exception.
                 if (archiveFavoritesId > 0)
                 {
-                    foreach (var tf in targetFavoritesIds!)
+                    foreach (var tf in targetFavs.Select(t => t.Id))
                     {
                         await MoveFavResources(sourceUserCookie, tf, archiveFavoritesId, ct);
                     }
