@@ -60,8 +60,8 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
             // Only a Failed run gives Error; a task with no run, or with an unfound run, counts as
             // Success.
             var status = run?.Status == WorkflowRunStatus.Failed ? TaskStatus.Error : TaskStatus.Success;
-            // Handoffs are keyed by the run Id, falling back to the task Id when no run is found.
-            handoffsBySource.TryGetValue((run?.Id.ToString(CultureInfo.InvariantCulture) ?? t.Id.ToString(CultureInfo.InvariantCulture),
+            // Handoffs are keyed by the task Id.
+            handoffsBySource.TryGetValue((t.Id.ToString(CultureInfo.InvariantCulture),
                 "workflow-run"), out var handoff);
             return fact.Page.ToTask(status, run?.ErrorMessage, UndeliveredProducts(handoff), run?.CompletedAt);
         }).ToList();
