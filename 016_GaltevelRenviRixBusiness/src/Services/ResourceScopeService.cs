@@ -118,7 +118,13 @@ public sealed class ResourceScopeService<TDbContext>(
         // same transaction.
         var rows = await scopes.RemoveAll(s => s.Id == id && s.Revision == expectedRevision);
         if (rows == 0) throw new InvalidOperationException(ResourceScopeErrors.GenerationConflict);
-        await profiles.UpdateRange(p => p.ScopeId == id, p => p.ScopeId = null);
+        var now = DateTime.UtcNow;
+        await profiles.UpdateRange(p => p.ScopeId == id, p =>
+        {
+            p.ScopeId = null;
+            p.EffectiveSearchJson = ResourceProfileScope.Compose(null, p.SearchJson);
+            p.UpdatedAt = now;
+        });
         await transaction.CommitAsync();
     }
 
