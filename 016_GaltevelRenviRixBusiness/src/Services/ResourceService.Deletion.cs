@@ -37,7 +37,7 @@ namespace Galtevel.RenviRix.Business.Services
 
         internal static string? DeletionName(string path)
         {
-            if (Path.IsPathFullyQualified(path) && path.Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]).Contains("..")) return null;
+            if (!Path.IsPathFullyQualified(path) || path.Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]).Contains("..")) return null;
             try
             {
                 var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
