@@ -77,15 +77,15 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
             })
             .ToListAsync(ct);
         var runIds = rows.Where(t => t.WorkflowRunId.HasValue).Select(t => t.WorkflowRunId!.Value).Distinct().ToList();
-        var runs = await gjc.Set<Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunDbModel>()
+        var runs = await db.Set<Galtevel.Modules.Workflow.Abstractions.Models.Db.WorkflowRunDbModel>()
             .AsNoTracking().Include(r => r.NodeExecutions).Where(r => runIds.Contains(r.Id))
             .ToDictionaryAsync(r => r.Id, ct);
         var preview = new PostParserTaskPurchasePreview
         {
             Scope = scope,
             MatchedCount = facts.Count,
-            AutoBuyThreshold = (decimal) gjj.Value.AutoBuyThreshold,
-            MinimumRemainingCoins = (decimal) gjj.Value.MinimumRemainingCoins,
+            AutoBuyThreshold = (decimal) purchaseOptions.Value.AutoBuyThreshold,
+            MinimumRemainingCoins = (decimal) purchaseOptions.Value.MinimumRemainingCoins,
         };
         // This throws if the facts hold a duplicate Id.
         var factsById = facts.ToDictionary(f => f.Id);

@@ -36,7 +36,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
         var result = new PostParserContentReviewResult { RequestId = requestId, RequestedCount = input.Tasks.Count };
         // The semaphore is held across the whole loop, so the changed-selection check and each
         // confirmation are not interleaved with another caller sharing it.
-        await gje.Semaphore.WaitAsync(ct);
+        await gate.Semaphore.WaitAsync(ct);
         try
         {
             // The text match only narrows the rows. The exact request ID and hash are compared
@@ -62,19 +62,19 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
                 // scope is skipped rather than confirmed.
                 if (problem == null && (fact == null || !MatchesReviewScope(fact, scope))) problem = "scopeChanged";
                 if (problem != null) { result.Items.Add(new(requested.TaskId, "skipped", requested.WorkflowRunId, null, problem)); continue; }
-                var run = await gjc.Set<WorkflowRunDbModel>().Include(r => r.NodeExecutions).SingleOrDefaultAsync(r => r.Id == requested.WorkflowRunId, ct);
-                try { result.Items.Add(await gjf.ConfirmContentReviewUnderGateAsync(row!, run!, scope, requested, requestId, hash, ct)); }
+                var run = await db.Set<WorkflowRunDbModel>().Include(r => r.NodeExecutions).SingleOrDefaultAsync(r => r.Id == requested.WorkflowRunId, ct);
+                try { result.Items.Add(await workflow.ConfirmContentReviewUnderGateAsync(row!, run!, scope, requested, requestId, hash, ct)); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    gjk.LogWarning(ex, "Content review could not be accepted for task {TaskId}.", requested.TaskId);
+                    logger.LogWarning(ex, "Content review could not be accepted for task {TaskId}.", requested.TaskId);
                     // Clearing tracked entities keeps changes from the failed task from being
                     // saved along with the next one.
-                    gjc.ChangeTracker.Clear();
+                    db.ChangeTracker.Clear();
                     result.Items.Add(new(requested.TaskId, "failed", requested.WorkflowRunId, null, "queueFailed"));
                 }
             }
         }
-        finally { gje.Semaphore.Release(); }
+        finally { gate.Semaphore.Release(); }
         result.QueuedCount = result.Items.Count(i => i.Status == "queued");
         result.UnchangedCount = result.Items.Count(i => i.Status == "unchanged");
         result.SkippedCount = result.Items.Count(i => i.Status == "skipped");

@@ -31,19 +31,19 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
         IBOptions<SoulPlusOptions> purchaseOptions, ILogger<PostParserTaskService<TDbContext>> logger,
         IEnumerable<ISharedContentPurchaser> purchasers)
     {
-        gjc = db;
-        gjd = cache;
-        gje = gate;
-        gjf = workflow;
-        gjg = tasks;
-        gjh = options;
-        gji = uiHub;
-        gjj = purchaseOptions;
-        gjk = logger;
-        gjl = purchasers;
+        this.db = db;
+        this.cache = cache;
+        this.gate = gate;
+        this.workflow = workflow;
+        this.tasks = tasks;
+        this.options = options;
+        this.uiHub = uiHub;
+        this.purchaseOptions = purchaseOptions;
+        this.logger = logger;
+        this.purchasers = purchasers;
     }
 
-    private DbSet<PostParserTaskDbModel> ParserTasks => gjc.Set<PostParserTaskDbModel>();
+    private DbSet<PostParserTaskDbModel> ParserTasks => db.Set<PostParserTaskDbModel>();
 
     public async Task<PostParserTaskPurchaseResult> ConfirmPurchases(ConfirmPostParserTaskPurchasesInput input,
         CancellationToken ct = default)
@@ -69,7 +69,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
         var result = new PostParserTaskPurchaseResult { RequestedCount = input.Tasks.Count };
         // The gate is held across every recheck and every queue call, so each task is checked and
         // queued under the same gate. The finally block releases it even on cancellation.
-        await gje.Semaphore.WaitAsync(ct);
+        await gate.Semaphore.WaitAsync(ct);
         try
         {
             // Scope eligibility is computed once for the whole batch. Each task that passes the
@@ -99,7 +99,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
                     continue;
                 }
 
-                var run = await gjc.Set<WorkflowRunDbModel>()
+                var run = await db.Set<WorkflowRunDbModel>()
                     .AsNoTracking()
                     .Include(r => r.NodeExecutions)
                     .SingleOrDefaultAsync(r => r.Id == requested.WorkflowRunId, ct);
@@ -121,20 +121,20 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
                 {
                     // The requested values are passed on only after they were shown to equal the
                     // rebuilt quote.
-                    await gjf.PurchaseAndResumeUnderGateAsync(row!.Id, row.Revision, requested.WorkflowRunId,
+                    await workflow.PurchaseAndResumeUnderGateAsync(row!.Id, row.Revision, requested.WorkflowRunId,
                         requested.LockUrls, requested.MaxTotalCost, ct, accountKeyHash);
                     result.Items.Add(new PostParserTaskPurchaseOutcome(row.Id, "queued", requested.WorkflowRunId, null));
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    gjk.LogWarning(ex, "Could not queue confirmed content purchase for parser task {TaskId}.", requested.TaskId);
+                    logger.LogWarning(ex, "Could not queue confirmed content purchase for parser task {TaskId}.", requested.TaskId);
                     result.Items.Add(new PostParserTaskPurchaseOutcome(requested.TaskId, "failed", requested.WorkflowRunId, "queueFailed"));
                 }
             }
         }
         finally
         {
-            gje.Semaphore.Release();
+            gate.Semaphore.Release();
         }
 
         // Each requested task adds exactly one outcome, so on completion these counts sum to
@@ -164,7 +164,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
 
         // A task manager entry for this run that is still running or has an attached execution
         // means another operation owns the run.
-        if (gjg.Tasks.Any(t => t.Id == $"workflow.run.{run.Id}" &&
+        if (tasks.Tasks.Any(t => t.Id == $"workflow.run.{run.Id}" &&
                                (t.HasAttachedExecution || !t.Task.Status.IsFinished())))
         {
             problem = "operationBusy";
@@ -192,20 +192,20 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
 
         // The snapshot's source hint takes precedence over the hint in the run payload.
         var source = snapshot.SourceHint ?? input.SourceHint;
-        if (!PostParserPurchaseRules.SupportsSource(source, gjl))
+        if (!PostParserPurchaseRules.SupportsSource(source, purchasers))
         {
             problem = "sourceUnsupported";
             return null;
         }
 
-        var quote = PostParserPurchaseQuote.Create(snapshot, gjj.Value.AutoBuyThreshold,
-            gjj.Value.MinimumRemainingCoins);
+        var quote = PostParserPurchaseQuote.Create(snapshot, purchaseOptions.Value.AutoBuyThreshold,
+            purchaseOptions.Value.MinimumRemainingCoins);
         if (quote.EligibleLockUrls.Count == 0)
         {
             var reasons = PostParserAttentionReasons.Create(row.ParsingState, hasStructuredDescription: false,
                 contentSnapshot: snapshot, snapshotAccessibility: availability?.Status, snapshotEvidence: availability?.Evidence,
-                autoBuyThreshold: gjj.Value.AutoBuyThreshold,
-                minimumRemainingCoins: gjj.Value.MinimumRemainingCoins);
+                autoBuyThreshold: purchaseOptions.Value.AutoBuyThreshold,
+                minimumRemainingCoins: purchaseOptions.Value.MinimumRemainingCoins);
             // When several reasons apply, the first one in this fixed order is reported.
             problem = new[]
             {
@@ -225,7 +225,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
         }
 
         // The purchaser is matched to the source by name, ignoring case.
-        var account = gjl.First(p => string.Equals(p.Source.ToString(), source, StringComparison.OrdinalIgnoreCase)).AccountKey;
+        var account = purchasers.First(p => string.Equals(p.Source.ToString(), source, StringComparison.OrdinalIgnoreCase)).AccountKey;
         accountKeyHash = SharedContentPurchasePolicy.HashAccountKey(account);
         // The hash covers the task row, the run's position and prompt, both purchase settings, the
         // account key hash and the eligible URLs and total. Any change to one of them between
@@ -246,8 +246,8 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService 
             run.CurrentItemJson,
             run.WaitPromptJson,
             run.PlanSnapshotJson,
-            gjj.Value.AutoBuyThreshold,
-            gjj.Value.MinimumRemainingCoins,
+            purchaseOptions.Value.AutoBuyThreshold,
+            purchaseOptions.Value.MinimumRemainingCoins,
             accountKeyHash,
             quote.EligibleLockUrls,
             quote.EligibleTotal
