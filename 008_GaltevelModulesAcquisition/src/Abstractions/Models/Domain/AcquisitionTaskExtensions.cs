@@ -96,7 +96,7 @@ public static class AcquisitionTaskExtensions
     }
 
     /// <summary>
-    /// Read the Q1 origin Resource.Id out of the BuilderState JSON sidecar.
+    /// Read the origin Resource.Id out of the BuilderState JSON sidecar.
     /// Empty, blank, missing, or malformed input → null. Domain-model-only helper —
     /// the DB column itself never carries this; it’s extracted into the AcquisitionTask
     /// projection by <see cref="ToDomainModel"/>.

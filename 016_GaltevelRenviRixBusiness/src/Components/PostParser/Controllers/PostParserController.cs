@@ -59,7 +59,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
         {
             // Only tasks matching both the source and one of the links are removed; the same link
             // under another source is kept.
-            await taskService.RemoveByLinks(ipw => ipw.Source == input.Source && input.Links.Contains(ipw.Link));
+            await taskService.RemoveByLinks(task => task.Source == input.Source && input.Links.Contains(task.Link));
         }
 
         return BaseResponse.Ok;

@@ -54,7 +54,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
         var result = new PostParserContentReviewResult { RequestId = requestId, RequestedCount = input.Tasks.Count };
         // The gate is held across the whole loop, so the replay checks and the writes for every
         // task run serially with other gated writers.
-        await gii.Semaphore.WaitAsync(ct);
+        await gate.Semaphore.WaitAsync(ct);
         try
         {
             // The Contains test only narrows the rows read. The exact request ID match is checked
@@ -104,24 +104,24 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
                     continue;
                 }
 
-                var run = await gig.Set<WorkflowRunDbModel>().Include(r => r.NodeExecutions)
+                var run = await db.Set<WorkflowRunDbModel>().Include(r => r.NodeExecutions)
                     .SingleOrDefaultAsync(r => r.Id == requested.WorkflowRunId, ct);
                 try
                 {
                     // The row is non-null here, because a null row always sets a problem above.
-                    result.Items.Add(await gij.ConfirmContentReviewUnderGateAsync(row!, run, scope, requested, requestId, hash, ct));
+                    result.Items.Add(await workflow.ConfirmContentReviewUnderGateAsync(row!, run, scope, requested, requestId, hash, ct));
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    gio.LogWarning(ex, "Content review could not be accepted for task {TaskId}.", requested.TaskId);
+                    logger.LogWarning(ex, "Content review could not be accepted for task {TaskId}.", requested.TaskId);
                     // Drops entities tracked by the failed attempt so they are not saved along
                     // with the next task's changes.
-                    gig.ChangeTracker.Clear();
+                    db.ChangeTracker.Clear();
                     result.Items.Add(new PostParserContentReviewOutcome(requested.TaskId, "failed", requested.WorkflowRunId, null, "queueFailed"));
                 }
             }
         }
-        finally { gii.Semaphore.Release(); }
+        finally { gate.Semaphore.Release(); }
 
         // Only these four statuses are tallied, so any other status counts toward none of the
         // totals.
@@ -179,7 +179,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
         }, WorkflowJson.Options))));
         var result = new PostParserTaskDeletionResult { RequestId = requestId, RequestedCount = input.Tasks.Count };
 
-        await gii.Semaphore.WaitAsync(ct);
+        await gate.Semaphore.WaitAsync(ct);
         try
         {
             foreach (var requested in input.Tasks.Select(t => new
@@ -207,14 +207,14 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
                              .ToList()
                      }))
             {
-                var outcome = await gij.DeleteUnderGateAsync(requested.TaskId, requested.Groups, requestId, hash, ct);
+                var outcome = await workflow.DeleteUnderGateAsync(requested.TaskId, requested.Groups, requestId, hash, ct);
                 // Any outcome other than "deleted" or "unchanged" counts as skipped. Unchanged
                 // tasks are counted but left out of Items.
                 if (outcome.Outcome == "deleted") result.DeletedCount++; else if (outcome.Outcome == "unchanged") result.UnchangedCount++; else result.SkippedCount++;
                 if (outcome.Outcome != "unchanged") result.Items.Add(outcome);
             }
         }
-        finally { gii.Semaphore.Release(); }
+        finally { gate.Semaphore.Release(); }
         return result;
     }
 
@@ -254,7 +254,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
         // items but keeps the totals.
         var offset = (page - 1) * ps;
         var taskPage = selected.Skip(offset).Take(ps).Select(f => f.Id).ToList();
-        gio.LogInformation("PostParserTaskService.Search(status={Status}, reason={Reason}, requestedPage={OriginalPage}, resolvedPage={ResolvedPage}, size={Size}, total={Total}, pageReads={PageReads}, fallbackReads={FallbackReads})",
+        logger.LogInformation("PostParserTaskService.Search(status={Status}, reason={Reason}, requestedPage={OriginalPage}, resolvedPage={ResolvedPage}, size={Size}, total={Total}, pageReads={PageReads}, fallbackReads={FallbackReads})",
             status, input.ReasonCode ?? "(none)", input.Page, page, ps, count, 2, 0);
         // TotalPages rounds up, so 41 tasks at 20 per page gives 3 pages, and 0 tasks gives 0.
         return new PostParserTaskPage
@@ -275,7 +275,7 @@ public partial class PostParserTaskService<TDbContext> : IPostParserTaskService
     private async Task<List<PostParserTask>> ReadTasks(List<ParserPageFact> selected, CancellationToken ct)
     {
         var taskIds = selected.Select(f => f.Id).ToArray();
-        var runs = (await gig.Set<WorkflowRunDbModel>().AsNoTracking().Where(r => taskIds.Contains(r.BusinessKeyId)).Include(r => r.NodeExecutions)
+        var runs = (await db.Set<WorkflowRunDbModel>().AsNoTracking().Where(r => taskIds.Contains(r.BusinessKeyId)).Include(r => r.NodeExecutions)
             .Select(r => new { r.Id, r.BusinessKeyId, r.TriggerSource, r.Status, r.ErrorMessage, r.ErrorCategory, r.ErrorCode, r.AttemptCount, r.NodeExecutions })
             .ToListAsync(ct)).ToLookup(r => r.BusinessKeyId);
         return selected.Select(task =>
