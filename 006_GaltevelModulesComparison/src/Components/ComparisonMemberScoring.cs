@@ -32,8 +32,8 @@ internal static class ComparisonMemberScoring
             // non-blank value; a resource with no properties counts as zero.
             var raw = members.ToDictionary(id => id, id => rule.Dimension switch
             {
-                ComparisonPreferenceDimension.MetadataCoverage => (long?)(resources[id].Properties?.Values.Sum(pool =>
-                    pool.Values.Count(property => property.Values?.Any(v => HasValue(v.BizValue)) == true)) ?? 0),
+                ComparisonPreferenceDimension.MetadataCoverage => resources[id].Properties?.Values.Sum(pool =>
+                    pool.Values.Count(property => property.Values?.Any(v => HasValue(v.BizValue)) == true)) ?? 0,
                 ComparisonPreferenceDimension.Size => sizes[id],
                 _ => throw new ArgumentOutOfRangeException(nameof(rule.Dimension))
             });

@@ -29,7 +29,7 @@ public static class RarVolumeHeader
             long remaining = length - jpegMarker.Length;
             // The window starts after the 3 bytes already read and spans 1 MiB + 8 - 3 bytes, so
             // an 8-byte signature starting anywhere in the first 1 MiB fits whole.
-            int read = (int)Math.Min(remaining, (long)(MaximumJpegPrefixBytes + Version5Marker.Length - jpegMarker.Length));
+            int read = (int)Math.Min(remaining, MaximumJpegPrefixBytes + Version5Marker.Length - jpegMarker.Length);
             var window = new byte[read];
             await file.ReadExactlyAsync(window, ct);
             int marker = window.AsSpan().IndexOf(Version5Marker);

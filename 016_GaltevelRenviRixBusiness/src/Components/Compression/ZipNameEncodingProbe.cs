@@ -115,7 +115,7 @@ internal static class ZipNameEncodingProbe
                 var crc = new CRC32();
                 byte[] bytes = original.ToArray();
                 crc.SlurpBlock(bytes, 0, bytes.Length);
-                return (int)crc.Crc32Result == (int)BinaryPrimitives.ReadUInt32LittleEndian(value[1..]);
+                return crc.Crc32Result == (int)BinaryPrimitives.ReadUInt32LittleEndian(value[1..]);
             }
             cursor += 4 + length;
         }

@@ -622,8 +622,8 @@ ORDER BY resources DESC, id LIMIT $limit
         };
         if (!string.IsNullOrEmpty(input.Keyword))
         {
-            var keywordProperty = properties.GetValueOrDefault(PropertyPool.Internal)?.GetValueOrDefault(15)
-                ?? (Property?)PropertySystem.Builtin.TryGet(ResourceProperty.FileName)
+            var keywordProperty = properties.GetValueOrDefault(PropertyPool.Internal)?.GetValueOrDefault((int)ResourceProperty.FileName)
+                ?? PropertySystem.Builtin.TryGet(ResourceProperty.FileName)
                 ?? throw new NotSupportedException("Filename search is unavailable.");
             // Keep every sibling of the original root intact; AND keyword with a null/enabled root.
             var keywordGroup = new ResourceSearchFilterGroup

@@ -23,7 +23,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     : Controller
 {
     [HttpGet("tasks")]
-    [SwaggerResponse((int) StatusCodes.Status200OK, type: typeof(List<PostParserTaskViewModel>))]
+    [SwaggerResponse(StatusCodes.Status200OK, type: typeof(List<PostParserTaskViewModel>))]
     [SwaggerOperation(OperationId = "GetPostParserTasks")]
     [ProcessDbCancellation]
     public async Task<ListResponse<PostParserTaskViewModel>> List([FromQuery] PostParserTaskSearchInputModel model)
@@ -34,7 +34,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     }
 
     [HttpGet("tasks/grouped-by-link")]
-    [SwaggerResponse((int) StatusCodes.Status200OK, type: typeof(Dictionary<string, List<PostParserTaskViewModel>>))]
+    [SwaggerResponse(StatusCodes.Status200OK, type: typeof(Dictionary<string, List<PostParserTaskViewModel>>))]
     [SwaggerOperation(OperationId = "GetPostParserTasksGroupedByLink")]
     [ProcessDbCancellation]
     public async Task<SingletonResponse<Dictionary<string, List<PostParserTaskViewModel>>>> ListGroupedByLink(
@@ -49,7 +49,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     }
 
     [HttpPost("tasks/delete-by-links")]
-    [SwaggerResponse((int) StatusCodes.Status200OK)]
+    [SwaggerResponse(StatusCodes.Status200OK)]
     [SwaggerOperation(OperationId = "DeletePostParserTasksByLinks")]
     [ProcessDbCancellation]
     public async Task<BaseResponse> DeleteByLinks([FromBody] DeletePostParserTasksByLinksInput input)
@@ -66,7 +66,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     }
 
     [HttpGet("status")]
-    [SwaggerResponse((int) StatusCodes.Status200OK, type: typeof(StatusWithLog))]
+    [SwaggerResponse(StatusCodes.Status200OK, type: typeof(StatusWithLog))]
     [SwaggerOperation(OperationId = "GetPostParserTaskHostStatus")]
     public async Task<SingletonResponse<StatusWithLog>> GetStatus()
     {
@@ -79,7 +79,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     }
 
     [HttpPost("start")]
-    [SwaggerResponse((int) StatusCodes.Status200OK)]
+    [SwaggerResponse(StatusCodes.Status200OK)]
     [SwaggerOperation(OperationId = "StartPostParserTasks")]
     public async Task<BaseResponse> Start()
     {
@@ -88,7 +88,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     }
 
     [HttpPost("pause")]
-    [SwaggerResponse((int) StatusCodes.Status200OK)]
+    [SwaggerResponse(StatusCodes.Status200OK)]
     [SwaggerOperation(OperationId = "PausePostParserTasks")]
     public async Task<BaseResponse> Pause()
     {
@@ -97,7 +97,7 @@ public class PostParserController(PostParserHostedService parserService, IPostPa
     }
 
     [HttpPost("stop")]
-    [SwaggerResponse((int) StatusCodes.Status200OK)]
+    [SwaggerResponse(StatusCodes.Status200OK)]
     [SwaggerOperation(OperationId = "StopPostParserTasks")]
     public async Task<BaseResponse> Stop()
     {
