@@ -49,7 +49,7 @@ public sealed class MetadataSyncActivityStore
         _directory = directory;
     }
 
-    public async Task<long> BeginAsync(string? serverId, string? name, string? epoch, string phase, CancellationToken ct)
+    public async Task<long> BeginAsync(string serverId, string? name, string? epoch, string phase, CancellationToken ct)
     {
         await _gate.WaitAsync(ct);
         try

@@ -60,8 +60,8 @@ namespace Galtevel.RenviRix.Business.Components.PostParser.Services
                 fact.HasError = fact.WorkflowStatus switch
                 {
                     WorkflowRunStatus.Failed or
-                    WorkflowRunStatus.Canceled or
-                    WorkflowRunStatus.Completed => true,
+                    WorkflowRunStatus.Canceled => true,
+                    WorkflowRunStatus.Completed or
                     WorkflowRunStatus.Paused => fact.IsPending,
                     WorkflowRunStatus.Queued or
                     WorkflowRunStatus.Running or
